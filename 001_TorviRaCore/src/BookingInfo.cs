@@ -1,5 +1,11 @@
 namespace TorviRa.Core;
 
+/// <summary>The cabin the site sets for a booking: its classes of seats and the size of the crew.</summary>
+public sealed record CabinInfo(List<CabinClassInfo> Classes, int Crew);
+
+/// <summary>One class of seats as the site sends it.</summary>
+public sealed record CabinClassInfo(string Code, string Name, int Seats);
+
 /// <summary>A booked flight with its route, timing and dispatch details.</summary>
 public sealed record BookingInfo(
     int Id,

@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using TorviRa.Core.Assistant.Speech;
-using TorviRa.Core.Procedures;
-using TorviRa.Core.Reporting;
-using TorviRa.Core.Reports.Safety;
-using TorviRa.Core.Telemetry;
 
 namespace TorviRa.Core
 {

@@ -3,6 +3,9 @@ using System.Text.Json;
 
 namespace TorviRa.Core;
 
+/// <summary>An installed sim, by name, and its Community folder.</summary>
+public sealed record SimInstall(string Name, string Community);
+
 /// <summary>
 /// Installing the sim module, as pure path-and-file logic, so it can be tested against a
 /// fake folder rather than the real one.

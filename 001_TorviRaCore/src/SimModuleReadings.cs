@@ -82,59 +82,59 @@ public sealed record ModuleReading(SimSample Sample, string Title, string AtcMod
         {
             At = at,
             Lat = Num("lat"), Lon = Num("lon"),
+            // ialt is indicated, falling back to the fixed altitude field when absent.
+            AltFt = Extra(extras, "ialt") ?? Num("alt"),
+            GroundSpeedKt = Num("gs"),
+            IasKt = Num("ias"),
+            Heading = Num("hdg"),
+            VerticalFpm = Num("vs"),
+            OnGround = Bool("ground"),
+            TouchdownFpm = Num("td"),
+            SimRate = Num("rate"),
+            Slew = Bool("slew"),
+            Paused = Bool("paused"),
+            FuelLb = Num("fuel"),
+
+            Overspeed = Bool("over"),
+            Stall = Bool("stall"),
+            ParkingBrake = Bool("brake"),
+            // The simulator's own report of whether the aircraft is crashed; false when the
+            // line does not carry it.
+            Crashed = Bool("crash"),
+
+            EngineRunning = Bool("eng"),
+            BankDeg = Extra(extras, "bank"),
+            PitchDeg = Extra(extras, "pitch"),
+            TouchdownBankDeg = Extra(extras, "tdbank"),
+            TouchdownPitchDeg = Extra(extras, "tdpitch"),
+            LandingLight = ExtraOn(extras, "landinglt"),
+            BeaconLight = ExtraOn(extras, "beaconlt"),
+            StrobeLight = ExtraOn(extras, "strobelt"),
+            NavLight = ExtraOn(extras, "navlt"),
+            TaxiLight = ExtraOn(extras, "taxilt"),
+            Seatbelts = ExtraOn(extras, "belts"),
+            GForce = Extra(extras, "gforce"),
+            // GSX service states, as the module reports them.
+            GsxBoarding = (int?)Extra(extras, "gsxboard"),
+            GsxDeboarding = (int?)Extra(extras, "gsxdeboard"),
+            GsxDeparture = (int?)Extra(extras, "gsxdepart"),
+
+            // radios; the transponder arrives as BCD and is decoded to its digits
+            Com1Khz = Extra(extras, "comone"),
+            Com2Khz = Extra(extras, "comtwo"),
+            Squawk = Extra(extras, "squawk") is { } s ? Squawk(s) : null,
+
+            EnginesBurning = Burning(extras),
+            // The same "fmc" extra gives both whether an FMC is reported and its model number.
+            PmdgFmc = ExtraOn(extras, "fmc"),
+            // A non-zero value means an FMC is present; the cast truncates toward zero, so 737.9 gives
+            // 737.
+            PmdgFmcModel = (int?)Extra(extras, "fmc"),
+            GsxPax = (int?)Extra(extras, "gsxpax"),
+            GsxBoardedPax = (int?)Extra(extras, "gsxboarded"),
+            GsxDeboardedPax = (int?)Extra(extras, "gsxdeboarded"),
+            Autopilot = ExtraOn(extras, "apon"),
         };
-        // ialt is indicated, falling back to the fixed altitude field when absent.
-        sample.AltFt = Extra(extras, "ialt") ?? Num("alt");
-        sample.GroundSpeedKt = Num("gs");
-        sample.IasKt = Num("ias");
-        sample.Heading = Num("hdg");
-        sample.VerticalFpm = Num("vs");
-        sample.OnGround = Bool("ground");
-        sample.TouchdownFpm = Num("td");
-        sample.SimRate = Num("rate");
-        sample.Slew = Bool("slew");
-        sample.Paused = Bool("paused");
-        sample.FuelLb = Num("fuel");
-
-        sample.Overspeed = Bool("over");
-        sample.Stall = Bool("stall");
-        sample.ParkingBrake = Bool("brake");
-        // The simulator's own report of whether the aircraft is crashed; false when the
-        // line does not carry it.
-        sample.Crashed = Bool("crash");
-
-        sample.EngineRunning = Bool("eng");
-        sample.BankDeg = Extra(extras, "bank");
-        sample.PitchDeg = Extra(extras, "pitch");
-        sample.TouchdownBankDeg = Extra(extras, "tdbank");
-        sample.TouchdownPitchDeg = Extra(extras, "tdpitch");
-        sample.LandingLight = ExtraOn(extras, "landinglt");
-        sample.BeaconLight = ExtraOn(extras, "beaconlt");
-        sample.StrobeLight = ExtraOn(extras, "strobelt");
-        sample.NavLight = ExtraOn(extras, "navlt");
-        sample.TaxiLight = ExtraOn(extras, "taxilt");
-        sample.Seatbelts = ExtraOn(extras, "belts");
-        sample.GForce = Extra(extras, "gforce");
-        // GSX service states, as the module reports them.
-        sample.GsxBoarding = (int?)Extra(extras, "gsxboard");
-        sample.GsxDeboarding = (int?)Extra(extras, "gsxdeboard");
-        sample.GsxDeparture = (int?)Extra(extras, "gsxdepart");
-
-        // radios; the transponder arrives as BCD and is decoded to its digits
-        sample.Com1Khz = Extra(extras, "comone");
-        sample.Com2Khz = Extra(extras, "comtwo");
-        sample.Squawk = Extra(extras, "squawk") is { } s ? Squawk(s) : null;
-
-        sample.EnginesBurning = Burning(extras);
-        // The same "fmc" extra gives both whether an FMC is reported and its model number.
-        sample.PmdgFmc = ExtraOn(extras, "fmc");
-        // A non-zero value means an FMC is present; the cast truncates toward zero, so 737.9 gives
-        // 737.
-        sample.PmdgFmcModel = (int?)Extra(extras, "fmc");
-        sample.GsxPax = (int?)Extra(extras, "gsxpax");
-        sample.GsxBoardedPax = (int?)Extra(extras, "gsxboarded");
-        sample.GsxDeboardedPax = (int?)Extra(extras, "gsxdeboarded");
-        sample.Autopilot = ExtraOn(extras, "apon");
 
         return new ModuleReading(sample, m.Groups["title"].Value, m.Groups["model"].Value, m.Groups["sim"].Value);
     }

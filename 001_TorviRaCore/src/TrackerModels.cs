@@ -33,3 +33,6 @@ public sealed record Progression(
     RankOffer? Offer, bool OfferDeclined, SeniorGoal? Senior, bool SeniorDeclined, bool IsSenior);
 
 public sealed record FuelCauseChoice(string Key, string Label);
+
+/// <summary>A reason the pilot can give for a diversion; Key is what DivertAsync sends.</summary>
+public sealed record DivertReasonChoice(string Key, string Label);

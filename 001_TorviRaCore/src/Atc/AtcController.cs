@@ -169,9 +169,9 @@ public sealed class AtcController
             {
                 // Before the clearance, a call with the callsign that cannot be understood is
                 // taken as a request for clearance.
-                case Intent.CheckIn or Intent.Unknown or Intent.Readback when State.Step == AtcStep.NotCleared && heard.Callsign:
+                case Intent.CheckIn or Intent.Unknown or Intent.Readback when State.Step == AtcStep.NeedClearance && heard.Callsign:
                 case Intent.RequestClearance:
-                    if (State.Step == AtcStep.NotCleared) GiveClearance(said);
+                    if (State.Step == AtcStep.NeedClearance) GiveClearance(said);
                     else said.Add(Say(Callsign + ", you're already cleared. " + Repeat()));
                     break;
                 case Intent.CheckIn when State.Step >= AtcStep.Airborne:
@@ -183,7 +183,7 @@ public sealed class AtcController
                 case Intent.Roger:
                     break;
                 case Intent.RequestPushStart:
-                    if (State.Step == AtcStep.NotCleared)
+                    if (State.Step == AtcStep.NeedClearance)
                     {
                         NoClearance(said);
                         break;
@@ -198,7 +198,7 @@ public sealed class AtcController
                         SayReadback: true), "");
                     break;
                 case Intent.RequestTaxi:
-                    if (State.Step == AtcStep.NotCleared)
+                    if (State.Step == AtcStep.NeedClearance)
                     {
                         NoClearance(said);
                         break;
@@ -214,7 +214,7 @@ public sealed class AtcController
                     Expect(said, new(where, State.Runway, HoldShort: Faa), "taxiing");
                     break;
                 case Intent.ReadyForDeparture:
-                    if (State.Step < AtcStep.TaxiCleared) { said.Add(Say(Callsign + ", " + (State.Step == AtcStep.NotCleared ? "you'll need your clearance first." : "request taxi first."))); break; }
+                    if (State.Step < AtcStep.TaxiCleared) { said.Add(Say(Callsign + ", " + (State.Step == AtcStep.NeedClearance ? "you'll need your clearance first." : "request taxi first."))); break; }
                     // A pilot still on ground is first sent to tower, unless the radios show the
                     // tower tuned and the ground no longer tuned.
                     if (State.Station == Station.Ground && !OnTowerAlready()) { HandToTower(said); break; }
@@ -310,7 +310,7 @@ public sealed class AtcController
         var said = new List<AtcCall>();
 
         // Before anything has been asked the flight starts out on delivery's frequency.
-        if (State.Step == AtcStep.NotCleared && State.Station == Station.Delivery && State.Frequency == null)
+        if (State.Step == AtcStep.NeedClearance && State.Station == Station.Delivery && State.Frequency == null)
         {
             State.Frequency = FrequencyFor(Station.Delivery);
         }

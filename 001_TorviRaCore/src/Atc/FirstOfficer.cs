@@ -26,7 +26,7 @@ public static class FirstOfficer
         // Any sign the descent has begun counts, whichever of these the controller state shows
         // first.
         bool descending = atc.State.DescentGiven || atc.State.Step != AtcStep.Airborne
-            || atc.State.Station is Station.Descent or Station.Approach or Station.Final;
+            || atc.State.Station >= Station.Approach;
         if (descending) return "Not once the descent has started.";
         // It flies through the autopilot: without it nothing moves.
         if (autopilotKnownOff) return "Engage the autopilot first.";
@@ -46,7 +46,7 @@ public static class FirstOfficer
         bool control = fo.Control;
         bool radios = help == FoHelp.Radios || control;
         // With no help and no control, nothing is tuned, answered or flown.
-        if (help == FoHelp.None && !control)
+        if (help == FoHelp.Off && !control)
         {
             // Nothing assisted: but remembered as if it were, so switching the radios back on doesn't read as the pilot having tuned.
             fo.SeenFrequency = st.Frequency;
@@ -59,7 +59,7 @@ public static class FirstOfficer
         {
             fo.Control = false;
             string why = autopilotKnownOff ? "Captain! The autopilot's disconnected. You have control." : "Captain, we have an emergency. You have control.";
-            list.Add(new FoAction(null, null, null, why, Radio: true));
+            list.Add(new FoAction(null, null, null, why, Alert: true));
             control = false;
             // Handing back leaves the radios only if the pilot asked for radio help.
             radios = help == FoHelp.Radios;
@@ -79,7 +79,7 @@ public static class FirstOfficer
         string? freq = st.Frequency;
         // Parked without the radios, the tuned frequency is just noted, so leaving the stand isn't
         // taken for a new frequency.
-        if (!radios && st.Step == AtcStep.Parked) { fo.SeenFrequency = freq; return; }
+        if (!radios && st.Step == AtcStep.NeedClearance) { fo.SeenFrequency = freq; return; }
         // A new frequency is taken up only once nothing is pending, so the instruction that hands
         // it out is answered first.
         if (freq != null && freq != fo.SeenFrequency && st.Pending is null)
@@ -204,7 +204,7 @@ public static class FirstOfficer
                 fo.TodCalls = level;
                 fo.TodCalledAt = now;
                 string window = level == 2 ? "five" : "twenty";
-                list.Add(new FoAction(null, null, null, $"Captain, we're about {window} minutes from the top of descent. Can you come back to the flight deck?", Radio: true));
+                list.Add(new FoAction(null, null, null, $"Captain, we're about {window} minutes from the top of descent. Can you come back to the flight deck?", Alert: true));
             }
         }
         // No prediction: once the descent is given, one call.
@@ -212,13 +212,13 @@ public static class FirstOfficer
         {
             fo.TodCalls = 3;
             fo.TodCalledAt = now;
-            list.Add(new FoAction(null, null, null, "Captain, we've been cleared to descend and I've started down. The approach and landing are yours: please come back.", Radio: true));
+            list.Add(new FoAction(null, null, null, "Captain, we've been cleared to descend and I've started down. The approach and landing are yours: please come back.", Alert: true));
         }
         // If the pilot doesn't come: every five minutes, one more call.
         if (fo.TodCalls >= 2 && fo.TodCalledAt is long at && now - at >= 300)
         {
             fo.TodCalledAt = now;
-            list.Add(new FoAction(null, null, null, "Captain, you're needed on the flight deck for the approach.", Radio: true));
+            list.Add(new FoAction(null, null, null, "Captain, you're needed on the flight deck for the approach.", Alert: true));
         }
         // The PA the start of the descent brings: the one thing about it the pilot has no buttons for.
         if (st.DescentGiven && !fo.DescentPa && st.Pending is null && !s!.OnGround && s.VerticalFpm < -500)

@@ -3,7 +3,7 @@ namespace TorviRa.Core.Atc;
 /// <summary>Everything the parser could pull out of one utterance.</summary>
 public sealed record Heard(
     Intent Intent,
-    bool Callsign,
+    bool Callsign = true,
     string? Runway = null,
     int? Altitude = null,
     bool FlightLevel = false,

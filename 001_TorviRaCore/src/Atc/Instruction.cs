@@ -10,11 +10,11 @@ public sealed record Instruction(string Spoken,
     string? Runway = null, int? Altitude = null, int? Heading = null, int? Speed = null,
     string? Squawk = null, string? Frequency = null, int? Qnh = null,
     bool HoldShort = false, bool Takeoff = false, bool Land = false, bool LineUp = false,
-    bool WilcoIsEnough = false)
+    bool WilcoIsEnough = false, bool SayReadback = false)
 {
     /// <summary>Whether the pilot must read values back; word-only instructions, and those where
     /// <c>"WILCO"</c> is enough, need none</summary>
-    public bool NeedsReadback => !WilcoIsEnough && (Runway != null || Altitude != null || Heading != null || Speed != null
+    public bool NeedsReadback => !WilcoIsEnough && (SayReadback || Runway != null || Altitude != null || Heading != null || Speed != null
         || Squawk != null || Qnh != null || HoldShort || Takeoff || Land || LineUp);
 }
 

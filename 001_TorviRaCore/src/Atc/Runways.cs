@@ -21,7 +21,7 @@ public static class Runways
         return ends;
     }
     /// <summary>"17L" to runway 17, heading 170, with the length of the runway.</summary>
-    public static RunwayEnd? End(string name, int lengthFt)
+    public static RunwayEnd? End(string name, int lengthFt = 0)
     {
         // Only a one- or two-digit number with an optional L, R or C is accepted; any other end
         // name yields null and is skipped by Ends.

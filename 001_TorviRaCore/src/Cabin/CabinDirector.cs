@@ -44,7 +44,7 @@ public sealed class CabinDirector(CabinFlight flight, CabinState state = null)
 
         // The aircraft counts as on its way once it is no longer parked and still, or, with GSX,
         // once GSX reports the departure under way.
-        bool push = !(phase == FlightPhase.Parked && !s.EngineRunning && s.GroundSpeedKt <= 2)
+        bool push = !(phase == FlightPhase.Preflight && !s.EngineRunning && s.GroundSpeedKt <= 2)
             || UseGsx && s.GsxDeparture is >= 4 and <= 6;
         bool gsxBoarding = UseGsx && s.GsxBoarding is >= 4 and <= 5;
         bool boarded = UseGsx && s.GsxBoarding == 6;

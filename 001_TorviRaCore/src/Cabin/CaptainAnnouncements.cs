@@ -21,7 +21,7 @@ public static class CaptainAnnouncements
                 list.Add(Button(Announcement.Delay, "Delay"));
                 // Arming the doors is offered once front boarding has started, the engines are
                 // running or the aircraft is taxiing.
-                if (step >= CabinStep.BoardFront || engines || phase == FlightPhase.TaxiOut)
+                if (step >= CabinStep.Boarding || engines || phase == FlightPhase.TaxiOut)
                     list.Add(Button(Announcement.CrewDoorsArm, "Crew: arm doors"));
                 if (phase == FlightPhase.TaxiOut)
                     list.Add(Button(Announcement.CrewSeatsTakeoff, "Crew: seats for take-off"));
