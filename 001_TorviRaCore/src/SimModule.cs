@@ -86,9 +86,9 @@ public static class SimModule
     }
 
     /// <summary>The version an existing install claims, or null if there is none.</summary>
-    public static string? InstalledVersion(string community)
+    public static string? InstalledVersion(string community, string package = Package)
     {
-        var manifest = Path.Combine(community, Package, "manifest.json");
+        var manifest = Path.Combine(community, package, "manifest.json");
         try
         {
             if (!File.Exists(manifest)) return null;
