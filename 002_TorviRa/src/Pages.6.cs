@@ -51,10 +51,10 @@ public sealed partial class Pages
             card.Add(Ui.Text("PMDG 777 and 737", false, true));
             // The readout state is read again for each line, so the text and the button label
             // agree on this draw.
-            card.Add(Ui.Text(PmdgReadoutOn()
+            card.Add(Ui.Text(FmcReadoutOn(files)
                 ? "PMDG's FMC readout is on, so their own failures are used, with the real warnings and checklists. (On the 737 the first officer's FMC is used.)"
                 : "To use PMDG's own failures, with the real warnings and checklists, the tracker needs PMDG's FMC readout switched on. That adds one line to each PMDG options file (a copy of each file is kept first). Without it, the sim's failures are used."));
-            card.Add(Ui.Button(PmdgReadoutOn() ? "Switch the FMC readout off" : "Switch the FMC readout on", TogglePmdgReadout, style: "SmallGhost"));
+            card.Add(Ui.Button(FmcReadoutOn(files) ? "Switch the FMC readout off" : "Switch the FMC readout on", () => ToggleFmcReadout(files), style: "SmallGhost"));
         }
 
         return Ui.Card(card.ToArray());
@@ -134,22 +134,22 @@ public sealed partial class Pages
         card.Add(device);
         // The slider works in whole percent, and the setting is stored as a fraction. For example,
         // a gain of 0.855 shows as 86, and 86 saves back as 0.86.
-        card.Add(GainSlider("Cabin crew", () => (int)Math.Round(speaker.Settings.CabinGain * 100), v =>
+        card.Add(Volume(speaker, "Cabin crew", () => (int)Math.Round(speaker.Settings.CabinGain * 100), v =>
         {
             speaker.Settings.CabinGain = v / 100.0;
             speaker.SaveSettings();
         }));
-        card.Add(GainSlider("Captain", () => (int)Math.Round(speaker.Settings.PaGain * 100), v =>
+        card.Add(Volume(speaker, "Captain", () => (int)Math.Round(speaker.Settings.PaGain * 100), v =>
         {
             speaker.Settings.PaGain = v / 100.0;
             speaker.SaveSettings();
         }));
-        card.Add(GainSlider("ATC", () => (int)Math.Round(speaker.Settings.AtcGain * 100), v =>
+        card.Add(Volume(speaker, "ATC", () => (int)Math.Round(speaker.Settings.AtcGain * 100), v =>
         {
             speaker.Settings.AtcGain = v / 100.0;
             speaker.SaveSettings();
         }));
-        card.Add(Ui.Row(Ui.Button("Hear the crew", HearCabin, style: "SmallGhost"), Ui.Button("Hear the captain", HearCaptain, style: "SmallGhost"), Ui.Button("Remove voices", RemoveVoices, style: "SmallGhost")));
+        card.Add(Ui.Row(Ui.Button("Hear the crew", () => PlayCrewSample(speaker), style: "SmallGhost"), Ui.Button("Hear the captain", () => PlayCaptainSample(speaker), style: "SmallGhost"), Ui.Button("Remove voices", () => RemoveVoices(speaker), style: "SmallGhost")));
         card.Add(Ui.Text("Saved on this PC straight away."));
         return Ui.Card(card.ToArray());
     }
@@ -157,7 +157,7 @@ public sealed partial class Pages
     private UIElement PackDownload(VoicePack pack, VoicePackList list, string label, string what, string installed)
     {
         var holder = new ContentControl();
-        holder.Content = PackStep(null);
+        holder.Content = InstallView(pack, list, label, what, installed);
         return holder;
     }
 
@@ -396,6 +396,9 @@ public sealed partial class Pages
 
     /// <summary>The add-on folder that installs with the app.</summary>
     private static string AddOnSource => Path.Combine(AppContext.BaseDirectory, "AddOn", "ee-flight-tracker");
+
+    /// <summary>The sims the pilot said they don't fly, one name a line.</summary>
+    private static string HiddenAddOnFile => Path.Combine(AppData.Folder, "hidden-addon-sims.txt");
 
     /// <summary>The sims whose reminder on Home has been hidden.</summary>
     private static HashSet<string> HiddenAddOnSims()
