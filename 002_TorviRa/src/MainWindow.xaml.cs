@@ -1194,8 +1194,9 @@ public partial class MainWindow : Window, IAppHost
             // thinks is booked, so home and the flight screen agree.
             if (_demoBooking != null && _me != null) _me = _me with { Booking = _demoBooking };
             // Whether this is a free flight is settled here, while no flight is
-            // being tracked, rather than on whichever screen is showing.
-            if (_session == null) _api.Free = _me?.Booking?.IsFree == true;
+            // being tracked or for the booking a resumed flight belongs to,
+            // rather than on whichever screen is showing.
+            if (_session == null || _session.State.BookingId == _me?.Booking?.Id) _api.Free = _me?.Booking?.IsFree == true;
             UpdateView();
             await CheckOverlayLinkAsync();
             // Desktop alerts for anything new the site has for this pilot.
