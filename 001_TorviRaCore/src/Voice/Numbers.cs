@@ -27,8 +27,9 @@ public static class Numbers
         string whole = long.TryParse(parts[0], System.Globalization.NumberStyles.None,
                            System.Globalization.CultureInfo.InvariantCulture, out long n)
             ? Words(n) : m.Value;
-        // The decimal part is read digit by digit, so "1.25" gives "one point two five".
-        return parts.Length == 2 ? $"{whole} point {Digits(parts[1])}" : whole;
+        // The decimal part is read digit by digit, so "1.25" gives "one point two five". The words
+        // stand apart from letters beside them, so seat "14C" reads "fourteen C", not one word.
+        return parts.Length == 2 ? $" {whole} point {Digits(parts[1])} " : $" {whole} ";
     });
 
     /// <summary>Digit-by-digit reading: "two one zero".</summary>
