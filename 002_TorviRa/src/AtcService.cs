@@ -108,11 +108,11 @@ public sealed class AtcService
             // Where the aircraft is, for the shared board; none before the first fix.
             RadioPosition? position = _last is { } l && (l.Lat != 0 || l.Lon != 0)
                 ? new(Math.Round(l.Lat, 5), Math.Round(l.Lon, 5), (int)l.AltFt, (int)l.GroundSpeedKt, (int)l.Heading, l.OnGround,
-                    ctrl.State.Step >= FlightStep.Arrival ? ctrl.State.ArrivalRunway : ctrl.State.Runway)
+                    ctrl.State.Step >= AtcStep.Airborne ? ctrl.State.ArrivalRunway : ctrl.State.Runway)
                 : null;
             // The squawk is only shared once the flight is past clearance.
             CrewState crew = new(ctrl.StationName(ctrl.State.Station), ctrl.State.Pending?.Spoken ?? "", ctrl.State.Pending?.NeedsReadback ?? false,
-                ctrl.State.Step > FlightStep.Clearance ? ctrl.State.Squawk : "", ctrl.State.Frequency ?? "", ctrl.Callsign, ctrl.Faa,
+                ctrl.State.Step > AtcStep.NeedClearance ? ctrl.State.Squawk : "", ctrl.State.Frequency ?? "", ctrl.Callsign, ctrl.Faa,
                 ctrl.ReadbackHeard());
 
             // A null channel asks the board to send nothing to be heard while ATC voices are off;
@@ -261,7 +261,7 @@ public sealed class AtcService
     /// airports get American voices.
     /// </summary>
     public static string StationVoice(Station station, bool faa) =>
-        (faa && station is <= Station.Helicopter
+        (faa && station is <= Station.Centre
             ? new[] { "am_michael", "af_sarah", "am_michael*2+am_eric", "af_nicole", "am_fenrir", "af_bella", "am_puck", "af_heart" }
             : new[] { "bm_george*2+bm_daniel", "bf_emma*2+bf_alice", "bm_george*2+bm_lewis", "bf_isabella*2+bf_lily", "bm_fable", "bf_isabella", "bm_fable*2+bm_lewis", "bf_emma+bf_isabella" })
         [(int)station % 8];
@@ -296,7 +296,7 @@ public sealed class AtcService
 
             _note("atc_read", "");
             // With no positive cruise level in the plan, 35000 ft is used.
-            AtcSetup setup = new(booking.Flight, from, to, fromWx?.Metar, toWx?.Metar, booking.Plan?.Route ?? "", booking.Plan?.CruiseFt is > 0 ? booking.Plan.CruiseFt.Value : 35000, Plan: booking.Plan?.Steps, Frequency: booking.IsFree ? booking.RadioName : "");
+            AtcSetup setup = new(booking.Flight, from, to, fromWx?.Metar, toWx?.Metar, booking.Plan?.Route ?? "", booking.Plan?.CruiseFt is > 0 ? booking.Plan.CruiseFt : 35000, Steps: booking.Plan?.Steps, RadioName: booking.IsFree ? booking.RadioName : "");
             Controller = new(setup);
             Save();
             Changed?.Invoke();
@@ -386,7 +386,7 @@ public sealed class AtcService
     public bool FoHasControl => Controller?.State.Fo.Control == true;
 
     /// <summary>Whether the first officer makes your radio calls: at the highest help level, or while he has control.</summary>
-    private bool FoTalks => Help == FoHelp.Title || FoHasControl;
+    private bool FoTalks => Help == FoHelp.Radios || FoHasControl;
 
     /// <summary>Which way crew commands reach the loaded aircraft.</summary>
     private string Kind => CrewCommands.KindOf(AircraftTitle);
@@ -786,7 +786,7 @@ public sealed class AtcService
         }
 
         // Everything the pending instruction carries is read back.
-        Heard heard = new(Intent.CheckInThere, true, p.Runway, p.Altitude, p.Altitude >= Controller.TransitionFt, p.Heading, p.Speed, p.Squawk, p.Frequency, p.Qnh, HoldShort: p.HoldShort, Takeoff: p.Takeoff, Land: p.Land, LineUp: p.LineUp);
+        Heard heard = new(Intent.Readback, true, p.Runway, p.Altitude, p.Altitude >= Controller.TransitionFt, p.Heading, p.Speed, p.Squawk, p.Frequency, p.Qnh, HoldShort: p.HoldShort, Takeoff: p.Takeoff, Land: p.Land, LineUp: p.LineUp);
         // The station prefix before the first ", " is cut off, and the callsign goes at the end,
         // as in a readback.
         int comma = p.Spoken.IndexOf(", ", StringComparison.Ordinal);
@@ -854,7 +854,7 @@ public sealed class AtcService
 
         // An airport request, once the arrival is set, goes to finding one.
         Intent asked = heard.Intent is Intent.Roger or Intent.Wilco ? heard.Also : heard.Intent;
-        if ((asked is Intent.AskRadio or Intent.Divert or Intent.AskAirport) && ctrl.State.Step >= FlightStep.Arrival)
+        if ((asked is Intent.RequestDiversion or Intent.RequestNearest or Intent.RequestOptions) && ctrl.State.Step >= AtcStep.Airborne)
         {
             _ = FindAirportAsync(asked, heard.Airport, heard.Text);
         }
@@ -883,7 +883,7 @@ public sealed class AtcService
             {
                 // A divert with an open offer always takes the first offered airport. Ordinals are
                 // matched by plain substring search, so "first" inside another word also counts.
-                pick = lower.Contains("first") || want == Intent.Divert ? _offered[0]
+                pick = lower.Contains("first") || want == Intent.RequestNearest ? _offered[0]
                     : lower.Contains("second") && _offered.Count > 1 ? _offered[1]
                     : lower.Contains("third") && _offered.Count > 2 ? _offered[2]
                     : name is null ? null : _offered.FirstOrDefault(a => Matches(a.Name, a.Municipality, a.Ident, name));
@@ -905,8 +905,8 @@ public sealed class AtcService
             {
                 // A radio request passes the spoken name as a filter. Other requests search by
                 // position and runway length only.
-                List<NearAirport> offer = await _api.AirportsNearAsync(state.LastLat, state.LastLon, minimum, want == Intent.AskRadio ? name : null);
-                if (want == Intent.AskAirport)
+                List<NearAirport> offer = await _api.AirportsNearAsync(state.LastLat, state.LastLon, minimum, want == Intent.RequestDiversion ? name : null);
+                if (want == Intent.RequestOptions)
                 {
                     // Nearby airports are offered to choose from.
                     _offered = offer;

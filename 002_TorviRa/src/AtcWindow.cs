@@ -89,19 +89,19 @@ public sealed class AtcWindow
         if (_atc.Listening) { status = "Transmitting"; tone = "Down"; }
         else if (s.Emergency) { status = "Emergency"; tone = "Down"; }
         else if (muted) { status = "No contact"; tone = "Down"; }
-        else if (s.Station == Station.Complete) { status = "Finished"; tone = "Accent2"; }
+        else if (s.Station == Station.Done) { status = "Finished"; tone = "Accent2"; }
         else if (!tuned) { status = "Not tuned"; tone = "Gold"; }
         else { status = "On frequency"; tone = "Up"; }
-        _panel.Children.Add(Look.Header(s.Station == Station.Complete ? "ATC" : stationName, c.Callsign, status, tone));
+        _panel.Children.Add(Look.Header(s.Station == Station.Done ? "ATC" : stationName, c.Callsign, status, tone));
 
         // The strip.
         string Ft(int ft) => ft <= 0 ? "–" : ft >= c.TransitionFt ? $"FL{ft / 100:000}" : $"{ft:#,0} ft";
         // From the arrival step on, the arrival runway wins, but only once one is set. Before
         // that, or while it is empty, the departure runway shows.
-        var runway = (int)s.Step >= (int)AtcStep.Arrival && s.ArrivalRunway.Length > 0 ? s.ArrivalRunway : s.Runway;
+        var runway = (int)s.Step >= (int)AtcStep.Airborne && s.ArrivalRunway.Length > 0 ? s.ArrivalRunway : s.Runway;
         _panel.Children.Add(Look.Tiles(
             Look.Tile("Frequency", s.Frequency ?? "–", s.Frequency == null ? null : tuned ? "Up" : "Gold", s.Frequency == null ? null : tuned ? "tuned" : "tune it to talk"),
-            Look.Tile("Squawk", s.Squawk.Length > 0 && s.Step > AtcStep.ReadyToPark ? s.Squawk : "–", s.Emergency ? "Down" : null),
+            Look.Tile("Squawk", s.Squawk.Length > 0 && s.Step > AtcStep.NeedClearance ? s.Squawk : "–", s.Emergency ? "Down" : null),
             Look.Tile("Runway", runway.Length > 0 ? runway : "–"),
             Look.Tile("Cleared", Ft(s.ClearedAltitude), null, s.VectorHeading > 0 && !s.LandingCleared ? $"heading {s.VectorHeading:000}" : null)));
         var chips = new WrapPanel { Margin = new Thickness(0, 2, 0, 4) };
@@ -167,11 +167,11 @@ public sealed class AtcWindow
                 => buttons.Children.Add(Spaced(Ui.Button(label, () => _atc.Button(said, _now()), main ? "Small" : "SmallGhost")));
             switch (s.Step)
             {
-                case AtcStep.ReadyToPark: Req("Request clearance", "request clearance", true); break;
-                case AtcStep.AtGate: Req("Request push and start", "request push and start", true); Req("Request taxi", "request taxi"); break;
-                case AtcStep.OnTheGround: Req("Request taxi", "request taxi", true); break;
-                case AtcStep.ReadyForDeparture: Req("Ready for departure", "ready for departure", true); break;
-                case AtcStep.Arrival:
+                case AtcStep.NeedClearance: Req("Request clearance", "request clearance", true); break;
+                case AtcStep.Cleared: Req("Request push and start", "request push and start", true); Req("Request taxi", "request taxi"); break;
+                case AtcStep.PushApproved: Req("Request taxi", "request taxi", true); break;
+                case AtcStep.TaxiCleared: Req("Ready for departure", "ready for departure", true); break;
+                case AtcStep.Airborne:
                     // Vectors are offered only while no approach clearance, vector request or
                     // vector leg is in place, so the request can't be made twice.
                     if (!s.ApproachCleared && !s.VectorsWanted && s.VectorLeg == VectorLeg.None)
@@ -271,8 +271,8 @@ public sealed class AtcWindow
             row.Children.Add(Spaced(button));
         }
         Option("Off", FoHelp.Off);
-        Option("Tunes radios", FoHelp.TunesRadios);
-        Option("Talks to ATC", FoHelp.TalksToAtc);
+        Option("Tunes radios", FoHelp.Frequencies);
+        Option("Talks to ATC", FoHelp.Radios);
         _panel.Children.Add(row);
         if (_atc.FoHasControl)
         {

@@ -131,7 +131,7 @@ public sealed class CabinService
         foreach (var cue in cues)
         {
             // A cue meant for the pilot goes into the flight log, not the cabin.
-            if (cue.Kind == CueKind.ToPilot) { Send(cue, sample.At); continue; }
+            if (cue.Kind == CueKind.Event) { Send(cue, sample.At); continue; }
             Play(cue);
         }
         // The state can change without any cue, so save whenever it changed.
@@ -188,10 +188,10 @@ public sealed class CabinService
         try
         {
             await _speaker.ChimeAsync(false, VoiceRole.Captain);
-            await _speaker.SayAsync(text, firstOfficer ? "bm_fable*3+bm_daniel" : "bm_george", VoiceEffect.PublicAddress, VoiceRole.Captain);
+            await _speaker.SayAsync(text, firstOfficer ? "bm_fable*3+bm_daniel" : "bm_george", VoiceEffect.Cabin, VoiceRole.Captain);
         }
         catch { }
-        if (kind == Announcement.Deplane)
+        if (kind == Announcement.CrewToFlightDeck)
             Interphone($"Captain, it's {_director?.People.Purser.Name.Split(' ')[0]}. I'm on my way up.");
     }
 
@@ -212,7 +212,7 @@ public sealed class CabinService
     public bool Interphone(string text)
     {
         if (_director is null || !_director.HasPassengers || !_speaker.Settings.CabinOn || !_speaker.Pack.Ready) return false;
-        Play(new CabinCue(CueKind.Purser, text, _director.People.Purser.Voice));
+        Play(new CabinCue(CueKind.Interphone, text, _director.People.Purser.Voice));
         return true;
     }
 
@@ -233,7 +233,7 @@ public sealed class CabinService
         // A flight that ends before the cabin's last step still gets the
         // crew's goodbye.
         if (_director is { HasPassengers: true } d && (int)d.State.Step < LastStep)
-            Play(new CabinCue(CueKind.Announcement, CabinScript.Goodbye(d.Flight), d.People.Purser.Voice));
+            Play(new CabinCue(CueKind.Pa, CabinScript.Goodbye(d.Flight), d.People.Purser.Voice));
         End();
     }
 
@@ -253,7 +253,7 @@ public sealed class CabinService
 
     private void Play(CabinCue cue)
     {
-        if (cue.Kind == CueKind.ToPilot || !_speaker.Settings.CabinOn || !_speaker.Pack.Ready) return;
+        if (cue.Kind == CueKind.Event || !_speaker.Settings.CabinOn || !_speaker.Pack.Ready) return;
         // Speech runs without being awaited; Say swallows its own errors, so a failed voice never
         // stops the feed.
         _ = Say(cue);
@@ -263,7 +263,7 @@ public sealed class CabinService
     {
         try
         {
-            if (cue.Kind == CueKind.Purser)
+            if (cue.Kind == CueKind.Interphone)
             {
                 await _speaker.ChimeAsync(true, VoiceRole.Crew);
                 await _speaker.SayAsync(cue.Text, cue.Voice, VoiceEffect.Cabin, VoiceRole.Crew);
@@ -271,7 +271,7 @@ public sealed class CabinService
             else
             {
                 await _speaker.ChimeAsync(false, VoiceRole.Crew);
-                await _speaker.SayAsync(cue.Text, cue.Voice, VoiceEffect.PublicAddress, VoiceRole.Crew);
+                await _speaker.SayAsync(cue.Text, cue.Voice, VoiceEffect.Cabin, VoiceRole.Crew);
             }
         }
         catch { }

@@ -112,9 +112,9 @@ public sealed class CabinWindow
         string belts = cabin.State.BeltsWereOn is { } seen ? (seen ? "On" : "Off") : "–";
         var cab = cabin.State.Step switch
         {
-            CabinStep.Takeoff or CabinStep.Climb or CabinStep.Landing or CabinStep.Taxiing =>
+            CabinStep.SecureForTakeoff or CabinStep.Climbing or CabinStep.SecureForLanding or CabinStep.Landed =>
                 ("Secure", "Up"),
-            CabinStep.Safety or CabinStep.Preparing => ("Preparing", "Gold"),
+            CabinStep.SafetyDemo or CabinStep.Descent => ("Preparing", "Gold"),
             _ => ("Open", null),
         };
         _panel.Children.Add(Look.Tiles(
@@ -249,9 +249,9 @@ public sealed class CabinWindow
     private static string StepColour(CabinStep step, bool paused) => step switch
     {
         CabinStep.Boarding or CabinStep.Deboarding => "Accent",
-        CabinStep.Takeoff or CabinStep.Landing => "Up",
+        CabinStep.SecureForTakeoff or CabinStep.SecureForLanding => "Up",
         CabinStep.Service => paused ? "Gold" : "Up",
-        CabinStep.Safety or CabinStep.Preparing => "Gold",
+        CabinStep.SafetyDemo or CabinStep.Descent => "Gold",
         _ => "Accent2",
     };
 
@@ -264,7 +264,7 @@ public sealed class CabinWindow
         Trait.Family => ", travelling with family",
         Trait.Business => ", on business",
         Trait.Connection => ", making a connection",
-        Trait.Loyal => ", a frequent flyer",
+        Trait.FrequentFlyer => ", a frequent flyer",
         _ => "",
     };
 
@@ -294,18 +294,18 @@ public sealed class CabinWindow
         {
             (CabinStep.Boarding, 0) => "Welcoming passengers at the door",
             (CabinStep.Boarding, _) => oddQuad ? "Helping with bags" : "Checking boarding passes",
-            (CabinStep.Closing, 0) => "Paperwork done, ready for doors",
-            (CabinStep.Closing, _) => "Closing the lockers",
-            (CabinStep.Safety, 0) => "Reading the safety briefing",
-            (CabinStep.Safety, _) => "Demonstrating in the aisle",
-            (CabinStep.Takeoff or CabinStep.Climb or CabinStep.Landing or CabinStep.Taxiing, _) => "Seated and strapped in",
+            (CabinStep.BoardingComplete, 0) => "Paperwork done, ready for doors",
+            (CabinStep.BoardingComplete, _) => "Closing the lockers",
+            (CabinStep.SafetyDemo, 0) => "Reading the safety briefing",
+            (CabinStep.SafetyDemo, _) => "Demonstrating in the aisle",
+            (CabinStep.SecureForTakeoff or CabinStep.Climbing or CabinStep.SecureForLanding or CabinStep.Landed, _) => "Seated and strapped in",
             (CabinStep.Service, _) when s.ServicePaused => "Seated until the sign goes off",
             (CabinStep.Service, 0) => "Running the service from the front",
             (CabinStep.Service, _) => oddQuad ? "Serving meals" : "Serving drinks",
             (CabinStep.Cruise, 0) => "Walking the cabin",
             (CabinStep.Cruise, _) => oddQuad ? "Resting in the galley" : "Answering call bells",
-            (CabinStep.Preparing, 0) => "Checking the cabin for landing",
-            (CabinStep.Preparing, _) => "Collecting rubbish, checking belts",
+            (CabinStep.Descent, 0) => "Checking the cabin for landing",
+            (CabinStep.Descent, _) => "Collecting rubbish, checking belts",
             (CabinStep.Deboarding, 0) => "Saying goodbye at the door",
             (CabinStep.Deboarding, _) => "Checking the cabin is clear",
             _ => "Off duty",

@@ -1736,6 +1736,8 @@ public partial class MainWindow : Window, IAppHost
         _ptt.Dispose();
         _radio.Dispose();
         _pa.Dispose();
+        // The failures set in the aircraft go with the tracker, as the Settings page promises.
+        _failures.Clear();
         _speaker.Dispose();
     }
 }

@@ -46,8 +46,8 @@ public static class ManifestWindow
         Trait.Nervous => "Nervous flyer",
         Trait.Family => "Family",
         Trait.Business => "On business",
-        Trait.Connecting => "Connecting",
-        Trait.Loyal => "Frequent flyer",
+        Trait.Connection => "Connecting",
+        Trait.FrequentFlyer => "Frequent flyer",
         _ => ""
     };
 }
