@@ -19,6 +19,8 @@ public sealed class CrewAtc
     private long _after = -1;
     private DateTimeOffset _next;
     private bool _exchanging;
+    /// <summary>This seat's radio key started the recording, not the captain's PA.</summary>
+    private bool _keyed;
 
     public CrewAtc(Speaker speaker, CaptainPa pa, TrackerApi api)
     {
@@ -57,7 +59,8 @@ public sealed class CrewAtc
     /// <summary>The seat is no longer flying: everything is forgotten.</summary>
     public void Stop()
     {
-        if (_pa.Recording) _pa.Stop();
+        if (_keyed && _pa.Recording) _pa.Stop();
+        _keyed = false;
         bool had = Live || State is not null || Log.Count > 0;
         Live = false;
         State = null;
@@ -125,6 +128,7 @@ public sealed class CrewAtc
         try
         {
             _pa.Start();
+            _keyed = true;
         }
         catch (Exception ex)
         {
@@ -136,11 +140,12 @@ public sealed class CrewAtc
     /// <summary>On every radio release: what was said goes to the captain's controller.</summary>
     public async Task RadioUpAsync()
     {
-        if (!_pa.Recording)
+        if (!_keyed || !_pa.Recording)
         {
             return;
         }
 
+        _keyed = false;
         float[] samples = _pa.Stop();
         Changed?.Invoke();
         // As in AtcService: under a third of a second holds no call.

@@ -118,7 +118,7 @@ public sealed class Speaker : IDisposable
     /// <summary>The passenger-call chime, one tone or two, in the role's queue. It needs no pack.</summary>
     public Task ChimeAsync(bool twoTone, VoiceRole role) => Enqueue(role, Task.FromResult(Audio.Chime(Kokoro.SampleRate, twoTone)));
 
-    /// <summary>The chime as the captain's PA opens; nobody waits for it, so it keeps its errors.</summary>
+    /// <summary>The chime as the captain's PA opens; nobody waits for it, so it swallows its own errors.</summary>
     public async Task PlayChimeAsync()
     {
         try { await ChimeAsync(false, VoiceRole.Captain); }
@@ -257,7 +257,7 @@ public sealed class Speaker : IDisposable
             throw new InvalidOperationException("The sound output couldn't be opened. Choose another one in Settings.", ex);
         }
         // A device that goes away stops playback; the next line opens one again.
-        output.PlaybackStopped += (_, _) => { lock (_gate) if (_output == output) _output = null; };
+        output.PlaybackStopped += (_, _) => Interlocked.CompareExchange(ref _output, null, output);
         _output = output;
         _outputDevice = wanted;
     }
