@@ -643,7 +643,7 @@ public partial class MainWindow : Window, IAppHost
                         await ShowCompleteAsync(session.State.FlightId, booking, session);
                     }
                     break;
-                case SendOutcome.Ended:
+                case SendOutcome.EndedOnSite:
                     /// The flight was ended on the website, so it is over here too.
                     _session = null;
                     Cabin.End();
@@ -803,7 +803,7 @@ public partial class MainWindow : Window, IAppHost
 
     static string PhaseName(FlightPhase phase) => phase switch
     {
-        FlightPhase.AtGate => "at the gate",
+        FlightPhase.Preflight => "at the gate",
         FlightPhase.TaxiOut => "taxiing out",
         FlightPhase.Takeoff => "taking off",
         FlightPhase.Climb => "climbing",
@@ -875,7 +875,7 @@ public partial class MainWindow : Window, IAppHost
         if (!_pa.Recording) return;
         var speech = _pa.Stop();
         UpdateCabin();
-        var phase = _session?.Phase ?? FlightPhase.AtGate;
+        var phase = _session?.Phase ?? FlightPhase.Preflight;
         try
         {
             // Only a recognised announcement is counted. A null result leaves the cabin unchanged.
@@ -1696,7 +1696,7 @@ public partial class MainWindow : Window, IAppHost
 
     (CabinDirector? Director, FlightPhase Phase, bool EngineRunning, long At, string? EventSeat) CabinContext() => (
         _session == null ? null : _cabinService?.Director,
-        _session?.Phase ?? FlightPhase.AtGate,
+        _session?.Phase ?? FlightPhase.Preflight,
         _last?.EngineRunning == true,
         (_last?.At ?? DateTimeOffset.UtcNow).ToUnixTimeSeconds(),
         _cabinService?.EventSeat);

@@ -168,7 +168,7 @@ public sealed partial class Pages
         UIElement[] actions;
         switch (of.Step)
         {
-            case HomeStep.NoFlight:
+            case HomeStep.FindFlight:
                 if (of.Me?.Pilot?.Ratings == 0)
                 {
                     (title, detail, actions) = ("Fly your first check ride", "Every aircraft needs a type rating, so your first flight is a check ride. You're at " + at + ". Pick an aircraft your rank can fly and book a leg.", [Ui.Button("Go to Dispatch", () => of.Show("dispatch"), "Pill"), Ui.Button("Ratings", () => of.Show("ratings"), "Ghost")]);
@@ -178,34 +178,34 @@ public sealed partial class Pages
                     (title, detail, actions) = ("Find your next flight", "You're at " + at + ". Pick an aircraft and book a leg.", [Ui.Button("Go to Dispatch", () => of.Show("dispatch"), "Pill")]);
                 }
                 break;
-            // This guarded case must stay above the plain FlightReady and Booked cases. Otherwise
+            // This guarded case must stay above the plain PlanFlight and LoadSim cases. Otherwise
             // a free flight would get the planner or sim card. These booking steps read booking
             // without a null check, so they rely on a booking being present.
-            case HomeStep.FlightReady or HomeStep.Booked when booking.IsFree:
+            case HomeStep.PlanFlight or HomeStep.LoadSim when booking.IsFree:
                 (title, detail, actions) = ("Free flight " + booking.Flight, $"Load into the sim at {booking.From} in your {booking.TypeName}, then start tracking on the Flight screen.", [
                     Ui.Button("Go to Flight", () => of.Show("flight"), "Pill"),
                     Ui.Button("Free flight", () => of.Show("free"), "Ghost")]);
                 break;
-            case HomeStep.FlightReady:
+            case HomeStep.PlanFlight:
                 (title, detail, actions) = ("Plan " + booking.Flight, "A plan's optional: you can track the flight without one.", [
                     Ui.Button("Plan in SimBrief", () => of.OpenPlanner(booking), "Pill"),
                     Ui.Button("Skip to Flight", () => of.Show("flight"), "Ghost"),
                     Ui.Button("Your booking", () => of.Show("dispatch"), "Ghost")]);
                 break;
-            case HomeStep.Booked:
+            case HomeStep.LoadSim:
                 (title, detail, actions) = ("Start the sim for " + booking.Flight, $"Load into your flight at {booking.From} in a {booking.TypeName}. The add-on connects by itself.", [
                     Ui.Button("Your booking", () => of.Show("dispatch"), "Ghost"),
                     Ui.Button("Check the add-on", () => of.Show("settings"), "Ghost")]);
                 break;
-            case HomeStep.SimConnected:
+            case HomeStep.StartTracking:
                 (title, detail, actions) = ("Ready to track " + booking.Flight, "The sim's connected. Start tracking on the ground at " + booking.From + ".", [Ui.Button("Go to Flight", () => of.Show("flight"), "Pill")]);
                 break;
-            // Recording and the default card use booking?., so a missing booking only leaves the
+            // Tracking and the default card use booking?., so a missing booking only leaves the
             // flight name blank instead of throwing.
-            case HomeStep.Recording:
+            case HomeStep.Tracking:
                 (title, detail, actions) = ("Recording " + booking?.Flight, "It finishes by itself once you've parked.", [Ui.Button("Live details", () => of.Show("flight"), "Pill")]);
                 break;
-            // Every step not listed above, Submitted included, falls here as "with staff".
+            // Every step not listed above, AwaitingReview included, falls here as "with staff".
             default:
                 (title, detail, actions) = (
                     booking?.Flight + " is with staff",
@@ -216,7 +216,7 @@ public sealed partial class Pages
 
         // A check ride is pass-or-fail, so name it: it reads the same in Dispatch
         // and in the sim, and the note carries on until the flight goes to staff.
-        if (booking != null && of.Step != HomeStep.Submitted)
+        if (booking != null && of.Step != HomeStep.AwaitingReview)
         {
             // A kind other than check or ferry adds nothing, so the detail stays as the step wrote
             // it.

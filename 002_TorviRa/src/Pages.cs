@@ -52,9 +52,9 @@ public sealed partial class Pages
         // The co-pilot seat takes priority over the host's step, so a pilot seated as co-pilot
         // never sees the step-based titles.
         TextBlock title = Ui.Title(seat != null ? "You're flying as co-pilot"
-            : _host.Step == HomeStep.Flying ? "You're flying"
-            : _host.Step == HomeStep.Training ? "Your flight is with staff"
-            : _host.Step == HomeStep.None ? "Where to next?" : "Your next flight is ready");
+            : _host.Step == HomeStep.Tracking ? "You're flying"
+            : _host.Step == HomeStep.AwaitingReview ? "Your flight is with staff"
+            : _host.Step == HomeStep.FindFlight ? "Where to next?" : "Your next flight is ready");
         title.FontSize = 30f;
         title.Margin = new Thickness(0, 0, 0, 14);
         stack.Children.Add(title);

@@ -1,0 +1,209 @@
+using System.Globalization;
+using TorviRa.Core;
+using TorviRa.Core.Atc;
+using Xunit.Abstractions;
+
+namespace TorviRa.Core.Tests;
+
+/// <summary>
+/// SimSource reads the user's data folders, which these tests point at a temporary folder
+/// through the variables the runtime reads them from; nothing else may run meanwhile.
+/// </summary>
+[CollectionDefinition("Tracking", DisableParallelization = true)]
+public sealed class TrackingCollection;
+
+/// <summary>Flight tracking: the sim's readings and the demo flight, into a FlightSession.</summary>
+[Collection("Tracking")]
+public sealed class TrackingTests(ITestOutputHelper output)
+{
+    static readonly AirportInfo Heathrow = new("EGLL", "London Heathrow", "GB", 51.4706, -0.461941, 83, []);
+    static readonly AirportInfo Edinburgh = new("EGPH", "Edinburgh", "GB", 55.9500, -3.372500, 136, []);
+
+    /// <summary>One line as the add-on writes it.</summary>
+    static string Reading(double alt, double gs, double ias, double vs, bool ground,
+        bool brake = false, bool engines = true, double touchdown = 0) => string.Create(CultureInfo.InvariantCulture,
+        $"title='Boeing 737-800' model='B738' sim='SunRise 12.1.2' lat={Heathrow.Latitude} lon={Heathrow.Longitude} alt={alt} gs={gs} ias={ias} hdg=270 vs={vs} ground={ground} touchdown={touchdown} rate=1 slew=False paused=False fuel=12000 overspeed=False stall=False brake={brake} engines={engines}\n");
+
+    [Fact]
+    public async Task Readings_the_add_on_writes_are_tracked_up_to_finished()
+    {
+        var temp = Directory.CreateTempSubdirectory("torvira-sim-").FullName;
+        var (local, roaming) = (Path.Combine(temp, "local"), Path.Combine(temp, "roaming"));
+        // The runtime names only folders that exist.
+        Directory.CreateDirectory(local);
+        Directory.CreateDirectory(roaming);
+        var before = (Environment.GetEnvironmentVariable("XDG_DATA_HOME"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", local);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", roaming);
+        using var sim = new SimSource();
+        try
+        {
+            // MSFS 2024's folder; on Linux its backslashes are part of the folder's name.
+            var readings = SimModule.ReadingFiles(
+                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData))[3];
+            Assert.StartsWith(local, readings);
+            Directory.CreateDirectory(Path.GetDirectoryName(readings)!);
+            File.WriteAllText(readings, "");
+
+            FlightSession? session = null;
+            var names = new List<string?>();
+            var phases = new List<FlightPhase>();
+            var connected = new TaskCompletionSource();
+            var lost = new TaskCompletionSource();
+            var atGate = new TaskCompletionSource();
+            var stopped = new TaskCompletionSource();
+            var parked = new TaskCompletionSource();
+            sim.ConnectionChanged += name =>
+            {
+                names.Add(name);
+                (name == null ? lost : connected).TrySetResult();
+            };
+            sim.Sample += s =>
+            {
+                atGate.TrySetResult();
+                if (session == null) return;
+                session.Feed(s);
+                if (phases.LastOrDefault() != session.Phase) phases.Add(session.Phase);
+                if (session.Phase == FlightPhase.TaxiIn && s.GroundSpeedKt == 0) stopped.TrySetResult();
+                if (session.Complete) parked.TrySetResult();
+            };
+            sim.Start();
+
+            // The sim writes every tick; what stood in the file before the first poll is skipped
+            // as left over from an earlier session.
+            for (int i = 0; i < 50 && !connected.Task.IsCompleted; i++)
+            {
+                File.AppendAllText(readings, Reading(83, 0, 0, 0, true, brake: true));
+                await Task.Delay(200);
+            }
+            await connected.Task.WaitAsync(TimeSpan.FromSeconds(1));
+            await atGate.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("Boeing 737-800", sim.Title);
+
+            // Started as Start_Click starts it, once the sim is connected. The IFlightApi here is
+            // the demo's; TrackerApi against stubs/TrackerSite takes its place once both are in.
+            IFlightApi api = new DemoFlightApi();
+            session = await FlightSession.StartAsync(api, 7, "EEA1004", names[0]!, sim.Title, sim.AtcModel,
+                Path.Combine(temp, "flight.json"));
+
+            File.AppendAllText(readings,
+                Reading(83, 15, 15, 0, true)
+                + Reading(83, 80, 80, 0, true)
+                + Reading(3000, 180, 170, 1500, false)
+                + Reading(83, 120, 130, 0, true, touchdown: -150)
+                + Reading(83, 20, 20, 0, true)
+                + Reading(83, 0, 0, 0, true, brake: true, engines: false));
+            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            // Silence reads as the sim gone; the engines-off hold runs on meanwhile.
+            await lost.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            await Task.Delay(TimeSpan.FromSeconds(6));
+            File.AppendAllText(readings, Reading(83, 0, 0, 0, true, brake: true, engines: false));
+            await parked.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            var (points, events) = (session.State.PendingPoints.Count, session.State.PendingEvents.Count);
+            Assert.Equal(SendOutcome.Finished, await session.SendAsync());
+            output.WriteLine($"phases {string.Join(" ", phases)}; sent {points} points, {events} events; finish {session.Result?.Status}; names {string.Join(" | ", names)}");
+            Assert.Equal([FlightPhase.TaxiOut, FlightPhase.Takeoff, FlightPhase.Climb, FlightPhase.Landing, FlightPhase.TaxiIn, FlightPhase.Parked], phases);
+            Assert.Equal(150, session.LandingFpm);
+            Assert.Equal(["Microsoft Flight Simulator 2024", null, "Microsoft Flight Simulator 2024"], names);
+            Assert.Equal(0, session.Waiting);
+            Assert.False(File.Exists(Path.Combine(temp, "flight.json")));
+        }
+        finally
+        {
+            sim.Dispose();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", before.Item1);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", before.Item2);
+            Directory.Delete(temp, true);
+        }
+    }
+
+    [Fact]
+    public async Task The_demo_flight_flies_gate_to_gate_and_finishes()
+    {
+        var session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",
+            "Demo", "Boeing 737-800 (demo)", "B738", null);
+        // The app sets the destination from the demo booking.
+        session.SetDestination(Edinburgh.Latitude, Edinburgh.Longitude, Edinburgh.ElevationFt);
+        var demo = new DemoSim(Heathrow, Edinburgh, 35000, () => null);
+
+        var at = new DateTimeOffset(2025, 6, 1, 9, 0, 0, TimeSpan.Zero);
+        var first = demo.Next(at);
+        Assert.True(first.OnGround && first.ParkingBrake && first.GroundSpeedKt == 0);
+        Assert.True(Geo.Distance(first.Lat, first.Lon, Heathrow.Latitude, Heathrow.Longitude) < 0.01);
+        var phases = new List<FlightPhase>();
+        var last = first;
+        double highest = 0;
+        session.Feed(first);
+        while (!session.Complete && last.At - at < TimeSpan.FromHours(3))
+        {
+            last = demo.Next(last.At.AddSeconds(1));
+            highest = Math.Max(highest, last.AltFt);
+            session.Feed(last);
+            if (phases.LastOrDefault() != session.Phase) phases.Add(session.Phase);
+        }
+
+        output.WriteLine($"phases {string.Join(" ", phases)}; {(last.At - at).TotalMinutes:0} min; highest {highest:0} ft; landing {session.LandingFpm} fpm; fuel {session.FuelUsedLb} lb; {session.State.PendingPoints.Count} points, {session.State.PendingEvents.Count} events; status '{demo.Status}'");
+        Assert.Equal(FlightPhase.Parked, session.Phase);
+        Assert.Equal([FlightPhase.TaxiOut, FlightPhase.Takeoff, FlightPhase.Climb, FlightPhase.Cruise,
+            FlightPhase.Descent, FlightPhase.Approach, FlightPhase.Landing, FlightPhase.TaxiIn, FlightPhase.Parked], phases);
+        Assert.InRange(highest, 34000, 35000);
+        Assert.True(last.GroundSpeedKt == 0 && !last.EngineRunning && last.ParkingBrake && last.OnGround);
+        Assert.True(Geo.Distance(last.Lat, last.Lon, Edinburgh.Latitude, Edinburgh.Longitude) < 0.05);
+        Assert.Equal(150, session.LandingFpm);
+        // The procedures the demo aircraft flies are all clean.
+        Assert.DoesNotContain(session.State.PendingEvents, e => e.Kind == "proc_miss");
+        Assert.Equal(SendOutcome.Finished, await session.SendAsync());
+        Assert.Equal("accepted", session.Result?.Status);
+    }
+
+    [Fact]
+    public void The_demo_aircraft_waits_for_its_clearances_and_flies_what_it_is_given()
+    {
+        var ctrl = new AtcController(new AtcSetup("EEA1004", Heathrow, Edinburgh, null, null, null, 35000));
+        var demo = new DemoSim(Heathrow, Edinburgh, 35000, () => ctrl);
+        var at = new DateTimeOffset(2025, 6, 1, 9, 0, 0, TimeSpan.Zero);
+        SimSample Fly(int seconds)
+        {
+            SimSample s = null!;
+            for (int i = 0; i < seconds; i++) s = demo.Next(at = at.AddSeconds(1));
+            return s;
+        }
+
+        ctrl.State.Frequency = "121.975";
+        var s = Fly(600);
+        Assert.True(s.GroundSpeedKt == 0 && s.ParkingBrake, "left the gate without push and start");
+        Assert.Equal(121975, s.Com1Khz!.Value, 0.001);
+        Assert.Equal(int.Parse(ctrl.State.Squawk, CultureInfo.InvariantCulture), s.Squawk);
+
+        ctrl.State.Step = AtcStep.PushApproved;
+        Assert.True(Fly(30).GroundSpeedKt > 3);
+        Assert.Equal(0, Fly(600).GroundSpeedKt);   // pushed, and waits for taxi
+
+        ctrl.State.Step = AtcStep.TaxiCleared;
+        Assert.True(Fly(30).GroundSpeedKt > 3);
+        s = Fly(600);
+        Assert.True(s.OnGround && s.GroundSpeedKt == 0, "took off without a take-off clearance");
+        Assert.Equal("Holding short, waiting for take-off clearance", demo.Status);
+
+        ctrl.State.Step = AtcStep.TakeoffCleared;
+        ctrl.State.ClearedAltitude = 6000;
+        ctrl.State.VectorHeading = 270;
+        s = Fly(900);
+        Assert.False(s.OnGround);
+        Assert.InRange(s.AltFt, 5700, 6000);
+        Assert.Equal(270, s.Heading);
+    }
+
+    [Theory]
+    [InlineData("booked", true, true, true, HomeStep.Tracking)]
+    [InlineData(null, false, false, true, HomeStep.FindFlight)]
+    [InlineData("reported", true, false, true, HomeStep.AwaitingReview)]
+    [InlineData("booked", false, false, true, HomeStep.StartTracking)]
+    [InlineData("flying", false, false, false, HomeStep.PlanFlight)]
+    [InlineData("booked", true, false, false, HomeStep.LoadSim)]
+    public void The_home_page_names_the_next_step(string? status, bool hasPlan, bool tracking, bool simConnected, HomeStep step)
+        => Assert.Equal(step, NextStep.For(status, hasPlan, tracking, simConnected));
+}
