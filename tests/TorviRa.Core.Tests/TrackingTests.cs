@@ -81,10 +81,11 @@ public sealed class TrackingTests(ITestOutputHelper output)
             await atGate.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("Boeing 737-800", sim.Title);
 
-            // Started as Start_Click starts it, once the sim is connected. The IFlightApi here is
-            // the demo's; TrackerApi against stubs/TrackerSite takes its place once both are in.
-            IFlightApi api = new DemoFlightApi();
-            session = await FlightSession.StartAsync(api, 7, "EEA1004", names[0]!, sim.Title, sim.AtcModel,
+            // Started as Start_Click starts it, once the sim is connected, on the site's booking.
+            await using var site = await Site.StartAsync();
+            var api = await site.SignedInAsync();
+            var booking = (await api.MeAsync()).Booking!;
+            session = await FlightSession.StartAsync(api, booking.Id, booking.Flight, names[0]!, sim.Title, sim.AtcModel,
                 Path.Combine(temp, "flight.json"));
 
             File.AppendAllText(readings,
