@@ -90,20 +90,20 @@ public static class Dialog
         window.Content = card;
     }
 
-    public static bool Confirm(Window owner, string title, string message, string yes, string no, bool warning = false)
+    public static bool Confirm(Window owner, string title, string message, string yes, string no, bool destructive = false)
     {
         // Stays false for every way of closing except the confirm button, including Escape and the
         // cancel button.
         bool confirmed = false;
         Window window = Shell(owner, title);
         Button dangerous = Ui.Button(yes, () => { confirmed = true; window.Close(); }, "Pill");
-        if (warning) dangerous.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "Down");
+        if (destructive) dangerous.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "Down");
         // Cancel is the default, and that is not a guess: a dialog that defaults to the destructive
         // button is the one people learn to dismiss with Enter, which is worse than a wrong click.
         Button back = Ui.Button(no, window.Close, "Ghost");
         // Escape presses this button as well.
         back.IsCancel = true;
-        Fill(window, Body(title, message, dangerous, back), warning);
+        Fill(window, Body(title, message, dangerous, back), destructive);
         // Focused once loaded, so Enter presses cancel rather than the confirm button.
         window.Loaded += (_, _) => back.Focus();
         window.ShowDialog();

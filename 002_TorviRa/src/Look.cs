@@ -128,7 +128,7 @@ public static class Look
     /// Chat line: your own on the right in gold, theirs on the left in
     /// accent. `note` is shown as a muted italic line instead of a bubble.
     /// </summary>
-    public static UIElement Bubble(string who, string text, bool mine, bool note = false)
+    public static UIElement Bubble(string who, string text, bool mine = false, bool note = false)
     {
         if (note)
             return new TextBlock

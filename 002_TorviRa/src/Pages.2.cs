@@ -84,7 +84,7 @@ public sealed partial class Pages
                             _scheduleAircraft, _scheduleStart, days, _scheduleLength, _scheduleInterim);
                         // The generated legs replace whatever draft was there before.
                         _scheduleDraft = made.Input;
-                    }, scrollTo: "schedule");
+                    }, then: "schedule");
                 }, "Small"))));
 
         SchedulePreview? preview = null;
@@ -350,9 +350,9 @@ public sealed partial class Pages
             freeTitle.FontSize = 30;
             freeCard.Children.Add(freeTitle);
             freeCard.Children.Add(Ui.Spread(16, null,
-                Ui.Fact("Route", from + " to " + (result.Arrived is { Length: > 0 } arrived ? arrived : to), width: 26),
-                Ui.Fact("Flight time", result.Minutes is { } flown ? Ui.Time(flown) : "–", width: 26),
-                Ui.Fact("Landing rate", result.LandingFpm is { } landingFpm ? $"{landingFpm}" : "–", "fpm", width: 26)));
+                Ui.Fact("Route", from + " to " + (result.Arrived is { Length: > 0 } arrived ? arrived : to), size: 26),
+                Ui.Fact("Flight time", result.Minutes is { } flown ? Ui.Time(flown) : "–", size: 26),
+                Ui.Fact("Landing rate", result.LandingFpm is { } landingFpm ? $"{landingFpm}" : "–", "fpm", size: 26)));
             freeCard.Children.Add(Ui.Text("It's in your free flight logbook, apart from your airline hours.", muted: true));
             freeCard.Children.Add(Ui.Row(
                 Ui.Button("Free flight", () => of.Show("free"), "Small"),

@@ -88,7 +88,7 @@ namespace TorviRa
             // it yields at least one element.
             if (of.Me?.Progression is { } prog)
             {
-                var choices = ProgressChoices(prog, p.Hours);
+                var choices = ProgressChoices(prog, p.Hours, false);
                 if (choices is not null && choices.Count > 0)
                     page.Children.Add(Ui.Card([.. choices]));
             }

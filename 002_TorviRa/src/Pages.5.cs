@@ -154,7 +154,7 @@ public sealed partial class Pages
         close.IsCancel = true;
         close.Margin = new Thickness(0, 14, 0, 0);
         body.Children.Add(Ui.Row(close));
-        Dialog.Fill(dialog, body, busy: false);
+        Dialog.Fill(dialog, body);
         dialog.ShowDialog();
     }
 

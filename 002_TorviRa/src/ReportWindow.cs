@@ -67,7 +67,7 @@ public static class ReportWindow
         // The order here is the order the fields appear in the dialog.
         foreach (var child in new UIElement[] { date, hours, minutes, arrived, note, error, Ui.Row(send, cancel) })
             panel.Children.Add(child);
-        Dialog.Fill(window, panel, scroll: false);
+        Dialog.Fill(window, panel);
         window.ShowDialog();
     }
 }

@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 
@@ -15,16 +17,26 @@ public static class Ui
     static Style Style(string key) => (Style)Application.Current.FindResource(key);
     static Brush Brush(string key) => (Brush)Application.Current.FindResource(key);
 
-    public static TextBlock Text(string text, bool muted = false, bool bold = false)
+    /// <summary>
+    /// A line of text. Emphasised and heading lines are bold, a heading line a little larger too;
+    /// small lines are 13 point.
+    /// </summary>
+    public static TextBlock Text(string text, bool muted = false, bool bold = false,
+        bool emphasise = false, bool small = false, bool italic = false, bool heading = false)
     {
-        return new TextBlock
+        TextBlock line = new()
         {
             Text = text,
             TextWrapping = TextWrapping.Wrap,
             Style = muted ? Style("MutedText") : null,
-            FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
+            FontWeight = bold || emphasise || heading ? FontWeights.SemiBold : FontWeights.Normal,
+            FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
             Margin = new Thickness(0, 0, 0, 6)
         };
+        // Set only when asked, so other lines keep the size they inherit.
+        if (small) line.FontSize = 13;
+        if (heading) line.FontSize = 16;
+        return line;
     }
 
     public static TextBlock Title(string text) => new()
@@ -235,14 +247,15 @@ public static class Ui
     // A table on a Grid so the columns line up; the rows share its column
     // definitions, which two WrapPanels could never do. A cell may be a UIElement
     // when it needs its own look, such as a badge, and anything else is shown as text.
-    public static Grid Table(string[] headers, IEnumerable<object[]> rows, double[] widths = null)
+    public static Grid Table(string[] headers, IEnumerable<object[]> rows, params double[] widths)
     {
         Grid grid = new();
         for (int c = 0; c < headers.Length; c++)
         {
             grid.ColumnDefinitions.Add(new ColumnDefinition
             {
-                Width = new GridLength(widths == null ? 1 : widths[c], GridUnitType.Star)
+                // With no widths given, params passes an empty array and every column shares alike.
+                Width = new GridLength(widths is { Length: > 0 } ? widths[c] : 1, GridUnitType.Star)
             });
         }
 
@@ -303,6 +316,71 @@ public static class Ui
             r++;
         }
         return grid;
+    }
+
+    /// <summary>
+    /// The picked item's index, or the first item's when nothing is picked, so a time built from
+    /// it is never -1.
+    /// </summary>
+    public static int ComboIndex(ComboBox box) => Math.Max(0, box.SelectedIndex);
+
+    /// <summary>A whole number as typed, such as "35000" or "35,000"; null when it isn't one.</summary>
+    public static int? Number(string text) =>
+        int.TryParse(text.Trim(), NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out int n)
+            ? n : null;
+
+    /// <summary>
+    /// A month of days to pick a flight's date from, in Monday-first weeks. ‹ and › ask for the
+    /// month before or after through <paramref name="shift"/>, as far as the months of
+    /// <paramref name="first"/> and <paramref name="last"/>; days outside them show but can't be
+    /// picked.
+    /// </summary>
+    public static UIElement FlightDatePicker(DateTime month, DateTime first, DateTime last, DateTime selected,
+        Action<DateTime> pick, Action<int> shift)
+    {
+        StackPanel calendar = new();
+        Button previous = Button("‹", () => shift(-1), "SmallGhost");
+        previous.Margin = new Thickness(0);
+        previous.IsEnabled = month > new DateTime(first.Year, first.Month, 1);
+        AutomationProperties.SetName(previous, "Previous month");
+        Button next = Button("›", () => shift(1), "SmallGhost");
+        next.Margin = new Thickness(0);
+        next.IsEnabled = month < new DateTime(last.Year, last.Month, 1);
+        AutomationProperties.SetName(next, "Next month");
+        TextBlock title = Text(month.ToString("MMMM yyyy", CultureInfo.InvariantCulture), false, true);
+        title.HorizontalAlignment = HorizontalAlignment.Center;
+        title.VerticalAlignment = VerticalAlignment.Center;
+        calendar.Children.Add(Spread(0, [-44, 1, -44], previous, title, next));
+
+        UniformGrid days = new() { Columns = 7, Width = 322, Margin = new Thickness(0, 8, 0, 0) };
+        foreach (string name in new[] { "Mo", "Tu", "We", "Th", "Fr", "Sa", "Su" })
+        {
+            TextBlock heading = Text(name, true, false);
+            heading.HorizontalAlignment = HorizontalAlignment.Center;
+            heading.FontSize = 12;
+            days.Children.Add(heading);
+        }
+        // Blank cells put the first of the month under its own weekday.
+        for (int blank = ((int)month.DayOfWeek + 6) % 7; blank > 0; blank--)
+        {
+            days.Children.Add(new Border());
+        }
+        for (DateTime day = month; day.Month == month.Month; day = day.AddDays(1))
+        {
+            // Copied so each button picks its own day rather than the loop's last.
+            DateTime chosen = day;
+            Button button = Button(day.Day.ToString(CultureInfo.InvariantCulture), () => pick(chosen),
+                day == selected.Date ? "Small" : "SmallGhost");
+            button.Margin = new Thickness(2);
+            button.Padding = new Thickness(0);
+            button.Height = 34;
+            button.HorizontalAlignment = HorizontalAlignment.Stretch;
+            button.IsEnabled = day >= first.Date && day <= last.Date;
+            AutomationProperties.SetName(button, day.ToString("d MMMM yyyy", CultureInfo.InvariantCulture));
+            days.Children.Add(button);
+        }
+        calendar.Children.Add(days);
+        return calendar;
     }
 
     // A time in minutes as hours then minutes, never 300 minutes
