@@ -1611,6 +1611,9 @@ public partial class MainWindow : Window, IAppHost
         /// The flown map is on the home page, so any other page turns it away;
         /// it comes back below when the pilot is on home.
         ShowFlownMap(false);
+        // Only the live map uses MapHost, so every page starts with the scrolling page back.
+        MapHost.Visibility = Visibility.Collapsed;
+        PageScroll.Visibility = Visibility.Visible;
 
         // The flight screen is the panel this window keeps filled in itself.
         if (page == "flight")
@@ -1626,33 +1629,40 @@ public partial class MainWindow : Window, IAppHost
         UIElement content;
         if (page == "map")
         {
-            // A map that failed once, or a missing runtime, gets a text card instead of another
-            // attempt.
+            // A map that failed once, or a missing runtime, gets the list of who's flying instead
+            // of another attempt.
             if (_liveMapFailed || !PlannerWindow.RuntimeAvailable())
-                content = new Border
-                {
-                    Padding = new Thickness(30),
-                    Child = Ui.Text("The live map needs WebView2.", true),
-                };
+                content = await _pages.LiveAsync();
             else
-                content = _liveMap ??= new LiveMapView(AppData.Server, StaffToken, OpenInBrowser, LiveMapFailed);
+            {
+                // A WebView2 inside the page's ScrollViewer gets no height, so the map fills
+                // MapHost beside it instead.
+                if (_liveMap == null) MapHost.Children.Add(_liveMap = new LiveMapView(AppData.Server, StaffToken, OpenInBrowser, LiveMapFailed));
+                MapHost.Visibility = Visibility.Visible;
+                PageScroll.Visibility = Visibility.Collapsed;
+                return;
+            }
         }
         else
         {
             content = page switch
             {
-                "home" => await _pages.HomeAsync(),
+                // An account that hasn't joined the airline yet has no pilot, and joins first.
+                "home" => _me?.Pilot == null ? await _pages.JoinAsync() : await _pages.HomeAsync(),
                 "dispatch" => await _pages.DispatchAsync(),
+                "schedule" => await _pages.ScheduleAsync(),
                 "free" => await _pages.FreeFlightAsync(),
-                "logbook" => await _pages.LogbookAsync(pilotId),
-                "ratings" => await _pages.RatingsAsync(),
+                // Another pilot's page, from the pilot list, or the pilot's own logbook.
+                "logbook" => pilotId is { } id ? await _pages.PilotAsync(id) : await _pages.LogbookAsync(_me!.Pilot.Id),
+                "ratings" => await _pages.RatingsAsync(_me!.Pilot.Id),
                 "checklists" => await _pages.ChecklistsAsync(),
-                "copilots" => await _pages.CoPilotsAsync(pilotId),
-                "alerts" => await _pages.AlertsAsync(),
+                "copilots" => pilotId is { } coPilot ? await _pages.CoPilotProfileAsync(coPilot) : await _pages.CoPilotsAsync(),
+                "alerts" => await _pages.NotificationsAsync(),
                 "fleet" => await _pages.FleetAsync(),
                 "liveries" => await _pages.LiveriesAsync(),
                 "routes" => await _pages.RoutesAsync(),
-                "pilots" => await _pages.StaffPilotsAsync(),
+                "pilots" => await _pages.PilotsAsync(),
+                "airline" => await _pages.AirlineAsync(),
                 "guide" => _pages.Guide(),
                 "overlay" => await _pages.OverlayAsync(),
                 _ => await _pages.SettingsAsync(),

@@ -15,10 +15,12 @@ using System.Windows.Controls.Primitives;
 
 namespace TorviRa;
 
-public sealed partial class Pages(MainWindow window)
+public sealed partial class Pages
 {
     /// <summary>The window these pages are drawn into.</summary>
-    public MainWindow MainWindow => window;
+    public IAppHost MainWindow => of;
+    // Typed as the host, so window.Owner is the host's own window, not the null Window.Owner.
+    IAppHost window => of;
 
     /// <summary>Signs one of the pilot's PCs out of the account.</summary>
     private void SignOut(DeviceRow device)
@@ -589,6 +591,9 @@ public sealed partial class Pages(MainWindow window)
         holder.Content = View();
         return holder;
     }
+
+    /// <summary>A box's whole number, such as "35,000"; null when it holds none.</summary>
+    private static int? ParseNumber(TextBox box) => Ui.Number(box.Text);
 
     /// <summary>
     /// The free flight form: the aircraft, airline and callsign, the network,
