@@ -740,7 +740,7 @@ public partial class MainWindow : Window, IAppHost
                 (int)Math.Round(_last.Heading) % 360,
                 (int)Math.Round(_last.VerticalFpm / 10.0) * 10,
                 _session.ActiveSeconds / 60)
-            : null, null);
+            : null);
 
         BookingEyebrow.Text = booking == null ? "FLIGHT" : (_session != null ? "TRACKING" : "BOOKED") + " " + booking.Flight;
         BookingTitle.Text = booking == null ? "No flight booked" : booking.From + " to " + booking.To;

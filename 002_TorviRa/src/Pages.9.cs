@@ -351,6 +351,14 @@ public sealed partial class Pages(MainWindow window)
     private static Action<bool> ShowOnOverlay(OverlayService overlay, string key)
         => on => overlay.SetShown(key, on);
 
+    /// <summary>An overlay switch that takes effect when clicked: the card has no Save button.</summary>
+    private static CheckBox OverlayCheckbox(string label, bool isChecked, Action<bool> changed)
+    {
+        var box = new CheckBox { Content = label, IsChecked = isChecked, Margin = new Thickness(0, 0, 14, 4) };
+        box.Click += (_, _) => changed(box.IsChecked == true);
+        return box;
+    }
+
     private static void WireRealFailures(Speaker speaker, CheckBox real)
     {
         real.Click += (_, _) =>

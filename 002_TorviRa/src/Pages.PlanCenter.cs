@@ -27,7 +27,7 @@ public sealed partial class Pages
         if (!overlay.Running)
         {
             if (overlay.Problem is string problem) content.Add(Ui.Text(problem));
-            content.Add(Ui.Row(Ui.Button("Turn on the overlay", () => Host.OverlayEnable(), "Small")));
+            content.Add(Ui.Row(Ui.Button("Turn on the overlay", () => TurnOnOverlay(overlay), "Small")));
             return Ui.Card([.. content]);
         }
 
@@ -37,8 +37,8 @@ public sealed partial class Pages
         content.Add(Ui.Text(overlay.LocalAddress));
         content.Add(Ui.Text("Don't show this address on stream: it contains a secret key. If it gets out, make a new one below.", muted: true));
         content.Add(Ui.Row(
-            Ui.Button("Copy address", () => Host.OverlayCopyAddress(), "Small"),
-            Ui.Button("Make a new address", () => Host.OverlayNewAddress(), "SmallGhost")));
+            Ui.Button("Copy address", () => CopyOverlayAddress(overlay), "Small"),
+            Ui.Button("Make a new address", () => NewOverlayAddress(overlay), "SmallGhost")));
 
         content.Add(Ui.Text("What the bar shows", false, true));
         var checkboxes = new WrapPanel { Margin = new Thickness(0, 2, 0, 6) };
@@ -46,7 +46,7 @@ public sealed partial class Pages
         // The flight number is kept apart from the other items, with its own setting and setter;
         // the rest are driven from one list.
         foreach (var (key, label) in OverlayItems.All)
-            checkboxes.Children.Add(Pages.OverlayCheckbox(label, overlay.Settings.Shows(key), on => overlay.SetItem(key, on)));
+            checkboxes.Children.Add(Pages.OverlayCheckbox(label, overlay.Settings.Shows(key), ShowOnOverlay(overlay, key)));
         content.Add(checkboxes);
         content.Add(Ui.Text("The flight number makes it easier for viewers to find your flight on the airline's pages. The landing rate appears once you've landed. Changes show on the bar within a second.", muted: true));
 
@@ -58,13 +58,11 @@ public sealed partial class Pages
             // these copy rows.
             foreach (var address in overlay.OtherPcAddresses())
                 content.Add(Ui.Row(
-                    Ui.Button("Copy", () => Host.SetClipboard(address), "SmallGhost"),
+                    Ui.Button("Copy", () => CopyAddress(address), "SmallGhost"),
                     Ui.Text(address)));
         }
-        // Passes the opposite of the value read when the card was built, so the button acts on
-        // what it says.
-        content.Add(Ui.Row(Ui.Button(overlay.Settings.OtherPcs ? "Stop allowing other PCs" : "Allow another PC", () => Host.OverlayOtherPcs(!overlay.Settings.OtherPcs), "SmallGhost")));
-        content.Add(Ui.Row(Ui.Button("Turn off the overlay", () => Host.OverlayDisable(), "SmallGhost")));
+        content.Add(Ui.Row(Ui.Button(overlay.Settings.OtherPcs ? "Stop allowing other PCs" : "Allow another PC", () => ToggleOtherPcs(overlay), "SmallGhost")));
+        content.Add(Ui.Row(Ui.Button("Turn off the overlay", () => TurnOffOverlay(overlay), "SmallGhost")));
         return Ui.Card([.. content]);
     }
 }
