@@ -1467,11 +1467,26 @@ public partial class MainWindow : Window, IAppHost
         _planner = new PlannerWindow(this, planPage, new Uri(planPage).Host, OpenInBrowser, Fallback);
         _planner.Closed += async (_, _) =>
         {
+            // Read before the window is let go: a plan saved in it is collected onto the booking
+            // or free flight before the refresh.
+            var saved = _planner?.PlanSaved == true;
             _planner = null;
+            var said = saved ? await CollectPlanAsync(collect) : null;
             // The plan may have been uploaded while the window was open.
             await RefreshAfterPlanAsync();
+            // Said after the refresh, whose page rebuild clears the status line.
+            if (said is { Length: > 0 }) Say(said);
         };
         _planner.Show();
+    }
+
+    /// <summary>Has the site fetch the plan just saved in the planner; what to tell the pilot.</summary>
+    static async Task<string?> CollectPlanAsync(Func<Task<CollectedPlan>> collect)
+    {
+        try { return (await collect()).Message; }
+        catch (ApiException ex) { return ex.Message; }
+        // The refresh that follows deals with a sign-out or a lost connection itself.
+        catch (Exception ex) when (ex is SignedOutException or HttpRequestException or TaskCanceledException) { return null; }
     }
 
     void Window_Activated(object? sender, EventArgs e) => _ = RefreshAfterPlanAsync();
