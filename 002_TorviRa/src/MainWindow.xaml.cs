@@ -506,6 +506,9 @@ public partial class MainWindow : Window, IAppHost
             if (_me.Seat.Flying) _crewAtc.Tick();
             else _crewAtc.Stop();
         }
+        // Out of the seat (left, or signed out), the crew radio lets the captain's flight go, so
+        // the radio key no longer reaches it.
+        else _crewAtc.Stop();
         UpdateView();
     }
 
