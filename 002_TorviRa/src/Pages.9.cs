@@ -463,13 +463,13 @@ public sealed partial class Pages
     }
 
     private static UIElement CrewVolume(Speaker speaker, string label)
-        => Volume(speaker, label, () => speaker.Settings.CrewVolume, v => speaker.Settings.CrewVolume = v);
+        => Volume(speaker, label, () => (int)Math.Round(speaker.Settings.CabinGain * 100), v => speaker.Settings.CabinGain = v / 100.0);
 
     private static UIElement CaptainVolume(Speaker speaker, string label)
-        => Volume(speaker, label, () => speaker.Settings.CaptainVolume, v => speaker.Settings.CaptainVolume = v);
+        => Volume(speaker, label, () => (int)Math.Round(speaker.Settings.PaGain * 100), v => speaker.Settings.PaGain = v / 100.0);
 
     private static UIElement AtcVolume(Speaker speaker, string label)
-        => Volume(speaker, label, () => speaker.Settings.AtcVolume, v => speaker.Settings.AtcVolume = v);
+        => Volume(speaker, label, () => (int)Math.Round(speaker.Settings.AtcGain * 100), v => speaker.Settings.AtcGain = v / 100.0);
 
     private async Task PlaySample(Speaker speaker, string text, string voice, VoiceRole role)
     {

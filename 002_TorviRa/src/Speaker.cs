@@ -36,10 +36,6 @@ public sealed class SpeakerSettings
     public double CabinGain { get; set; } = 1;
     public double PaGain { get; set; } = 1;
     public double AtcGain { get; set; } = 1;
-    /// <summary>Each role's volume, 0 to 100.</summary>
-    public int CrewVolume { get; set; } = 100;
-    public int CaptainVolume { get; set; } = 100;
-    public int AtcVolume { get; set; } = 100;
 }
 
 /// <summary>
@@ -213,13 +209,13 @@ public sealed class Speaker : IDisposable
         }
     }
 
-    /// <summary>The role's level: its gain times its volume.</summary>
+    /// <summary>The role's level: its gain from the Settings page's sliders.</summary>
     private float Level(VoiceRole role) => (float)(role switch
     {
-        VoiceRole.Crew => Settings.CabinGain * Settings.CrewVolume,
-        VoiceRole.Captain => Settings.PaGain * Settings.CaptainVolume,
-        _ => Settings.AtcGain * Settings.AtcVolume,
-    } / 100);
+        VoiceRole.Crew => Settings.CabinGain,
+        VoiceRole.Captain => Settings.PaGain,
+        _ => Settings.AtcGain,
+    });
 
     /// <summary>Mixes the samples in at the role's level; completes when the last has gone out.</summary>
     private Task PlayAsync(float[] samples, VoiceRole role)
