@@ -47,8 +47,10 @@ public sealed class PackInstall
             catch (Exception e) { install.Error = e is InvalidDataException ? e.Message : "The " + what + " couldn't be downloaded just now. Please try again."; }
             finally { Running.Remove(pack.Folder); }
             install.Changed?.Invoke();
-            finished(install.Error);
+            // Done first: a watcher redraws the page, which clears the window's notice, so the
+            // notice finished gives comes after it.
             install.Done?.Invoke(install.Error);
+            finished(install.Error);
         }
     }
     void Set(string text, double share)
