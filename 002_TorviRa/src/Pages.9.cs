@@ -388,6 +388,7 @@ public sealed partial class Pages
             return;
         }
 
+        string said;
         try
         {
             foreach (string file in files)
@@ -395,17 +396,19 @@ public sealed partial class Pages
                 PmdgFmcReadout.Change(file, on, null);
             }
 
-            window.Notice(on
+            said = on
                 ? "FMC readout switched on. It takes effect the next time you load the aircraft."
-                : "FMC readout switched off.");
+                : "FMC readout switched off.";
         }
         catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
         {
-            window.Notice("Couldn't change a PMDG options file: " + error.Message);
+            said = "Couldn't change a PMDG options file: " + error.Message;
         }
 
         // Redrawn even after a failure so the settings page shows the state the files are now in.
+        // The notice comes after, as the redraw clears it.
         window.Show("settings");
+        window.Notice(said);
     }
 
     private UIElement VoiceDownload(Speaker speaker, VoicePackList list, string label)
