@@ -331,6 +331,8 @@ public partial class MainWindow : Window, IAppHost
         Strip.Visibility = Visibility.Collapsed;
         CodePanel.Visibility = Visibility.Collapsed;
         SignInButton.Visibility = Visibility.Visible;
+        // A successful sign-in returns with the button still disabled; the next sign-in needs it.
+        SignInButton.IsEnabled = true;
     }
 
     void ShowMain()
