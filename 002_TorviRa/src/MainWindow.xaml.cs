@@ -204,6 +204,8 @@ public partial class MainWindow : Window, IAppHost
         ShowMain();
         _session = FlightSession.Resume(_api, AppData.FlightFile);
         await RefreshAsync();
+        // A saved token the site no longer takes has just put the sign-in screen up.
+        if (_api.Token == null) return;
         CheckForUpdateAsync();
 
         var commandLine = Environment.GetCommandLineArgs();
