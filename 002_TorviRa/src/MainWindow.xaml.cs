@@ -1036,6 +1036,12 @@ public partial class MainWindow : Window, IAppHost
         {
             SyncNav("flight");
             _page = "complete";
+            // The demo flight finishes on the flight screen, so the page host is put back up, as
+            // ShowCompleteAsync does.
+            MapHost.Visibility = Visibility.Collapsed;
+            PageScroll.Visibility = Visibility.Visible;
+            MainPanel.Visibility = Visibility.Collapsed;
+            PageHost.Visibility = Visibility.Visible;
             PageHost.Content = _pages.FlightCompleteView("EEA2417", "EGNX", "LEMD", "Adolfo Suárez Madrid-Barajas", delivered,
                 new FlightReportInfo(
                     new LandingDetail(142, 138, 141, 1.5, 3.2, 0),
