@@ -257,10 +257,9 @@ public sealed partial class Pages
 
     Border ChecklistCard(ChecklistType type, ChecklistSection section, double settingWidth, Action? completed = null)
     {
-        // Keys are the type code, a bar and the item's index within its section, so "A320|2" is
-        // item 2 of whichever section is drawn. Sections of the same type therefore share keys,
-        // and ticking index 2 in one also counts as ticked in every other section of that type.
-        var keys = Enumerable.Range(0, section.Items.Count).Select(index => type.Code + "|" + index).ToList();
+        // Keys are the type code, the section's title and the item's index, so each sheet keeps
+        // its own ticks and Untick all still finds them by the type code.
+        var keys = Enumerable.Range(0, section.Items.Count).Select(index => TickKey(type, section, index)).ToList();
         var count = Ui.Text("", muted: true);
         count.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         count.VerticalAlignment = System.Windows.VerticalAlignment.Center;
@@ -287,15 +286,6 @@ public sealed partial class Pages
             count.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(
                 ticked == total && total > 0 ? "Good" : "Muted");
 
-            // On a pager card, a full sheet hands over to completed, which advances the page and
-            // rebuilds, so no meter is drawn. Grid cards pass no callback and simply show the
-            // count in the Good colour.
-            if (ticked == total && total > 0 && completed != null)
-            {
-                showMeter(false);
-                completed();
-                return;
-            }
             // Untouched and fully ticked sheets both hide the bar, and the bar is rebuilt on every
             // change. With 3 of 8 ticked it fills 3/8 of the track width.
             showMeter(ticked > 0 && ticked < total);
@@ -355,8 +345,10 @@ public sealed partial class Pages
             var box = new CheckBox { Style = (System.Windows.Style)System.Windows.Application.Current.FindResource("CheckRow"), Content = row,
                 IsChecked = _ticked.Contains(key) };
             AutomationProperties.SetName(box, value == "" ? item : item + ": " + value);
-            box.Checked += (_, _) => { _ticked.Add(key); UpdateMeter(); };
-            box.Unchecked += (_, _) => { _ticked.Remove(key); UpdateMeter(); };
+            // On a pager card, the tick that fills the sheet hands over to completed, which
+            // advances the page and rebuilds. Only a tick does: a sheet drawn full stays put, so the
+            // last one, or one gone back to, doesn't move on again as it is drawn.
+            Tick(box, key, keys, UpdateMeter, completed);
             items.Children.Add(box);
         }
 
