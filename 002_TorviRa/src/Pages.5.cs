@@ -40,7 +40,7 @@ public sealed partial class Pages
             if (grade.ProcedureScore is { } procedureScore) aspects.Add($"airline procedures {procedureScore}");
             if (grade.PunctualityScore is { } punctuality) aspects.Add($"punctuality {punctuality}");
             if (grade.PassengerScore is { } passengerScore) aspects.Add($"passenger satisfaction {passengerScore}");
-            var gradeLine = Ui.Text($"Flight grade: {grade.Letter} ({grade.Score}%)", emphasise: true);
+            var gradeLine = Ui.Text($"Flight grade: {grade.Letter} ({grade.Score}%)", bold: true);
             gradeLine.FontSize = 18;
             body.Children.Add(gradeLine);
             var gradeNote = Ui.Text(
@@ -50,7 +50,7 @@ public sealed partial class Pages
             body.Children.Add(gradeNote);
         }
 
-        body.Children.Add(Ui.Text("Landing", emphasise: true));
+        body.Children.Add(Ui.Text("Landing", bold: true));
         var landing = report.Landing;
         if (landing != null)
         {
@@ -69,7 +69,7 @@ public sealed partial class Pages
         else body.Children.Add(Ui.Text("This flight has no landing detail. It was recorded before the tracker kept it.", muted: true));
 
         var procedures = report.Procedures;
-        var procedureHeading = Ui.Text(procedures != null ? $"Procedures: {procedures.Score}%" : "Procedures", emphasise: true);
+        var procedureHeading = Ui.Text(procedures != null ? $"Procedures: {procedures.Score}%" : "Procedures", bold: true);
         procedureHeading.Margin = new Thickness(0, 14, 0, 4);
         body.Children.Add(procedureHeading);
         if (procedures != null)
@@ -86,7 +86,7 @@ public sealed partial class Pages
 
         var passengers = report.Passengers;
         var passengerHeading = Ui.Text(passengers != null ? $"Passenger satisfaction: {passengers.Score}%" : "Passenger satisfaction",
-            emphasise: true);
+            bold: true);
         passengerHeading.Margin = new Thickness(0, 14, 0, 4);
         body.Children.Add(passengerHeading);
         if (passengers != null)
@@ -105,7 +105,7 @@ public sealed partial class Pages
 
         if (report.FuelCause is { } fuel)
         {
-            var fuelHeading = Ui.Text("Fuel emergency", emphasise: true);
+            var fuelHeading = Ui.Text("Fuel emergency", bold: true);
             fuelHeading.Margin = new Thickness(0, 14, 0, 4);
             body.Children.Add(fuelHeading);
             body.Children.Add(Ui.Text(
@@ -117,7 +117,7 @@ public sealed partial class Pages
 
         if (report.Happenings is { Count: > 0 } eventRows)
         {
-            var eventsHeading = Ui.Text("Events", emphasise: true);
+            var eventsHeading = Ui.Text("Events", bold: true);
             eventsHeading.Margin = new Thickness(0, 14, 0, 4);
             body.Children.Add(eventsHeading);
             foreach (var happening in eventRows)
@@ -264,7 +264,7 @@ public sealed partial class Pages
         count.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
         count.VerticalAlignment = System.Windows.VerticalAlignment.Center;
 
-        var title = Ui.Text(section.Title, emphasise: true);
+        var title = Ui.Text(section.Title, bold: true);
         title.FontSize = 16;
         title.TextWrapping = System.Windows.TextWrapping.Wrap;
         var heading = new Grid { Margin = new Thickness(0, 0, 0, 4) };

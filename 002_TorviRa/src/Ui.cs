@@ -18,18 +18,17 @@ public static class Ui
     static Brush Brush(string key) => (Brush)Application.Current.FindResource(key);
 
     /// <summary>
-    /// A line of text. Emphasised and heading lines are bold, a heading line a little larger too;
-    /// small lines are 13 point.
+    /// A line of text. Heading lines are bold and a little larger; small lines are 13 point.
     /// </summary>
     public static TextBlock Text(string text, bool muted = false, bool bold = false,
-        bool emphasise = false, bool small = false, bool italic = false, bool heading = false)
+        bool small = false, bool italic = false, bool heading = false)
     {
         TextBlock line = new()
         {
             Text = text,
             TextWrapping = TextWrapping.Wrap,
             Style = muted ? Style("MutedText") : null,
-            FontWeight = bold || emphasise || heading ? FontWeights.SemiBold : FontWeights.Normal,
+            FontWeight = bold || heading ? FontWeights.SemiBold : FontWeights.Normal,
             FontStyle = italic ? FontStyles.Italic : FontStyles.Normal,
             Margin = new Thickness(0, 0, 0, 6)
         };
