@@ -260,8 +260,9 @@ public partial class MainWindow : Window, IAppHost
             {
                 OnSample(s);
                 // The event line is held for its minute. Otherwise the demo's status line replaces
-                // it on every sample.
-                Say(DateTime.UtcNow < _eventUntil ? _eventText : _demoSim?.Status);
+                // it on every sample. A sample that finished the demo has ended it within OnSample
+                // (the demo's site answers at once), and the line saying so stays.
+                if (_demoSim != null) Say(DateTime.UtcNow < _eventUntil ? _eventText : _demoSim.Status);
             };
             await ShowAsync("flight");
             _demoSim.Start();
