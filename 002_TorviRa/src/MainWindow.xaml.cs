@@ -204,6 +204,8 @@ public partial class MainWindow : Window, IAppHost
         ShowMain();
         _session = FlightSession.Resume(_api, AppData.FlightFile);
         await RefreshAsync();
+        // A saved token the site no longer takes has just put the sign-in screen up.
+        if (_api.Token == null) return;
         CheckForUpdateAsync();
 
         var commandLine = Environment.GetCommandLineArgs();
@@ -258,8 +260,9 @@ public partial class MainWindow : Window, IAppHost
             {
                 OnSample(s);
                 // The event line is held for its minute. Otherwise the demo's status line replaces
-                // it on every sample.
-                Say(DateTime.UtcNow < _eventUntil ? _eventText : _demoSim?.Status);
+                // it on every sample. A sample that finished the demo has ended it within OnSample
+                // (the demo's site answers at once), and the line saying so stays.
+                if (_demoSim != null) Say(DateTime.UtcNow < _eventUntil ? _eventText : _demoSim.Status);
             };
             await ShowAsync("flight");
             _demoSim.Start();
@@ -331,6 +334,8 @@ public partial class MainWindow : Window, IAppHost
         Strip.Visibility = Visibility.Collapsed;
         CodePanel.Visibility = Visibility.Collapsed;
         SignInButton.Visibility = Visibility.Visible;
+        // A successful sign-in returns with the button still disabled; the next sign-in needs it.
+        SignInButton.IsEnabled = true;
     }
 
     void ShowMain()
@@ -1035,6 +1040,12 @@ public partial class MainWindow : Window, IAppHost
         {
             SyncNav("flight");
             _page = "complete";
+            // The demo flight finishes on the flight screen, so the page host is put back up, as
+            // ShowCompleteAsync does.
+            MapHost.Visibility = Visibility.Collapsed;
+            PageScroll.Visibility = Visibility.Visible;
+            MainPanel.Visibility = Visibility.Collapsed;
+            PageHost.Visibility = Visibility.Visible;
             PageHost.Content = _pages.FlightCompleteView("EEA2417", "EGNX", "LEMD", "Adolfo Suárez Madrid-Barajas", delivered,
                 new FlightReportInfo(
                     new LandingDetail(142, 138, 141, 1.5, 3.2, 0),
