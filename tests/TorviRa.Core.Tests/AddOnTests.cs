@@ -9,7 +9,7 @@ public sealed class AddOnTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public void The_add_on_is_found_through_UserCfg_then_installed_over_an_old_one_and_removed()
+    public void TheAddOnIsFoundThroughUserCfgThenInstalledOverAnOldOneAndRemoved()
     {
         string local = Path.Combine(_root, "local"), roaming = Path.Combine(_root, "roaming");
         string community = Path.Combine(_root, "Packages", "Community");

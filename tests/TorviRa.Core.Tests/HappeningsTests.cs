@@ -8,7 +8,7 @@ namespace TorviRa.Core.Tests;
 public sealed class HappeningsTests
 {
     [Fact]
-    public void A_bird_strike_plays_at_its_moments_and_fails_the_engine_it_names()
+    public void ABirdStrikePlaysAtItsMomentsAndFailsTheEngineItNames()
     {
         // As MainWindow.OnSample joins them: the recorder's phase feeds the moments.
         var recorder = new FlightRecorder();
@@ -42,7 +42,7 @@ public sealed class HappeningsTests
     }
 
     [Fact]
-    public void The_captains_words_count_as_the_announcement_of_the_phase_once()
+    public void TheCaptainsWordsCountAsTheAnnouncementOfThePhaseOnce()
     {
         // PaClassifier reads what Whisper heard; CabinService.MarkAnnounced hands it to the director.
         Assert.Equal(Announcement.Welcome, PaClassifier.Classify("Ladies and gentlemen, this is your captain speaking.", FlightPhase.Preflight));

@@ -27,7 +27,7 @@ public sealed class LiveryTests : IDisposable
             "pmdg-aircraft-77w", replaces);
 
     [Fact]
-    public void A_livery_is_listed_checked_installed_over_the_one_it_replaces_then_removed()
+    public void ALiveryIsListedCheckedInstalledOverTheOneItReplacesThenRemoved()
     {
         Directory.CreateDirectory(Path.Combine(Community, "pmdg-aircraft-77w"));
         Directory.CreateDirectory(Path.Combine(Community, "ee-livery-77w-old"));
@@ -62,7 +62,7 @@ public sealed class LiveryTests : IDisposable
     }
 
     [Fact]
-    public void An_update_leaves_no_old_file_and_a_zip_reaching_outside_is_refused()
+    public void AnUpdateLeavesNoOldFileAndAZipReachingOutsideIsRefused()
     {
         var (v1, h1) = Zip("v1.zip", ("manifest.json", "{\"package_version\":\"1.0\"}"), ("old.dds", "old"));
         var (v2, h2) = Zip("v2.zip", ("manifest.json", "{\"package_version\":\"2.0\"}"), ("new.dds", "new"));

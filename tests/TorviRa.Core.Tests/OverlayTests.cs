@@ -27,7 +27,7 @@ public sealed class OverlayTests : IDisposable
         JsonDocument.Parse(await _http.GetStringAsync(overlay.LocalAddress + "data.json")).RootElement;
 
     [Fact]
-    public async Task Serves_the_page_and_the_reported_flight_without_hidden_items()
+    public async Task ServesThePageAndTheReportedFlightWithoutHiddenItems()
     {
         using var overlay = new OverlayService(Site(true), SettingsFile);
         overlay.TurnOn();
@@ -61,7 +61,7 @@ public sealed class OverlayTests : IDisposable
     }
 
     [Fact]
-    public async Task A_new_key_closes_the_old_address_and_the_new_one_survives_a_restart()
+    public async Task ANewKeyClosesTheOldAddressAndTheNewOneSurvivesARestart()
     {
         string address;
         using (var overlay = new OverlayService(Site(true), SettingsFile))
@@ -89,7 +89,7 @@ public sealed class OverlayTests : IDisposable
     }
 
     [Fact]
-    public async Task When_the_site_refuses_the_data_says_not_available_and_carries_no_figures()
+    public async Task WhenTheSiteRefusesTheDataSaysNotAvailableAndCarriesNoFigures()
     {
         using var overlay = new OverlayService(Site(false, "Only Stream Team members can use the overlay."), SettingsFile);
         overlay.TurnOn();

@@ -13,7 +13,7 @@ public sealed class PmdgFmcReadoutTests : IDisposable
         files.All(f => PmdgFmcReadout.IsOn(File.ReadAllText(f), PmdgFmcReadout.KeyFor(f)));
 
     [Fact]
-    public void The_readout_is_switched_on_in_each_aircrafts_file_with_a_backup_and_off_again_to_the_original()
+    public void TheReadoutIsSwitchedOnInEachAircraftsFileWithABackupAndOffAgainToTheOriginal()
     {
         string local = Path.Combine(_root, "local"), roaming = Path.Combine(_root, "roaming");
         // On Linux the backslashes are part of the folder's name, as PmdgFmcReadout builds it.

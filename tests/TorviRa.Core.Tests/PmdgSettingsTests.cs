@@ -10,7 +10,7 @@ public sealed class PmdgSettingsTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Fact]
-    public void The_livery_settings_go_into_the_aircraft_file_keeping_the_rest_and_a_backup()
+    public void TheLiverySettingsGoIntoTheAircraftFileKeepingTheRestAndABackup()
     {
         string local = Path.Combine(_root, "local"), roaming = Path.Combine(_root, "roaming");
         var roots = PmdgSettings.DataRoots(local, roaming, "Microsoft Flight Simulator 2024 (Steam)").ToList();

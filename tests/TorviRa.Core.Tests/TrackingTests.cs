@@ -25,7 +25,7 @@ public sealed class TrackingTests(ITestOutputHelper output)
         $"title='Boeing 737-800' model='B738' sim='SunRise 12.1.2' lat={Heathrow.Latitude} lon={Heathrow.Longitude} alt={alt} gs={gs} ias={ias} hdg=270 vs={vs} ground={ground} touchdown={touchdown} rate=1 slew=False paused=False fuel=12000 overspeed=False stall=False brake={brake} engines={engines}\n");
 
     [Fact]
-    public async Task Readings_the_add_on_writes_are_tracked_up_to_finished()
+    public async Task ReadingsTheAddOnWritesAreTrackedUpToFinished()
     {
         var temp = Directory.CreateTempSubdirectory("torvira-sim-").FullName;
         var (local, roaming) = (Path.Combine(temp, "local"), Path.Combine(temp, "roaming"));
@@ -122,7 +122,7 @@ public sealed class TrackingTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public async Task The_demo_flight_flies_gate_to_gate_and_finishes()
+    public async Task TheDemoFlightFliesGateToGateAndFinishes()
     {
         var session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",
             "Demo", "Boeing 737-800 (demo)", "B738", null);
@@ -161,7 +161,7 @@ public sealed class TrackingTests(ITestOutputHelper output)
     }
 
     [Fact]
-    public void The_demo_aircraft_waits_for_its_clearances_and_flies_what_it_is_given()
+    public void TheDemoAircraftWaitsForItsClearancesAndFliesWhatItIsGiven()
     {
         var ctrl = new AtcController(new AtcSetup("EEA1004", Heathrow, Edinburgh, null, null, null, 35000));
         var demo = new DemoSim(Heathrow, Edinburgh, 35000, () => ctrl);
@@ -205,6 +205,6 @@ public sealed class TrackingTests(ITestOutputHelper output)
     [InlineData("booked", false, false, true, HomeStep.StartTracking)]
     [InlineData("flying", false, false, false, HomeStep.PlanFlight)]
     [InlineData("booked", true, false, false, HomeStep.LoadSim)]
-    public void The_home_page_names_the_next_step(string? status, bool hasPlan, bool tracking, bool simConnected, HomeStep step)
+    public void TheHomePageNamesTheNextStep(string? status, bool hasPlan, bool tracking, bool simConnected, HomeStep step)
         => Assert.Equal(step, NextStep.For(status, hasPlan, tracking, simConnected));
 }

@@ -63,7 +63,7 @@ public sealed class VoicePackTests : IDisposable
     }
 
     [Fact]
-    public async Task A_pack_downloads_checks_and_installs_every_file()
+    public async Task APackDownloadsChecksAndInstallsEveryFile()
     {
         var pack = new VoicePack(Path.Combine(_root, "voices"));
         var list = new VoicePackList("1", [Entry("model", "kokoro.onnx"), Entry("voices", "voices.bin"), Entry("dictionary", "dictionary.txt")]);
@@ -77,7 +77,7 @@ public sealed class VoicePackTests : IDisposable
     }
 
     [Fact]
-    public async Task A_file_with_the_wrong_hash_is_refused_and_the_installed_pack_kept()
+    public async Task AFileWithTheWrongHashIsRefusedAndTheInstalledPackKept()
     {
         var pack = new VoicePack(Path.Combine(_root, "voices"));
         var good = new VoicePackList("1", [Entry("model", "kokoro.onnx"), Entry("voices", "voices.bin"), Entry("dictionary", "dictionary.txt")]);

@@ -6,7 +6,7 @@ namespace TorviRa.Core.Tests;
 public sealed class WeatherTests
 {
     [Fact]
-    public async Task A_typed_code_is_looked_up_and_its_times_worded()
+    public async Task ATypedCodeIsLookedUpAndItsTimesWorded()
     {
         await using var site = await Site.StartAsync();
         var api = await site.SignedInAsync();
