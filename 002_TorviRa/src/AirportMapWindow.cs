@@ -132,9 +132,9 @@ public sealed class AirportMapWindow
         }
 
         SimSample? me = _atc.Last;
-        // The route's points are already local metres, whatever the tuple's names say.
         if (me is not null)
         {
+            // Local metres, as Taxi.Local gives them, though Taxi.RouteShape names them Lat and Lon.
             var route = c.MapRoute(me.Lat, me.Lon);
             for (int i = 1; i < route.Count; i++)
                 Line(At(route[i - 1].Item1, route[i - 1].Item2), At(route[i].Item1, route[i].Item2), "Accent", 3);
