@@ -142,7 +142,7 @@ public sealed partial class Pages
         return page;
     }
 
-    /// <summary>One step of Getting started. Its heading is a card heading, so ShowAt can open on it.</summary>
+    /// <summary>One step of Getting started.</summary>
     private static Border GuideCard(string heading, string text, params UIElement[] actions) =>
         Ui.Card(Ui.SubTitle(heading), Ui.Text(text), Ui.Row(actions));
 
