@@ -7,7 +7,7 @@ namespace TorviRa;
 /// only hides it in the tray, so the app ends when the window asks (Exit in the tray, or Windows
 /// signing out).
 /// </summary>
-public partial class App : Application
+public sealed partial class App : Application
 {
     protected override async void OnStartup(StartupEventArgs e)
     {
