@@ -41,6 +41,7 @@ public sealed class CrewAtc
     /// <summary>Whether the microphone is recording.</summary>
     public bool Listening => _pa.Recording;
 
+    /// <summary>The seat's radio log, who said what, the last 12 lines.</summary>
     public List<(string Who, string Text)> Log { get; } = new();
 
     /// <summary>Fires on the UI thread or off it; the window hops over itself.</summary>

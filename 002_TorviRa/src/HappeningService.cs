@@ -90,6 +90,7 @@ public sealed class HappeningService
         _flightId = -1;
     }
 
+    /// <summary>The demo flight is over: the next flight asks the site again.</summary>
     public void EndDemo()
     {
         _demoArea = null;

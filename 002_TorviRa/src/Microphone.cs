@@ -16,6 +16,7 @@ public sealed class Microphone
 
     public Microphone(Speaker speaker) => _speaker = speaker;
 
+    /// <summary>Between Start and Stop.</summary>
     public bool Recording => _input is not null;
 
     /// <summary>The microphones by name, without Windows' default, which the pages add first.</summary>

@@ -42,7 +42,9 @@ public sealed class PushToTalk : IDisposable
         }
     }
 
+    /// <summary>The binding went down.</summary>
     public event Action? Pressed;
+    /// <summary>The binding came up, or changed while held.</summary>
     public event Action? Released;
 
     /// <summary>
