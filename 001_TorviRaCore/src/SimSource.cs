@@ -96,7 +96,7 @@ public sealed class SimSource : IDisposable
             ConnectionChanged?.Invoke(null);
         }
         // Looked up here rather than when read: the UI reads it on every redraw.
-        _needsAddOn = _name == null && RunningSim.Any();
+        _needsAddOn = _name == null && Events.PmdgFmcReadout.SimRunning();
     }
 
     /// <summary>Stops following; no event fires after this returns.</summary>

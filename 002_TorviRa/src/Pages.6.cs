@@ -432,7 +432,7 @@ public sealed partial class Pages
     {
         // The change is refused while any sim is running, and nothing is written. The add-on is
         // only read when a sim starts, and its files may be held open while it runs.
-        if (RunningSim.Any())
+        if (PmdgFmcReadout.SimRunning())
         {
             of.Notice("Close the sim first, then try again.");
             return;

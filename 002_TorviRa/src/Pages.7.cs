@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using TorviRa.Core;
+using TorviRa.Core.Events;
 
 namespace TorviRa;
 
@@ -237,7 +238,7 @@ public sealed partial class Pages
         // finally, so an early return never leaves it set, and a second click while busy is turned
         // away.
         if (_liveryBusy) { of.Notice("Another livery is still installing."); return; }
-        if (RunningSim.Any()) { of.Notice("Close the sim first, then try again."); return; }
+        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
         _liveryBusy = true;
         string dir = Path.Combine(Path.GetTempPath(), "EEFlightTracker-liveries");
         // Every download goes to the same temp folder under the livery's own file name, and the
@@ -258,7 +259,7 @@ public sealed partial class Pages
             // The download takes a while, and PMDG saves its own settings when the sim
             // closes, which would undo the ones this writes. So check once more, just
             // before writing anything.
-            if (RunningSim.Any())
+            if (PmdgFmcReadout.SimRunning())
                 throw new IOException("The sim was started during the download. Close it, then try again.");
             status.Text = "Installing…";
             await Task.Run(() => Liveries.Install(zip, sim.Community, livery));
@@ -327,7 +328,7 @@ public sealed partial class Pages
     {
         // Same check as install: settings written while the sim runs would be overwritten when it
         // closes.
-        if (RunningSim.Any())
+        if (PmdgFmcReadout.SimRunning())
         { of.Notice("Close the sim first, then try again. PMDG saves its settings when the sim closes, which would undo this."); return; }
         try { of.Notice(PmdgMessage(livery, sim)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -336,7 +337,7 @@ public sealed partial class Pages
 
     private void RemoveLivery(LiveryInfo livery, SimInstall sim)
     {
-        if (RunningSim.Any()) { of.Notice("Close the sim first, then try again."); return; }
+        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
         try
         {
             Liveries.Remove(sim.Community, livery.Package);

@@ -1,4 +1,5 @@
 using TorviRa.Core;
+using TorviRa.Core.Events;
 
 namespace TorviRa;
 
@@ -28,7 +29,7 @@ public static class Program
         {
             // The simulator add-on is left in place while a sim is running, since its files may be
             // in use; the app data is removed either way.
-            if (!RunningSim.Any())
+            if (!PmdgFmcReadout.SimRunning())
             {
                 var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 var roaming = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
