@@ -20,8 +20,9 @@ public sealed class ApiException : Exception
     public string Error { get; }
     public Dictionary<string, string>? Errors { get; }
 
-    public ApiException(HttpStatusCode status, string error, Dictionary<string, string>? errors = null,
-        string? message = null) : base(message ?? error)
+    /// <summary>A call to the site that failed; the message is a sentence the pilot can read.</summary>
+    public ApiException(HttpStatusCode status, string error, Dictionary<string, string>? errors, string message)
+        : base(message)
     {
         Status = status;
         Error = error;
