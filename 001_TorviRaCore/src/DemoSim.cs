@@ -34,6 +34,7 @@ public sealed class DemoSim
     private double _lat, _lon, _alt, _heading, _gs, _ias, _vs, _touchdown;
     private double _fuel = 14000;
 
+    /// <summary>At the gate of <paramref name="from"/>, bound for <paramref name="to"/>; the controller, if any, is asked on each sample.</summary>
     public DemoSim(AirportInfo from, AirportInfo to, int cruiseFt, Func<AtcController?> controller)
     {
         _from = from;

@@ -20,6 +20,7 @@ public sealed class CrewCommands
     /// <summary>The command lines last written; null until anything has been.</summary>
     private string? _written;
 
+    /// <summary>Writing under this user's app-data folders, where the sims keep their add-ons' work folders.</summary>
     public CrewCommands()
         : this(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData))

@@ -12,6 +12,7 @@ public sealed record CabinClass(string Code, string Name, int Seats, string Lett
 /// <summary>The cabin's classes from the front, and the size of its crew.</summary>
 public sealed record CabinLayout(IReadOnlyList<CabinClass> Classes, int Crew)
 {
+    /// <summary>Every seat in the cabin.</summary>
     public int Seats => Classes.Sum(c => c.Seats);
 }
 
