@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using TorviRa.Core.Voice;
 
 namespace TorviRa.Core;
@@ -30,13 +29,6 @@ public static class Liveries
     /// <summary>Whether the aircraft the livery paints is in this Community folder.</summary>
     public static bool HasAircraft(string community, string requires) =>
         requires == "" || Directory.Exists(Path.Combine(community, requires));
-
-    /// <summary>The file's SHA-256 as 64 lowercase hex characters, as the site lists it.</summary>
-    public static string Sha256(string path)
-    {
-        using var stream = File.OpenRead(path);
-        return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
-    }
 
     /// <summary>
     /// Unpacks the downloaded zip into the Community folder as the livery's package,

@@ -10,6 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using TorviRa.Core;
 using TorviRa.Core.Events;
+using TorviRa.Core.Voice;
 
 namespace TorviRa;
 
@@ -254,7 +255,7 @@ public sealed partial class Pages
             status.Text = "Checking the download…";
             // The hash is computed off the UI thread, since hashing a large zip would freeze the
             // window. A mismatch throws here, before anything is written to the Community folder.
-            if (await Task.Run(() => Liveries.Sha256(zip)) != livery.Sha256)
+            if (await Task.Run(() => VoicePack.Sha256Async(zip)) != livery.Sha256)
                 throw new InvalidDataException("The download didn't match what the website listed. Try again.");
             // The download takes a while, and PMDG saves its own settings when the sim
             // closes, which would undo the ones this writes. So check once more, just

@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using TorviRa.Core;
+using TorviRa.Core.Voice;
 
 namespace TorviRa.Core.Tests;
 
@@ -27,7 +28,7 @@ public sealed class LiveryTests : IDisposable
             "pmdg-aircraft-77w", replaces);
 
     [Fact]
-    public void ALiveryIsListedCheckedInstalledOverTheOneItReplacesThenRemoved()
+    public async Task ALiveryIsListedCheckedInstalledOverTheOneItReplacesThenRemoved()
     {
         Directory.CreateDirectory(Path.Combine(Community, "pmdg-aircraft-77w"));
         Directory.CreateDirectory(Path.Combine(Community, "ee-livery-77w-old"));
@@ -46,7 +47,7 @@ public sealed class LiveryTests : IDisposable
         var livery = Assert.Single(site, Liveries.IsSafe);
         Assert.True(Liveries.HasAircraft(Community, livery.Requires));
         Assert.Null(Liveries.InstalledVersion(Community, livery.Package));
-        Assert.Equal(livery.Sha256, Liveries.Sha256(zip));
+        Assert.Equal(livery.Sha256, await VoicePack.Sha256Async(zip));
 
         Liveries.Install(zip, Community, livery);
         Assert.Equal("2.0", Liveries.InstalledVersion(Community, livery.Package));
