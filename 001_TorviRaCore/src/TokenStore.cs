@@ -3,12 +3,12 @@ namespace TorviRa.Core;
 /// <summary>Keeps the sign-in token between launches, in a file in the app's folder.</summary>
 public static class TokenStore
 {
-    private static string File => Path.Combine(AppData.Folder, "token.txt");
+    private static string TokenFile => Path.Combine(AppData.Folder, "token.txt");
 
     /// <summary>The saved token, or null when there is none or it can't be read.</summary>
     public static string? Load()
     {
-        try { return System.IO.File.Exists(File) && System.IO.File.ReadAllText(File).Trim() is { Length: > 0 } token ? token : null; }
+        try { return File.Exists(TokenFile) && File.ReadAllText(TokenFile).Trim() is { Length: > 0 } token ? token : null; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
 
@@ -16,13 +16,13 @@ public static class TokenStore
     public static void Save(string token)
     {
         Directory.CreateDirectory(AppData.Folder);
-        System.IO.File.WriteAllText(File, token);
+        File.WriteAllText(TokenFile, token);
     }
 
     /// <summary>Forgets the token; a file that can't be removed is left for the next sign-in to replace.</summary>
     public static void Clear()
     {
-        try { System.IO.File.Delete(File); }
+        try { File.Delete(TokenFile); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
     }
 }
