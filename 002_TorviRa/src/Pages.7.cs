@@ -9,6 +9,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using TorviRa.Core;
+using TorviRa.Core.Events;
+using TorviRa.Core.Voice;
 
 namespace TorviRa;
 
@@ -237,7 +239,7 @@ public sealed partial class Pages
         // finally, so an early return never leaves it set, and a second click while busy is turned
         // away.
         if (_liveryBusy) { of.Notice("Another livery is still installing."); return; }
-        if (RunningSim.Any()) { of.Notice("Close the sim first, then try again."); return; }
+        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
         _liveryBusy = true;
         string dir = Path.Combine(Path.GetTempPath(), "EEFlightTracker-liveries");
         // Every download goes to the same temp folder under the livery's own file name, and the
@@ -253,12 +255,12 @@ public sealed partial class Pages
             status.Text = "Checking the download…";
             // The hash is computed off the UI thread, since hashing a large zip would freeze the
             // window. A mismatch throws here, before anything is written to the Community folder.
-            if (await Task.Run(() => Liveries.Sha256(zip)) != livery.Sha256)
+            if (await Task.Run(() => VoicePack.Sha256Async(zip)) != livery.Sha256)
                 throw new InvalidDataException("The download didn't match what the website listed. Try again.");
             // The download takes a while, and PMDG saves its own settings when the sim
             // closes, which would undo the ones this writes. So check once more, just
             // before writing anything.
-            if (RunningSim.Any())
+            if (PmdgFmcReadout.SimRunning())
                 throw new IOException("The sim was started during the download. Close it, then try again.");
             status.Text = "Installing…";
             await Task.Run(() => Liveries.Install(zip, sim.Community, livery));
@@ -327,7 +329,7 @@ public sealed partial class Pages
     {
         // Same check as install: settings written while the sim runs would be overwritten when it
         // closes.
-        if (RunningSim.Any())
+        if (PmdgFmcReadout.SimRunning())
         { of.Notice("Close the sim first, then try again. PMDG saves its settings when the sim closes, which would undo this."); return; }
         try { of.Notice(PmdgMessage(livery, sim)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
@@ -336,7 +338,7 @@ public sealed partial class Pages
 
     private void RemoveLivery(LiveryInfo livery, SimInstall sim)
     {
-        if (RunningSim.Any()) { of.Notice("Close the sim first, then try again."); return; }
+        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
         try
         {
             Liveries.Remove(sim.Community, livery.Package);
