@@ -42,8 +42,8 @@ public sealed class CabinDirector(CabinFlight flight, CabinState state = null)
         bool? belts = s.Seatbelts;
         string purser = People.Purser.Voice;
 
-        // The aircraft counts as on its way once it is no longer parked and still, or, with GSX,
-        // once GSX reports the departure under way.
+        // The aircraft counts as on its way once it is no longer at the departure gate (Preflight)
+        // and still, or, with GSX, once GSX reports the departure under way.
         bool push = !(phase == FlightPhase.Preflight && !s.EngineRunning && s.GroundSpeedKt <= 2)
             || UseGsx && s.GsxDeparture is >= 4 and <= 6;
         bool gsxBoarding = UseGsx && s.GsxBoarding is >= 4 and <= 5;
