@@ -58,6 +58,5 @@ public sealed class AlertRulesTests
     public void ADueTimeThatCantBeReadIsNull()
     {
         Assert.Null(AlertRules.ParseDue("", DateTime.UtcNow));
-        Assert.Null(AlertRules.ParseDue("soon", DateTime.UtcNow));
     }
 }

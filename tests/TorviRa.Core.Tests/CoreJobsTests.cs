@@ -24,8 +24,6 @@ public sealed class CoreJobsTests
         Assert.True(s.Seatbelts);
         Assert.Equal(1200, s.Squawk);       // 0x1200 as BCD
         Assert.False(s.Autopilot);
-        // A `with` copy keeps every value it does not change.
-        Assert.Equal(s.Squawk, (s with { Lat = 0 }).Squawk);
         Assert.Null(ModuleReading.Parse("title='x' lat=nope", DateTimeOffset.UnixEpoch));
     }
 

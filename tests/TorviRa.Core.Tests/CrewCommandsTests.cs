@@ -3,20 +3,36 @@ using TorviRa.Core.Atc;
 
 namespace TorviRa.Core.Tests;
 
-/// <summary>The first officer's commands reaching the add-on's work folder (job 35).</summary>
+/// <summary>
+/// The first officer's commands reaching the add-on's work folder (job 35), with the user's data
+/// folders pointed at a temporary folder as TrackingTests does.
+/// </summary>
+[Collection("Tracking")]
 public sealed class CrewCommandsTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "torvira-crew-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = Directory.CreateTempSubdirectory("torvira-crew-").FullName;
+    private readonly (string?, string?) _before =
+        (Environment.GetEnvironmentVariable("XDG_DATA_HOME"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
     private readonly string _work;
 
     public CrewCommandsTests()
     {
+        var (local, roaming) = (Path.Combine(_root, "local"), Path.Combine(_root, "roaming"));
+        Directory.CreateDirectory(local);
+        Directory.CreateDirectory(roaming);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", local);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", roaming);
         // The first of the add-on's work folders, the one the 2020 sim writes its readings in.
-        _work = Path.GetDirectoryName(SimModule.ReadingFiles(Path.Combine(_root, "local"), Path.Combine(_root, "roaming"))[0])!;
+        _work = Path.GetDirectoryName(SimModule.ReadingFiles(local, roaming)[0])!;
         Directory.CreateDirectory(_work);
     }
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _before.Item1);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _before.Item2);
+        Directory.Delete(_root, true);
+    }
 
     private string File() => System.IO.File.ReadAllText(Path.Combine(_work, "command.txt"));
 
@@ -37,7 +53,7 @@ public sealed class CrewCommandsTests : IDisposable
         // In rough air with the controls, the first officer puts the belts on; AtcService.Do queues
         // each command for the kind of aircraft loaded, and Feed's Keep delivers them.
         var actions = FirstOfficer.Tick(atc, sample, FlightPhase.Cruise, FoHelp.Frequencies, at.ToUnixTimeSeconds(), true, true, false, false);
-        var crew = new CrewCommands(Path.Combine(_root, "local"), Path.Combine(_root, "roaming"));
+        var crew = new CrewCommands();
         string kind = CrewCommands.KindOf("PMDG 737-800 Northwind");
         foreach (var command in actions.Select(a => a.Command).OfType<string>()) crew.Add(command, kind, at);
         crew.Keep(kind, at.AddSeconds(1));
@@ -55,7 +71,7 @@ public sealed class CrewCommandsTests : IDisposable
     [Fact]
     public void EachCommandKeepsItsNumberUntilItExpiresAndNothingIsWrittenBeforeTheFirst()
     {
-        var crew = new CrewCommands(Path.Combine(_root, "local"), Path.Combine(_root, "roaming"));
+        var crew = new CrewCommands();
         var at = DateTimeOffset.FromUnixTimeSeconds(1_700_000_000);
         crew.Keep("sim", at);
         Assert.False(System.IO.File.Exists(Path.Combine(_work, "command.txt")));

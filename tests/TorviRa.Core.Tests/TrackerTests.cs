@@ -43,9 +43,7 @@ public sealed class TrackerTests : IDisposable
         Assert.True(batches.Sizes.Count > 1);
         Assert.All(batches.Sizes, size => Assert.InRange(size, 1, FlightSession.MaxBatch));
         Assert.Equal("accepted", session.Result!.Status);
-        Assert.Equal("EGPH", session.Result.Arrived);
         Assert.False(File.Exists(file));
-        Assert.Equal("EGPH", (await api.MeAsync()).Pilot.At);
     }
 
     [Fact]

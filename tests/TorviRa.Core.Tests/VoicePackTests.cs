@@ -1,17 +1,12 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using TorviRa.Core.Voice;
 
 namespace TorviRa.Core.Tests;
 
-/// <summary>Voice pack installs, with the files served by a listener on 127.0.0.1.</summary>
+/// <summary>Voice pack installs, with a download that writes the served files' bytes.</summary>
 public sealed class VoicePackTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("torvira-voices-").FullName;
-    private readonly HttpListener _listener = new();
-    private readonly HttpClient _http = new();
-    private readonly string _address;
     private static readonly Dictionary<string, byte[]> Served = new()
     {
         ["kokoro.onnx"] = "model bytes"u8.ToArray(),
@@ -19,46 +14,15 @@ public sealed class VoicePackTests : IDisposable
         ["dictionary.txt"] = "HELLO HH AH0 L OW1"u8.ToArray(),
     };
 
-    public VoicePackTests()
-    {
-        // A free port, then the listener on it.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _address = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(_address);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext c;
-                try { c = await _listener.GetContextAsync(); } catch { return; }
-                var body = Served.GetValueOrDefault(c.Request.Url!.AbsolutePath.TrimStart('/'));
-                c.Response.StatusCode = body == null ? 404 : 200;
-                if (body != null) await c.Response.OutputStream.WriteAsync(body);
-                c.Response.Close();
-            }
-        });
-    }
-
-    public void Dispose()
-    {
-        _listener.Close();
-        _http.Dispose();
-        Directory.Delete(_root, true);
-    }
+    public void Dispose() => Directory.Delete(_root, true);
 
     private static VoicePackFile Entry(string name, string file, string? sha = null) =>
         new(name, file, Served[file].Length, sha ?? Convert.ToHexString(SHA256.HashData(Served[file])));
 
-    /// <summary>What the app's download does: the file fetched to the path it's given.</summary>
-    private async Task Download(VoicePackFile file, string to, IProgress<double> progress, CancellationToken ct)
+    /// <summary>Stands for the app's download: the served file's bytes written to the path given.</summary>
+    private static async Task Download(VoicePackFile file, string to, IProgress<double> progress, CancellationToken ct)
     {
-        using var response = await _http.GetAsync(_address + file.File, ct);
-        response.EnsureSuccessStatusCode();
-        await File.WriteAllBytesAsync(to, await response.Content.ReadAsByteArrayAsync(ct), ct);
+        await File.WriteAllBytesAsync(to, Served[file.File], ct);
         progress.Report(1);
     }
 

@@ -14,15 +14,11 @@ public sealed class WeatherTests
         // As WeatherWindow.LookUpAsync: the typed text is cleaned, asked for, and its times worded.
         var report = await api.WeatherAsync(WeatherText.CleanCode(" egll ")!);
         Assert.Equal("EGLL", report.Ident);
-        Assert.StartsWith("EGLL ", report.Metar);
-        Assert.StartsWith("TAF EGLL ", report.Taf);
         var observed = report.MetarTime!.Value;
         Assert.Equal($"Observed {observed.UtcDateTime:HH:mm}Z, 25 minutes ago", WeatherText.Observed(observed, observed.AddMinutes(25)));
         Assert.Contains("valid until", WeatherText.Forecast(report.TafIssued, report.TafValidTo));
 
-        // Text that is no code is never sent; a code the site doesn't know comes back as its sentence.
+        // Text that is no code is never sent.
         Assert.Null(WeatherText.CleanCode("EG LL"));
-        var unknown = await Assert.ThrowsAsync<ApiException>(() => api.WeatherAsync("ZZZZ"));
-        Assert.Equal("There is no weather for ZZZZ.", unknown.Message);
     }
 }

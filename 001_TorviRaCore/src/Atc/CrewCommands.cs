@@ -22,16 +22,9 @@ public sealed class CrewCommands
 
     /// <summary>Writing under this user's app-data folders, where the sims keep their add-ons' work folders.</summary>
     public CrewCommands()
-        : this(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData))
     {
-    }
-
-    /// <summary>With the two app-data folders the add-on's work folders sit under.</summary>
-    public CrewCommands(string localAppData, string roamingAppData)
-    {
-        _localAppData = localAppData;
-        _roamingAppData = roamingAppData;
+        _localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        _roamingAppData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
     }
 
     /// <summary>
