@@ -191,9 +191,9 @@ public sealed class ModuleFollower
             stream.Seek(_position, SeekOrigin.Begin);
             using var reader = new StreamReader(stream);
             _pending += reader.ReadToEnd();
-            // The position moves to the length even if the writer appended after ReadToEnd; those
-            // bytes are then read on the next poll.
-            _position = stream.Length;
+            // The position moves to where the reading stopped, so bytes the writer appended after
+            // ReadToEnd are read on the next poll.
+            _position = stream.Position;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {

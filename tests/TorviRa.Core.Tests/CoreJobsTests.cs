@@ -101,10 +101,12 @@ public sealed class CoreJobsTests
         atc.Pilot(readback, 110);
         Assert.Null(atc.State.Pending);
 
-        // The push approval carries no value, and asks for its readback all the same.
+        // The push approval carries no value, and asks for its readback all the same: its words alone do.
         var push = atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, request push and start", atc.Digits), 130);
         Assert.True(Assert.Single(push, c => c.Expect != null).Expect!.NeedsReadback);
         Assert.Equal(AtcStep.PushApproved, atc.State.Step);
+        atc.Pilot(Understand.Parse($"Push and start approved, {atc.Callsign}", atc.Digits), 140);
+        Assert.Null(atc.State.Pending);
     }
 
     [Fact]

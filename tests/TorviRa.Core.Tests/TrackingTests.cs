@@ -122,6 +122,34 @@ public sealed class TrackingTests(ITestOutputHelper output)
     }
 
     [Fact]
+    public void LinesAppendedWhileTheFollowerReadsAreAllRead()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("torvira-follow-").FullName, "readings.txt");
+        File.WriteAllText(file, "");
+        var follower = new ModuleFollower([file]);
+        follower.Poll(DateTimeOffset.UtcNow);
+
+        // The add-on keeps writing, a line at a time, while the follower polls.
+        const int lines = 10_000;
+        var writer = Task.Run(() =>
+        {
+            using var stream = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+            using var text = new StreamWriter(stream) { AutoFlush = true };
+            for (int i = 0; i < lines; i++)
+            {
+                text.Write(Reading(100, 0, 0, 0, true));
+                Thread.SpinWait(2000);
+            }
+        });
+        int read = 0;
+        while (!writer.IsCompleted) read += follower.Poll(DateTimeOffset.UtcNow).Count;
+        read += follower.Poll(DateTimeOffset.UtcNow).Count;
+
+        Assert.Equal(lines, read);
+        Directory.Delete(Path.GetDirectoryName(file)!, true);
+    }
+
+    [Fact]
     public async Task TheDemoFlightFliesGateToGateAndFinishes()
     {
         var session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",

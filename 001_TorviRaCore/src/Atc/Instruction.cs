@@ -48,8 +48,8 @@ public static class Readback
         if (wrong != null && attempt <= 1)
             return new ReadbackResult(Outcome.Correct, wrong);
         // From the second attempt on, everything is accepted, wrong or thin; a word-only
-        // instruction is accepted without values.
-        if (!said.NeedsReadback || attempt > 1) return new ReadbackResult(Outcome.Accepted);
+        // instruction, one asking for a read-back of no values, is accepted without values.
+        if (!(said with { SayReadback = false }).NeedsReadback || attempt > 1) return new ReadbackResult(Outcome.Accepted);
         // A read-back is thin when it carries no value and no flag at all; stray digits the pilot
         // said also keep it from counting as thin.
         bool thin = heard.Runway == null && heard.Altitude == null && heard.Heading == null
