@@ -882,6 +882,8 @@ public partial class MainWindow : Window, IAppHost
         // above turned it away.
         if (!_pa.Recording) return;
         var speech = _pa.Stop();
+        // The cabin hears it whether or not it is recognised; a failed playback is swallowed as the chime's is.
+        _ = _speaker.PlayPaAsync(speech).ContinueWith(_ => { }, TaskScheduler.Default);
         UpdateCabin();
         var phase = _session?.Phase ?? FlightPhase.Preflight;
         try
@@ -1677,14 +1679,16 @@ public partial class MainWindow : Window, IAppHost
         {
             content = page switch
             {
-                // An account that hasn't joined the airline yet has no pilot, and joins first.
+                // An account that hasn't joined the airline yet has no pilot, and joins first, here
+                // and for its own logbook and ratings.
                 "home" => _me?.Pilot == null ? await _pages.JoinAsync() : await _pages.HomeAsync(),
                 "dispatch" => await _pages.DispatchAsync(),
                 "schedule" => await _pages.ScheduleAsync(),
                 "free" => await _pages.FreeFlightAsync(),
                 // Another pilot's page, from the pilot list, or the pilot's own logbook.
-                "logbook" => pilotId is { } id ? await _pages.PilotAsync(id) : await _pages.LogbookAsync(_me!.Pilot.Id),
-                "ratings" => await _pages.RatingsAsync(_me!.Pilot.Id),
+                "logbook" => pilotId is { } id ? await _pages.PilotAsync(id)
+                    : _me?.Pilot == null ? await _pages.JoinAsync() : await _pages.LogbookAsync(_me.Pilot.Id),
+                "ratings" => _me?.Pilot == null ? await _pages.JoinAsync() : await _pages.RatingsAsync(_me.Pilot.Id),
                 "checklists" => await _pages.ChecklistsAsync(),
                 "copilots" => pilotId is { } coPilot ? await _pages.CoPilotProfileAsync(coPilot) : await _pages.CoPilotsAsync(),
                 "alerts" => await _pages.NotificationsAsync(),

@@ -350,6 +350,9 @@ public sealed partial class Pages
             // form and its draft.
             _freeEditing = false;
             _freeDraft = null;
+            // The planner files the plan where the saved flight is, so it opens on the flight as the site holds it.
+            if ((await of.Api.FreeAsync()).Flight is { } saved)
+                of.OpenFreePlanner(saved.Id, FreeSimbriefUrl(saved, info.Fleet.FirstOrDefault(a => a.Id == saved.AircraftId)));
         }, "Free flight saved. Plan it in SimBrief; we'll pick it up from there.", "free"), "Pill");
 
         var cancelEdit = Ui.Button(info.Flight == null ? "Start again" : "Keep it as it was", () =>

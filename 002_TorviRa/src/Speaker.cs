@@ -2,6 +2,7 @@ using System.Text.Json;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using TorviRa.Core;
+using TorviRa.Core.Speech;
 using TorviRa.Core.Voice;
 
 namespace TorviRa;
@@ -120,6 +121,10 @@ public sealed class Speaker : IDisposable
         try { await ChimeAsync(false, VoiceRole.Captain); }
         catch (Exception ex) when (ex is InvalidOperationException) { }
     }
+
+    /// <summary>The captain's own PA as the microphone recorded it, through the cabin speakers in the PA's queue.</summary>
+    public Task PlayPaAsync(float[] recording) => Enqueue(VoiceRole.Captain, Task.Run(() =>
+        Audio.Apply(Recognizer.Resample(recording, Recognizer.SampleRate, Kokoro.SampleRate), VoiceEffect.Cabin, Kokoro.SampleRate)));
 
     /// <summary>The blocked-transmission squeal, at once over whoever is talking on the radio.</summary>
     public async Task PlayBlockedAsync()
