@@ -1,33 +1,40 @@
 // Stand-in for the tracker website, which cannot be reached from here: an in-memory ASP.NET
 // minimal API holding one pilot, one booking and a few airports. It answers what the app's
 // TrackerApi asks to sign in (device code start, poll, sign-out, and the page where the pilot
-// approves or refuses the code), /api/me, a flight's start, record, finish and abandon, airports,
-// weather and the overlay permission, working its answers out from what it holds and is sent.
-// It listens on 127.0.0.1 only: `dotnet run --project stubs/TrackerSite [port]` (5080 by default).
+// approves or refuses the code), /api/me, a flight's start, record, finish and abandon, its
+// happenings, alternate and diversion, the pilot's record, the live flights, notifications,
+// airports, weather and the overlay permission, working its answers out from what it holds and is
+// sent. It listens on 127.0.0.1 only: `dotnet run --project stubs/TrackerSite [port] [--no-overlay]`
+// (5080 by default; --no-overlay bars the pilot's stream overlay).
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using TorviRa.Core;
 using TorviRa.Core.Atc;
+using TorviRa.Core.Events;
 
 namespace TorviRa.Stubs;
 
 /// <summary>The tracker site's stand-in.</summary>
 public static class TrackerSite
 {
-    /// <summary>Serves on 127.0.0.1 at the port given, else at 5080, the app's default site.</summary>
+    /// <summary>
+    /// Serves on 127.0.0.1 at the port given, else at 5080, the app's default site; "--no-overlay"
+    /// has the pilot barred from the stream overlay.
+    /// </summary>
     public static void Main(string[] args)
-        => Build(args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 5080).Run();
+        => Build(args.FirstOrDefault(a => !a.StartsWith('-')) is { } port ? int.Parse(port, CultureInfo.InvariantCulture) : 5080,
+            overlayBarred: args.Contains("--no-overlay")).Run();
 
     /// <summary>The site on 127.0.0.1 at the port (0 for any free one), ready to start.</summary>
-    public static WebApplication Build(int port)
+    public static WebApplication Build(int port, bool overlayBarred = false)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port.ToString(CultureInfo.InvariantCulture)}");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = TrackerApi.Json.PropertyNamingPolicy);
         var app = builder.Build();
-        var site = new Site();
+        var site = new Site(overlayBarred);
 
         // Sign-in, before any token exists.
         app.MapPost("/api/auth/device", (DeviceBody body, HttpContext http) => site.StartSignIn(body.DeviceName, Base(http)));
@@ -53,6 +60,14 @@ public static class TrackerSite
         api.MapPost("/flights/{id:int}/record", (int id, RecordBody body) => site.Record(id, body.Points, body.Events));
         api.MapPost("/flights/{id:int}/finish", (int id, FinishBody body) => site.Finish(id, body.ActiveSeconds));
         api.MapPost("/flights/{id:int}/abandon", (int id) => site.Abandon(id));
+        api.MapPost("/flights/{id:int}/happening", (int id, MomentBody body) => site.Happen(id, body.Moment));
+        api.MapPost("/flights/{id:int}/alternate", (int id, IdentBody body) => site.Alternate(id, body.Ident));
+        api.MapPost("/flights/{id:int}/divert", (int id, DivertBody body) => site.Divert(id, body.Ident, body.Reason));
+        api.MapDelete("/flights/{id:int}/divert", (int id) => site.CancelDiversion(id));
+        api.MapGet("/airline/pilots/{id:int}", (int id) => site.Pilot(id));
+        api.MapGet("/airline/live", () => site.Live());
+        api.MapGet("/notifications", () => site.Notifications());
+        api.MapPost("/notifications/read", () => site.ReadNotifications());
         api.MapGet("/airports/near", (double lat, double lon, int? min_runway_ft, string? name) =>
             site.Near(lat, lon, min_runway_ft ?? 0, name));
         api.MapGet("/airports/{ident}", (string ident) => site.Airport(ident));
@@ -66,6 +81,9 @@ public static class TrackerSite
     private sealed record StartBody(int BookingId, string? Sim, string? Title);
     private sealed record RecordBody(List<PointRecord> Points, List<EventRecord> Events);
     private sealed record FinishBody(int ActiveSeconds, int? FuelUsedLb, string? AtcModel);
+    private sealed record MomentBody(string Moment);
+    private sealed record IdentBody(string Ident);
+    private sealed record DivertBody(string Ident, string Reason);
 
     private static string Base(HttpContext http) => $"{http.Request.Scheme}://{http.Request.Host}/";
 
@@ -86,8 +104,8 @@ public static class TrackerSite
     }
 }
 
-/// <summary>What the stand-in holds: one pilot, their booking, flights, devices and airports.</summary>
-internal sealed class Site
+/// <summary>What the stand-in holds: one pilot, their booking, flights, notifications, devices and airports.</summary>
+internal sealed class Site(bool overlayBarred)
 {
     private sealed class Device
     {
@@ -101,15 +119,47 @@ internal sealed class Site
         public required int Id, BookingId;
         public string Status = "flying";
         public readonly SortedDictionary<int, PointRecord> Points = [];
-        public readonly SortedDictionary<int, EventRecord> Events = [];
+        // In the order they came: a carried-on session numbers its events from 0 again, so the
+        // seq alone doesn't tell one event from another.
+        public readonly List<EventRecord> Events = [];
+        // What happened at each moment the app asked about.
+        public readonly Dictionary<string, Happening> Happenings = [];
         public FinishResult? Result;
+        public LogbookRow? Log;
     }
 
     private sealed record Booking(int Id, string Flight, string From, string To, string Aircraft, string Type, string TypeName)
     {
         public string Status = "booked";
         public int? FlightId;
+        public string Alternate = "";
+        // Where a diversion sends the flight instead of To, and the reason given; null while none.
+        public string? DivertedTo;
+        public string DivertReason = "";
+
+        /// <summary>Where the flight is going now, which the finish is checked against.</summary>
+        public string Destination => DivertedTo ?? To;
     }
+
+    // The airline's ranks, lowest first, with the hours each needs and the types it unlocks.
+    private static readonly (string Name, int MinHours, TypeRow[] Types)[] Ranks =
+    [
+        ("Second Officer", 0, [new("A320", "Airbus A320")]),
+        ("First Officer", 10, [new("B738", "Boeing 737-800")]),
+        ("Captain", 50, [new("A333", "Airbus A330-300")]),
+    ];
+
+    // The reasons a pilot may give for a diversion; the key is what the app sends back.
+    private static readonly List<DivertReasonChoice> Reasons =
+    [
+        new("weather", "Weather at the destination"),
+        new("medical", "A medical emergency on board"),
+        new("technical", "A technical problem"),
+        new("fuel", "Fuel running low"),
+    ];
+
+    // The areas a flight's happenings come from, in a fixed order so a flight always gets the same one.
+    private static readonly string[] Areas = [.. HappeningScript.Moments.Keys.Order(StringComparer.Ordinal)];
 
     // Wind, visibility, temperatures and pressure the weather is made from.
     private sealed record Wx(int WindFrom, int WindKt, int Temp, int Dew, int Qnh);
@@ -120,6 +170,11 @@ internal sealed class Site
     private readonly Dictionary<int, Flight> _flights = [];
     private PilotInfo _pilot = new(1, "TVR001", "Alex Pilot", "First Officer", "EGLL", 12.5);
     private Booking? _booking = new(1, "TVR101", "EGLL", "EGPH", "G-TVRA", "A320", "Airbus A320");
+    // What the site keeps of the pilot beyond PilotInfo: the home hub, and whether staff have
+    // barred them from showing the tracker as a stream overlay.
+    private readonly string _hub = "EGLL";
+    private readonly bool _overlayBarred = overlayBarred;
+    private readonly List<NotificationRow> _notes = [];
     private readonly Dictionary<string, (AirportInfo Info, Wx Wx)> _airports = new[]
     {
         (new AirportInfo("EGLL", "London Heathrow", "GB", 51.4706, -0.461941, 83,
@@ -206,18 +261,71 @@ internal sealed class Site
 
     public IResult Me(string server)
     {
-        lock (_gate) return Results.Json(new MeInfo(_pilot, _booking is { } b ? Info(b) : null, server, 0));
+        lock (_gate)
+            return Results.Json(new MeInfo(_pilot, _booking is { } b ? Info(b) : null, server, _notes.Count(n => !n.Read)));
     }
 
     // The booking as the app reads it, its distance and times worked out from the airports.
     private BookingInfo Info(Booking b)
     {
-        var (from, to) = (_airports[b.From].Info, _airports[b.To].Info);
+        var (from, to) = (_airports[b.From].Info, _airports[b.Destination].Info);
         var nm = (int)Math.Round(Geo.Distance(from.Latitude, from.Longitude, to.Latitude, to.Longitude));
         var next = b.FlightId is { } id && _flights[id].Points.Count > 0 ? _flights[id].Points.Keys.Max() + 1 : 0;
+        // SimBrief's planner filled in from the booking, as the app fills it in for a free flight.
+        var simbrief = "https://dispatch.simbrief.com/options/custom?orig=" + Uri.EscapeDataString(b.From)
+            + "&dest=" + Uri.EscapeDataString(b.Destination) + "&type=" + Uri.EscapeDataString(b.Type);
         return new BookingInfo(b.Id, b.Flight, from.Ident, from.Name, to.Ident, to.Name, b.Aircraft, b.Type, b.TypeName,
-            nm, 20 + nm * 60 / 420, b.Status, b.FlightId, next, "",
-            ToLat: to.Latitude, ToLon: to.Longitude, ToElevationFt: to.ElevationFt);
+            nm, 20 + nm * 60 / 420, b.Status, b.FlightId, next, simbrief,
+            ToLat: to.Latitude, ToLon: to.Longitude, ToElevationFt: to.ElevationFt, Alternate: b.Alternate,
+            DivertedFrom: b.DivertedTo == null ? "" : b.To, DivertReason: b.DivertReason, DivertReasons: Reasons);
+    }
+
+    /// <summary>The pilot's record: rank, hub, where they are, hours and a logbook row for each finished flight.</summary>
+    public IResult Pilot(int id)
+    {
+        lock (_gate)
+        {
+            if (id != _pilot.Id) return TrackerSite.Fail(HttpStatusCode.NotFound, "not_found", "The website doesn't know that pilot.");
+            var rank = Array.FindIndex(Ranks, r => r.Name == _pilot.Rank);
+            // No next rank at the top, which the app reads as a null.
+            var next = rank + 1 < Ranks.Length ? new NextRank(Ranks[rank + 1].Name, Ranks[rank + 1].MinHours) : null;
+            var unlocked = Ranks.Take(rank + 1).SelectMany(r => r.Types).ToList();
+            var logbook = _flights.Values.Where(f => f.Log != null).OrderByDescending(f => f.Id).Select(f => f.Log!).ToList();
+            return Results.Json(new PilotRecord(_pilot.Id, _pilot.Callsign, _pilot.Name, true, _pilot.Rank, _hub, _pilot.At,
+                _pilot.Hours, next!, unlocked, logbook));
+        }
+    }
+
+    /// <summary>The flights being tracked, each where its last point put it.</summary>
+    public IResult Live()
+    {
+        lock (_gate)
+        {
+            var live = new List<LiveFlight>();
+            if (_booking is { FlightId: { } id } b && _flights[id].Status == "flying")
+            {
+                var last = _flights[id].Points.Values.LastOrDefault();
+                live.Add(new LiveFlight(id, b.Flight, _pilot.Name, b.From, b.Destination, b.Aircraft, last?.Alt ?? 0, last?.Gs ?? 0,
+                    last?.Phase ?? FlightPhase.Preflight.ToString().ToLowerInvariant()));
+            }
+            return Results.Json(new LiveMap(live));
+        }
+    }
+
+    /// <summary>The pilot's notifications, newest first.</summary>
+    public IResult Notifications()
+    {
+        lock (_gate) return Results.Json(new NotificationList([.. _notes.OrderByDescending(n => n.Id)]));
+    }
+
+    /// <summary>Marks every notification read.</summary>
+    public IResult ReadNotifications()
+    {
+        lock (_gate)
+        {
+            for (var i = 0; i < _notes.Count; i++) _notes[i] = _notes[i] with { Read = true };
+            return Results.NoContent();
+        }
     }
 
     public IResult Start(int bookingId, string? sim, string? title)
@@ -260,7 +368,10 @@ internal sealed class Site
             if (Open(id, out var flight) is { } refused) return refused;
             // Kept by seq, so a batch sent twice changes nothing.
             foreach (var p in points) flight.Points[p.Seq] = p;
-            foreach (var e in events) flight.Events[e.Seq] = e;
+            // An event sent again is the same record and is kept once; another with a seq already
+            // held comes from a carried-on session and is an event of its own.
+            foreach (var e in events)
+                if (!flight.Events.Contains(e)) flight.Events.Add(e);
             return Results.NoContent();
         }
     }
@@ -277,19 +388,27 @@ internal sealed class Site
             var arrived = last == null ? "" : _airports.Values
                 .Where(a => Geo.Distance(last.Lat, last.Lon, a.Info.Latitude, a.Info.Longitude) < 5)
                 .Select(a => a.Info.Ident).FirstOrDefault() ?? "";
-            int? landing = flight.Events.Values.LastOrDefault(e => e.Kind == "landing") is { } l
+            int? landing = flight.Events.LastOrDefault(e => e.Kind == "landing") is { } l
                 ? int.Parse(l.Value, CultureInfo.InvariantCulture) : null;
 
             var problems = new List<string>();
             if (landing == null) problems.Add("No landing was recorded.");
-            if (flight.Events.Values.Any(e => e.Kind == "crash")) problems.Add("The aircraft crashed.");
-            if (flight.Events.Values.Any(e => e.Kind == "slew")) problems.Add("Slew was used.");
-            if (arrived != booking.To) problems.Add(arrived == "" ? "The flight didn't end at an airport." : $"The flight ended at {arrived}, not {booking.To}.");
+            if (flight.Events.Any(e => e.Kind == "crash")) problems.Add("The aircraft crashed.");
+            if (flight.Events.Any(e => e.Kind == "slew")) problems.Add("Slew was used.");
+            var to = booking.Destination;
+            if (arrived != to) problems.Add(arrived == "" ? "The flight didn't end at an airport." : $"The flight ended at {arrived}, not {to}.");
 
             _pilot = _pilot with { Hours = Math.Round(_pilot.Hours + activeSeconds / 3600.0, 1), At = arrived == "" ? _pilot.At : arrived };
             flight.Status = "finished";
             flight.Result = new FinishResult(problems.Count == 0 ? "accepted" : "pending", problems, _pilot.Rank,
                 Arrived: arrived, Minutes: activeSeconds / 60, LandingFpm: landing);
+            var now = DateTimeOffset.UtcNow;
+            flight.Log = new LogbookRow(now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), booking.Flight, booking.From, to,
+                booking.DivertedTo != null, booking.Type, activeSeconds / 60, landing, flight.Id,
+                DivertReason: booking.DivertedTo == null ? null : booking.DivertReason);
+            _notes.Add(new NotificationRow(_notes.Count + 1,
+                problems.Count == 0 ? $"{booking.Flight} was accepted" : $"{booking.Flight} is waiting for staff",
+                $"{booking.From} to {to}: " + (problems.Count == 0 ? "nothing to check." : string.Join(" ", problems)), now, false));
             _booking = null; // flown: the pilot books the next one
             return Results.Json(flight.Result);
         }
@@ -309,6 +428,74 @@ internal sealed class Site
             return Results.NoContent();
         }
     }
+
+    /// <summary>What happens on board at a moment of the flight; no content when nothing does.</summary>
+    public IResult Happen(int id, string moment)
+    {
+        lock (_gate)
+        {
+            if (Open(id, out var flight) is { } refused) return refused;
+            if (flight.Happenings.TryGetValue(moment, out var told)) return Results.Json(new HappeningReply(told with { New = false }));
+            // A flight plays the one area its id picks, at the moments of that area's stages; where
+            // two stages share a moment the later one plays, as on the app's own demo flight.
+            var area = Areas[flight.Id % Areas.Length];
+            var (hint, occurrence, matters) = HappeningScript.Moments[area];
+            var stage = moment == matters ? "matters" : moment == occurrence ? "occurrence" : moment == hint ? "hint" : null;
+            if (stage == null) return Results.NoContent();
+            var happening = flight.Happenings[moment] = new Happening(area, stage);
+            return Results.Json(new HappeningReply(happening));
+        }
+    }
+
+    /// <summary>Files the flight's alternate; an empty ident takes it off.</summary>
+    public IResult Alternate(int id, string ident)
+    {
+        lock (_gate)
+        {
+            if (Open(id, out _) is { } refused) return refused;
+            ident = ident.Trim().ToUpperInvariant();
+            if (ident != "" && !_airports.ContainsKey(ident)) return Unknown(ident);
+            _booking!.Alternate = ident;
+            return Results.NoContent();
+        }
+    }
+
+    /// <summary>Sends the flight to another airport for one of the reasons offered.</summary>
+    public IResult Divert(int id, string ident, string reason)
+    {
+        lock (_gate)
+        {
+            if (Open(id, out _) is { } refused) return refused;
+            var booking = _booking!;
+            ident = ident.Trim().ToUpperInvariant();
+            if (!_airports.ContainsKey(ident)) return Unknown(ident);
+            if (ident == booking.To)
+                return TrackerSite.Fail(HttpStatusCode.UnprocessableEntity, "invalid", $"{ident} is your booked destination.");
+            if (Reasons.FirstOrDefault(r => r.Key == reason) is not { } chosen)
+                return TrackerSite.Fail(HttpStatusCode.UnprocessableEntity, "invalid", "Choose a reason for the diversion.");
+            booking.DivertedTo = ident;
+            booking.DivertReason = chosen.Label;
+            return Results.NoContent();
+        }
+    }
+
+    /// <summary>Takes a diversion back: the flight goes to its booked destination again.</summary>
+    public IResult CancelDiversion(int id)
+    {
+        lock (_gate)
+        {
+            if (Open(id, out _) is { } refused) return refused;
+            var booking = _booking!;
+            if (booking.DivertedTo == null)
+                return TrackerSite.Fail(HttpStatusCode.Conflict, "not_diverted", "The flight isn't diverting.");
+            booking.DivertedTo = null;
+            booking.DivertReason = "";
+            return Results.NoContent();
+        }
+    }
+
+    private static IResult Unknown(string ident)
+        => TrackerSite.Fail(HttpStatusCode.UnprocessableEntity, "invalid", $"The website doesn't know the airport {ident}.");
 
     public IResult Airport(string ident)
         => _airports.TryGetValue(ident.ToUpperInvariant(), out var a) ? Results.Json(a.Info)
@@ -341,5 +528,7 @@ internal sealed class Site
         return Results.Json(new WeatherReport(info.Ident, info.Name, metar, observed, taf, issued, until, false));
     }
 
-    public IResult Overlay() => Results.Json(new OverlayPermission(true, ""));
+    public IResult Overlay() => Results.Json(_overlayBarred
+        ? new OverlayPermission(false, "Staff have turned off the stream overlay for your account.")
+        : new OverlayPermission(true, ""));
 }
