@@ -220,7 +220,7 @@ public sealed class DemoSim
         _ias += Math.Clamp(wanted - _ias, -2 * dt, 2 * dt);
         // True airspeed grows about 2% a thousand feet; no wind.
         _gs = _ias * (1 + 0.02 * _alt / 1000);
-        _heading = ctrl?.State.VectorHeading is > 0 and var vector ? vector : toward;
+        _heading = ctrl?.State is { ApproachCleared: false, VectorHeading: > 0 and var vector } ? vector : toward;
 
         Status = distance < ApproachNm ? "On approach to " + _to.Ident
             : _vs > 300 ? $"Climbing to {Whole(ceiling)} ft"

@@ -16,8 +16,9 @@ public sealed class TrackingCollection;
 [Collection("Tracking")]
 public sealed class TrackingTests(ITestOutputHelper output)
 {
-    static readonly AirportInfo Heathrow = new("EGLL", "London Heathrow", "GB", 51.4706, -0.461941, 83, []);
-    static readonly AirportInfo Edinburgh = new("EGPH", "Edinburgh", "GB", 55.9500, -3.372500, 136, []);
+    static readonly AirportInfo Heathrow = new("EGLL", "London Heathrow", "GB", 51.4706, -0.461941, 83,
+        [new("09L/27R", 12799, false), new("09R/27L", 12008, false)]);
+    static readonly AirportInfo Edinburgh = new("EGPH", "Edinburgh", "GB", 55.9500, -3.372500, 136, [new("06/24", 8386, false)]);
 
     /// <summary>One line as the add-on writes it.</summary>
     static string Reading(double alt, double gs, double ias, double vs, bool ground,
@@ -121,14 +122,20 @@ public sealed class TrackingTests(ITestOutputHelper output)
         }
     }
 
-    [Fact]
-    public async Task TheDemoFlightFliesGateToGateAndFinishes()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task TheDemoFlightFliesGateToGateAndFinishes(bool atc)
     {
         var session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",
             "Demo", "Boeing 737-800 (demo)", "B738", null);
         // The app sets the destination from the demo booking.
         session.SetDestination(Edinburgh.Latitude, Edinburgh.Longitude, Edinburgh.ElevationFt);
-        var demo = new DemoSim(Heathrow, Edinburgh, 35000, () => null);
+        // With ATC, as the app joins them: the controller and the first officer on the radios hear
+        // each sample, and the pilot asks for each clearance the aircraft waits for.
+        var ctrl = atc ? new AtcController(new AtcSetup("EEA1004", Heathrow, Edinburgh, "EGLL 010850Z 25012KT 9999 FEW030 14/08 Q1016",
+            "EGPH 010850Z 24016KT 9999 SCT025 11/06 Q1012", "UMLAT1F UMLAT UL612 POL UN601 TLA TLA6C", 35000)) : null;
+        var demo = new DemoSim(Heathrow, Edinburgh, 35000, () => ctrl);
 
         var at = new DateTimeOffset(2025, 6, 1, 9, 0, 0, TimeSpan.Zero);
         var first = demo.Next(at);
@@ -143,6 +150,22 @@ public sealed class TrackingTests(ITestOutputHelper output)
             last = demo.Next(last.At.AddSeconds(1));
             highest = Math.Max(highest, last.AltFt);
             session.Feed(last);
+            if (ctrl != null)
+            {
+                var now = last.At.ToUnixTimeSeconds();
+                ctrl.Tick(last, session.Phase, now);
+                foreach (var fo in FirstOfficer.Tick(ctrl, last, session.Phase, FoHelp.Radios, now, false, false, false, false))
+                    if (fo.Call != null) ctrl.Pilot(fo.Call, now);
+                Intent? ask = ctrl.State.Pending != null ? null : ctrl.State.Step switch
+                {
+                    AtcStep.NeedClearance => Intent.RequestClearance,
+                    AtcStep.Cleared => Intent.RequestPushStart,
+                    AtcStep.PushApproved when demo.Status!.StartsWith("Pushed back", StringComparison.Ordinal) => Intent.RequestTaxi,
+                    AtcStep.TaxiCleared when demo.Status!.StartsWith("Holding short", StringComparison.Ordinal) => Intent.ReadyForDeparture,
+                    _ => null,
+                };
+                if (ask is { } intent) ctrl.Pilot(new Heard(intent), now);
+            }
             if (phases.LastOrDefault() != session.Phase) phases.Add(session.Phase);
         }
 
@@ -154,6 +177,7 @@ public sealed class TrackingTests(ITestOutputHelper output)
         Assert.True(last.GroundSpeedKt == 0 && !last.EngineRunning && last.ParkingBrake && last.OnGround);
         Assert.True(Geo.Distance(last.Lat, last.Lon, Edinburgh.Latitude, Edinburgh.Longitude) < 0.05);
         Assert.Equal(150, session.LandingFpm);
+        if (ctrl != null) Assert.Equal(AtcStep.Done, ctrl.State.Step);
         // The procedures the demo aircraft flies are all clean.
         Assert.DoesNotContain(session.State.PendingEvents, e => e.Kind == "proc_miss");
         Assert.Equal(SendOutcome.Finished, await session.SendAsync());
