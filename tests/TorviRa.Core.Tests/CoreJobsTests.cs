@@ -80,7 +80,8 @@ public sealed class CoreJobsTests
     private static AtcController Controller()
     {
         var from = new AirportInfo("EGLL", "London Heathrow Airport", "GB", 51.4706, -0.4619, 83,
-            [new AirportRunway("27L", 12000, false), new AirportRunway("09R", 12000, false)]);
+            [new AirportRunway("27L", 12000, false), new AirportRunway("09R", 12000, false)],
+            new() { ["ground"] = "121.900", ["tower"] = "118.500" });
         var to = new AirportInfo("EGPH", "Edinburgh Airport", "GB", 55.95, -3.3725, 135,
             [new AirportRunway("24", 8400, false), new AirportRunway("06", 8400, false)]);
         return new AtcController(new AtcSetup("EEA1004", from, to, "EGLL 141220Z 27010KT 9999 FEW030 10/05 Q1013",
@@ -107,6 +108,19 @@ public sealed class CoreJobsTests
         var push = atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, request push and start", atc.Digits), 130);
         Assert.True(Assert.Single(push, c => c.Expect != null).Expect!.NeedsReadback);
         Assert.Equal(AtcStep.PushApproved, atc.State.Step);
+
+        // Ready at the holding point on ground's frequency: ground hands the flight to the tower,
+        // and the station and frequency move only once that is read back on ground's.
+        atc.Pilot(atc.ReadbackHeard()!, 140);
+        atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, request taxi", atc.Digits), 150);
+        atc.Pilot(atc.ReadbackHeard()!, 160);
+        atc.Tick(new SimSample { At = DateTimeOffset.FromUnixTimeSeconds(400), Lat = 51.4706, Lon = -0.4619, OnGround = true, Com1Khz = 121900 },
+            FlightPhase.TaxiOut, 400);
+        var contact = Assert.Single(atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, ready for departure", atc.Digits), 410));
+        Assert.Equal((Station.Ground, Station.Ground, "121.900"), (contact.Station, atc.State.Station, atc.State.Frequency));
+        atc.Pilot(atc.ReadbackHeard()!, 420);
+        Assert.Null(atc.State.Pending);
+        Assert.Equal((Station.Tower, "118.500"), (atc.State.Station, atc.State.Frequency));
     }
 
     [Fact]

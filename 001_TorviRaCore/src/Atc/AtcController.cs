@@ -335,7 +335,7 @@ public sealed class AtcController
             State.WaitingSince = null;
             Takeoff(said);
         }
-        // On the ground, arriving at the holding point moves the flight from ground to tower.
+        // On the ground, arriving at the holding point, ground hands the flight to tower.
         if (State.Step == AtcStep.TaxiCleared && State.Station == Station.Ground && State.Pending == null
             && s is { OnGround: true, GroundSpeedKt: < 15 } && SimFrom is { } at
             && Taxi.MetresToHold(at, s.Lat, s.Lon, State.Runway) is { } remaining && remaining < 150)
@@ -459,7 +459,7 @@ public sealed class AtcController
                 Handover(Station.Approach);
                 break;
             case "tower":
-                Handover(Station.ArrivalTower);
+                Handover(State.Step < AtcStep.Airborne ? Station.Tower : Station.ArrivalTower);
                 break;
             case "ground":
                 Handover(Station.ArrivalGround);
@@ -840,9 +840,7 @@ public sealed class AtcController
     private void HandToTower(List<AtcCall> calls)
     {
         var tower = FrequencyFor(Station.Tower);
-        State.Station = Station.Tower;
-        State.Frequency = tower;
-        Expect(calls, new($"{Callsign}, {Contact(Station.Tower, tower)}.", Frequency: tower, SayReadback: true), "");
+        Expect(calls, new($"{Callsign}, {Contact(Station.Tower, tower)}.", Frequency: tower, SayReadback: true), "tower");
     }
 
     /// <summary>Whether the pilot has already changed over to the tower by themselves.</summary>
