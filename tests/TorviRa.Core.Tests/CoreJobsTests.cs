@@ -124,6 +124,21 @@ public sealed class CoreJobsTests
     }
 
     [Fact]
+    public void ArrivalTowerHandsToGroundOnceOnTheGround()
+    {
+        var atc = Controller();
+        (atc.State.Step, atc.State.Station, atc.State.CheckedIn, atc.State.LandingCleared) = (AtcStep.Airborne, Station.ArrivalTower, true, true);
+        // Short final: the recorder is in Landing already, with the wheels still up.
+        var final = new SimSample { At = DateTimeOffset.FromUnixTimeSeconds(1000), Lat = 55.93, Lon = -3.30, AltFt = 900, IasKt = 140, GroundSpeedKt = 140 };
+        Assert.DoesNotContain(atc.Tick(final, FlightPhase.Landing, 1000), c => c.Expect != null);
+        Assert.Equal(Station.ArrivalTower, atc.State.Station);
+
+        var down = final with { At = DateTimeOffset.FromUnixTimeSeconds(1060), Lat = 55.95, Lon = -3.3725, AltFt = 135, OnGround = true };
+        var vacate = Assert.Single(atc.Tick(down, FlightPhase.Landing, 1060), c => c.Expect != null);
+        Assert.Contains("vacate when able", vacate.Text);
+    }
+
+    [Fact]
     public void FirstOfficerReadsBackAndWarnsWhenTheAutopilotDrops()
     {
         var atc = Controller();

@@ -616,7 +616,7 @@ public sealed class AtcController
             }
             case Station.ArrivalTower:
             {
-                if (phase is FlightPhase.Landing or FlightPhase.TaxiIn)
+                if (s.OnGround && phase is FlightPhase.Landing or FlightPhase.TaxiIn)
                 {
                     var ground = FrequencyFor(Station.ArrivalGround);
                     Expect(calls, new($"{Callsign}, vacate when able, {Contact(Station.ArrivalGround, ground)}.", Frequency: ground, SayReadback: true), "ground");
