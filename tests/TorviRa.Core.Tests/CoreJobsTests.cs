@@ -78,7 +78,8 @@ public sealed class CoreJobsTests
     private static AtcController Controller()
     {
         var from = new AirportInfo("EGLL", "London Heathrow Airport", "GB", 51.4706, -0.4619, 83,
-            [new AirportRunway("27L", 12000, false), new AirportRunway("09R", 12000, false)]);
+            [new AirportRunway("27L", 12000, false), new AirportRunway("09R", 12000, false)],
+            new() { ["ground"] = "121.900", ["tower"] = "118.500" });
         var to = new AirportInfo("EGPH", "Edinburgh Airport", "GB", 55.95, -3.3725, 135,
             [new AirportRunway("24", 8400, false), new AirportRunway("06", 8400, false)]);
         return new AtcController(new AtcSetup("EEA1004", from, to, "EGLL 141220Z 27010KT 9999 FEW030 10/05 Q1013",
@@ -107,6 +108,33 @@ public sealed class CoreJobsTests
         Assert.Equal(AtcStep.PushApproved, atc.State.Step);
         atc.Pilot(Understand.Parse($"Push and start approved, {atc.Callsign}", atc.Digits), 140);
         Assert.Null(atc.State.Pending);
+
+        // Ready at the holding point on ground's frequency: ground hands the flight to the tower,
+        // and the station and frequency move only once that is read back on ground's.
+        atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, request taxi", atc.Digits), 150);
+        atc.Pilot(atc.ReadbackHeard()!, 160);
+        atc.Tick(new SimSample { At = DateTimeOffset.FromUnixTimeSeconds(400), Lat = 51.4706, Lon = -0.4619, OnGround = true, Com1Khz = 121900 },
+            FlightPhase.TaxiOut, 400);
+        var contact = Assert.Single(atc.Pilot(Understand.Parse($"Heathrow Ground, {atc.Callsign}, ready for departure", atc.Digits), 410));
+        Assert.Equal((Station.Ground, Station.Ground, "121.900"), (contact.Station, atc.State.Station, atc.State.Frequency));
+        atc.Pilot(atc.ReadbackHeard()!, 420);
+        Assert.Null(atc.State.Pending);
+        Assert.Equal((Station.Tower, "118.500"), (atc.State.Station, atc.State.Frequency));
+    }
+
+    [Fact]
+    public void ArrivalTowerHandsToGroundOnceOnTheGround()
+    {
+        var atc = Controller();
+        (atc.State.Step, atc.State.Station, atc.State.CheckedIn, atc.State.LandingCleared) = (AtcStep.Airborne, Station.ArrivalTower, true, true);
+        // Short final: the recorder is in Landing already, with the wheels still up.
+        var final = new SimSample { At = DateTimeOffset.FromUnixTimeSeconds(1000), Lat = 55.93, Lon = -3.30, AltFt = 900, IasKt = 140, GroundSpeedKt = 140 };
+        Assert.DoesNotContain(atc.Tick(final, FlightPhase.Landing, 1000), c => c.Expect != null);
+        Assert.Equal(Station.ArrivalTower, atc.State.Station);
+
+        var down = final with { At = DateTimeOffset.FromUnixTimeSeconds(1060), Lat = 55.95, Lon = -3.3725, AltFt = 135, OnGround = true };
+        var vacate = Assert.Single(atc.Tick(down, FlightPhase.Landing, 1060), c => c.Expect != null);
+        Assert.Contains("vacate when able", vacate.Text);
     }
 
     [Fact]
