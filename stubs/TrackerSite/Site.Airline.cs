@@ -34,6 +34,15 @@ internal sealed partial class Site
     /// <summary>The rank offer and senior goal api/me shows; null while there is none.</summary>
     private Progression? ProgressionOf(Account a) => null;
 
+    /// <summary>Whether the pilot hides their flights from others (a setting).</summary>
+    private bool FlightsHiddenOf(Account a) => false;
+
+    /// <summary>Whether the pilot takes co-pilot requests (a setting).</summary>
+    private bool TakesCopilotRequests(Account a) => true;
+
+    /// <summary>What of the pilot's profile co-pilots are shown (a setting's keys).</summary>
+    private List<string> CopilotShowsOf(Account a) => [];
+
     /// <summary>Whether the pilot's realism setting lets a happening of this area play.</summary>
     private bool HappeningsOn(Account a, string area) => true;
 }

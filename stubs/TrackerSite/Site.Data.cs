@@ -18,7 +18,7 @@ internal sealed partial class Site
     internal sealed record Route(int Id, string Flight, string From, string To, string Type);
 
     /// <summary>An aircraft of the fleet: its home hub, where it stands, whether it is free, and its hours.</summary>
-    internal sealed class Plane
+    internal sealed partial class Plane
     {
         public required int Id;
         public required string Registration, Name, Type, Hub, At;

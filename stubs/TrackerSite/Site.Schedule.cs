@@ -11,4 +11,9 @@ internal sealed partial class Site
 
     /// <summary>The schedule's current leg as api/me shows it; null without a schedule.</summary>
     private ScheduleNow? ScheduleNow(Account a) => null;
+
+    /// <summary>After an airline flight's finish (the booking already cleared), the schedule moves to its next leg.</summary>
+    private void ScheduleFlown(Account a, Flight flight, string arrived)
+    {
+    }
 }

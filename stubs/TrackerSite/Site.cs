@@ -46,7 +46,7 @@ internal sealed partial class Site
         public bool OverlayBarred;
     }
 
-    internal sealed class Flight
+    internal sealed partial class Flight
     {
         public required int Id;
         public required Account Account;
@@ -398,6 +398,7 @@ internal sealed partial class Site
             Note(a, problems.Count == 0 ? $"{booking.Flight} was accepted" : $"{booking.Flight} is waiting for staff",
                 $"{booking.From} to {to}: " + (problems.Count == 0 ? "nothing to check." : string.Join(" ", problems)));
             Flown(a, flight, arrived);
+            ScheduleFlown(a, flight, arrived);
             return Results.Json(flight.Result);
         }
     }
