@@ -5,7 +5,8 @@ namespace TorviRa.Stubs;
 
 internal sealed partial class Site
 {
-    public void MapDownloads(RouteGroupBuilder api)
+    /// <summary>Serves the files of the folders named at the start; a folder not given offers nothing.</summary>
+    public void MapDownloads(RouteGroupBuilder api, string? liveries, string? voices, string? speech)
     {
     }
 }

@@ -18,14 +18,19 @@ public static class TrackerSite
 {
     /// <summary>
     /// Serves on 127.0.0.1 at the port given, else at 5080, the app's default site; "--no-overlay"
-    /// has the pilot barred from the stream overlay.
+    /// has TVR001 barred from the stream overlay; "--liveries DIR", "--voices DIR" and "--speech DIR"
+    /// name the folders of the files it offers for download.
     /// </summary>
     public static void Main(string[] args)
-        => Build(args.FirstOrDefault(a => !a.StartsWith('-')) is { } port ? int.Parse(port, CultureInfo.InvariantCulture) : 5080,
-            overlayBarred: args.Contains("--no-overlay")).Run();
+    {
+        string? Folder(string option) => args.SkipWhile(a => a != option).Skip(1).FirstOrDefault();
+        var port = args.FirstOrDefault(a => a.All(char.IsAsciiDigit)) is { } given ? int.Parse(given, CultureInfo.InvariantCulture) : 5080;
+        Build(port, args.Contains("--no-overlay"), Folder("--liveries"), Folder("--voices"), Folder("--speech")).Run();
+    }
 
     /// <summary>The site on 127.0.0.1 at the port (0 for any free one), ready to start.</summary>
-    public static WebApplication Build(int port, bool overlayBarred = false)
+    public static WebApplication Build(int port, bool overlayBarred = false, string? liveries = null, string? voices = null,
+        string? speech = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port.ToString(CultureInfo.InvariantCulture)}");
@@ -85,7 +90,7 @@ public static class TrackerSite
         site.MapDispatch(api);
         site.MapSchedule(api);
         site.MapFree(api);
-        site.MapDownloads(api);
+        site.MapDownloads(api, liveries, voices, speech);
         site.MapCrew(api);
         site.MapPlanner(app);
         return app;
