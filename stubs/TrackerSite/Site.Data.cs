@@ -25,7 +25,7 @@ internal sealed partial class Site
         // "available", "booked" or "flying".
         public string Status = "available";
         public double Hours;
-        // The hours at which it is due its maintenance check.
+        // The airframe hours at which it is due its next maintenance check.
         public int MaintenanceHours = 500;
     }
 
@@ -58,10 +58,10 @@ internal sealed partial class Site
 
     private readonly List<Plane> _fleet =
     [
-        new() { Id = 1, Registration = "G-TVRA", Name = "City of London", Type = "A320", Hub = "EGLL", At = "EGLL", Hours = 1210 },
-        new() { Id = 2, Registration = "G-TVRB", Name = "", Type = "B738", Hub = "EGLL", At = "EGLL", Hours = 860 },
-        new() { Id = 3, Registration = "G-TVRC", Name = "Spirit of Manchester", Type = "A320", Hub = "EGCC", At = "EGCC", Hours = 2045 },
-        new() { Id = 4, Registration = "G-TVRD", Name = "", Type = "A333", Hub = "EGLL", At = "EGLL", Hours = 3320 },
+        new() { Id = 1, Registration = "G-TVRA", Name = "City of London", Type = "A320", Hub = "EGLL", At = "EGLL", Hours = 1210, MaintenanceHours = 1500 },
+        new() { Id = 2, Registration = "G-TVRB", Name = "", Type = "B738", Hub = "EGLL", At = "EGLL", Hours = 860, MaintenanceHours = 1000 },
+        new() { Id = 3, Registration = "G-TVRC", Name = "Spirit of Manchester", Type = "A320", Hub = "EGCC", At = "EGCC", Hours = 2045, MaintenanceHours = 2500 },
+        new() { Id = 4, Registration = "G-TVRD", Name = "", Type = "A333", Hub = "EGLL", At = "EGLL", Hours = 3320, MaintenanceHours = 3500 },
         new() { Id = 5, Registration = "G-TVRE", Name = "", Type = "B738", Hub = "EGCC", At = "EGPH", Hours = 498 },
         new() { Id = 6, Registration = "G-TVRF", Name = "", Type = "A320", Hub = "EGLL", At = "EGLL", Hours = 120 },
     ];
