@@ -47,7 +47,6 @@ internal sealed partial class Site
 
     private sealed record ShareBody(bool Shared);
     private sealed record SetFreeBody(FreeForm Form, int AircraftId);
-    private sealed record AliasBody(string Alias);
 
     /// <summary>The free-flight page: the pilot's fleet, saved flight, the networks, logbook and hours.</summary>
     public IResult Free(Account a)
