@@ -216,9 +216,8 @@ internal sealed partial class Site
     private List<Flight> Logged(Account a)
         => [.. _flights.Values.Where(f => f.Account == a && f.Log != null).OrderByDescending(f => f.Id)];
 
-    /// <summary>The types the pilot is rated on: each one they have had a flight accepted in, the first being its check ride.</summary>
-    private HashSet<string> RatedTypes(Account a)
-        => [.. _flights.Values.Where(f => f.Account == a && f.Result?.Status == "accepted").Select(f => f.Booking.Type)];
+    /// <summary>The types the pilot is rated on (Site.Dispatch.cs keeps them).</summary>
+    private static HashSet<string> RatedTypes(Account a) => a.TypeRatings;
 
     // What the pilot needs next for each type: "rated", a check ride their rank allows, or a higher rank.
     private List<TrainingRow> TrainingOf(Account a, HashSet<string> rated)
@@ -559,7 +558,7 @@ internal sealed partial class Site
             var score = (int)Math.Round(shares.OfType<int>().Average());
             grade = new FlightGrade(score, Letter(score), landingScore, procedures?.Score, airmanship, punctuality, passengers?.Score);
         }
-        return new FlightReportInfo(landing!, procedures!, grade, passengers, null, happenings.Count == 0 ? null : happenings,
+        return new FlightReportInfo(landing!, procedures!, grade, passengers, f.DiversionFuelCause, happenings.Count == 0 ? null : happenings,
             handling.Count == 0 ? null : handling);
     }
 

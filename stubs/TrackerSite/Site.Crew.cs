@@ -100,7 +100,7 @@ internal sealed partial class Site
             if (NotJoined(a) is { } refused) return refused;
             var b = a.Booking;
             var copilots = a.Copilots.OrderBy(c => c.Pilot!.Callsign, StringComparer.Ordinal)
-                .Select(c => new CoPilotRow(c.Pilot!.Id, c.Pilot.Callsign, Shows(c, "name") ? c.Pilot.Name : null!)).ToList();
+                .Select(c => new CoPilotRow(c.Pilot!.Id, c.Pilot.Callsign, c.Pilot.Name)).ToList();
             var invitesOut = b == null ? [] : _invites.Where(i => i.From == a && i.Booking == b && Open(i))
                 .Select(i => new CrewInviteOut(i.Id, i.To.Pilot!.Id, i.To.Pilot.Callsign, i.Mode, i.Status)).ToList();
             var invitesIn = _invites.Where(i => i.To == a && Open(i) && i.Status == "pending")
@@ -268,12 +268,12 @@ internal sealed partial class Site
             int? group = rank < 0 ? null : Ranks.Take(rank + 1).SelectMany(r => r.Types).Max(t => Types[t].Group);
             var flights = _flights.Values.Where(f => f.Account == other && f.Log != null).OrderByDescending(f => f.Id).Take(5)
                 .Select(f => new CoPilotFlight(f.Log!.FlownOn, f.Log.Flight, f.Log.From, f.Log.To, f.Log.Type, f.Log.Minutes)).ToList();
-            // The overall grade is the latest one a logbook row carries; none until a flight is graded.
-            var grade = _flights.Values.Where(f => f.Account == other && f.Log?.Grade != null).OrderByDescending(f => f.Id)
-                .Select(f => f.Log!.Grade).FirstOrDefault();
-            return Results.Json(new CoPilotProfile(p.Id, p.Callsign, Shows(other, "name") ? p.Name : null!,
-                Shows(other, "rank") ? p.Rank : null!, Shows(other, "group") ? group : null, Shows(other, "grade") ? grade! : null!,
-                Shows(other, "hours") ? p.Hours : null, Shows(other, "at") ? p.At : null!, Shows(other, "flights") ? flights : null!));
+            // The overall grade is the pilot's rating over their accepted flights; none before the first.
+            var grade = RatingOf([.. Logged(other).Where(f => f.Result!.Status == "accepted").Select(ReportOf)]).Item1?.Letter;
+            // The name, rank and where they are always show to a co-pilot; the rest as the other pilot chose.
+            return Results.Json(new CoPilotProfile(p.Id, p.Callsign, p.Name, p.Rank, Shows(other, "group") ? group : null,
+                Shows(other, "grade") ? grade! : null!, Shows(other, "hours") ? p.Hours : null, p.At,
+                Shows(other, "flights") ? flights : null!));
         }
     }
 
@@ -387,6 +387,18 @@ internal sealed partial class Site
 
     // The shared-cockpit seat the pilot holds in another pilot's booking.
     private CrewInvite? HeldSeat(Account a) => _invites.FirstOrDefault(i => i.To == a && i.Mode == "shared" && Open(i) && i.Status == "accepted");
+
+    /// <summary>
+    /// After the captain's finish, the co-pilot in the seat gets the same hours once the flight is
+    /// accepted, if their app was aboard (it has sent its presence from the seat).
+    /// </summary>
+    private void CrewFlown(Flight flight, int activeSeconds)
+    {
+        if (flight.Result?.Status != "accepted") return;
+        foreach (var seat in _invites.Where(i => i.Booking == flight.Booking && i.Mode == "shared" && i.Status == "accepted"
+            && i.Presence != null && i.To.Pilot != null))
+            seat.To.Pilot = seat.To.Pilot! with { Hours = Math.Round(seat.To.Pilot.Hours + activeSeconds / 3600.0, 1) };
+    }
 
     // Whether a co-pilot holds a seat in the booking's cockpit.
     private bool SeatOn(Booking b) => _invites.Any(i => i.Booking == b && i.Mode == "shared" && Open(i) && i.Status == "accepted");

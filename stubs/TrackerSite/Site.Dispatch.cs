@@ -14,8 +14,8 @@ internal sealed partial class Site
         public DateTimeOffset? LastJump;
         // The flights reported by hand, oldest first.
         public readonly List<ReportRow> HandReports = [];
-        // The types the pilot passed a check ride on.
-        public readonly HashSet<string> CheckedTypes = [];
+        // The types the pilot is rated on: those held at the start, and each passed a check ride on.
+        public readonly HashSet<string> TypeRatings = [];
         // The flight that finished at the airport it diverted to, while dispatch waits for the answer.
         public Flight? DiversionWaiting;
     }
@@ -103,8 +103,13 @@ internal sealed partial class Site
     private void Flown(Account a, Flight flight, string arrived)
     {
         var b = flight.Booking;
-        // A check ride flown and accepted rates the pilot on the type.
-        if (b.Kind == "check" && flight.Result?.Status == "accepted") a.CheckedTypes.Add(b.Type);
+        // A check ride flown and accepted rates the pilot on the type; one sent to staff isn't passed yet.
+        if (b.Kind == "check" && flight.Result is { } result)
+        {
+            var passed = result.Status == "accepted";
+            if (passed) a.TypeRatings.Add(b.Type);
+            flight.Result = result with { Check = new CheckOutcome(passed ? "passed" : "failed", passed ? [] : result.Problems, b.TypeName) };
+        }
         // A ferry that reached a hub has had its check there.
         if (b.Kind == "ferry" && Hubs.Any(h => h.Ident == arrived) && PlaneOf(b) is { } plane)
             plane.MaintenanceHours = (int)plane.Hours + CheckHours;
@@ -128,10 +133,8 @@ internal sealed partial class Site
     // The types the pilot's rank lets them fly.
     private static IEnumerable<string> Unlocked(PilotInfo p) => Ranks.Take(RankIndex(p.Rank) + 1).SelectMany(r => r.Types);
 
-    // Rated on the first rank's types, the types of the ranks below and those passed a check ride on;
-    // a type a new rank unlocks is a check ride until then.
-    private static bool Rated(Account a, string type)
-        => Ranks.Take(Math.Max(1, RankIndex(a.Pilot!.Rank))).Any(r => r.Types.Contains(type)) || a.CheckedTypes.Contains(type);
+    // Every type needs a rating: the first flight in one is its check ride.
+    private static bool Rated(Account a, string type) => a.TypeRatings.Contains(type);
 
     private static bool Due(Plane p) => p.Hours >= p.MaintenanceHours;
 

@@ -302,7 +302,7 @@ internal sealed partial class Site
     }
 
     // The aircraft a schedule may be flown in: free, where the pilot is, of a type the rank
-    // unlocks; one due its maintenance check is ferried to a hub for it first.
+    // unlocks and the pilot is rated on; one due its maintenance check is ferried to a hub for it first.
     private List<Plane> ScheduleAircraft(Account a) => [.. _fleet.Where(p => NotFree(a, p) == null)];
 
     // Why the pilot can't fly a schedule in the aircraft; null when they can.
@@ -311,6 +311,7 @@ internal sealed partial class Site
         var pilot = a.Pilot!;
         if (!Ranks.Take(RankIndex(pilot.Rank) + 1).Any(r => r.Types.Contains(plane.Type)))
             return $"Your rank doesn't fly the {Types[plane.Type].Name} yet.";
+        if (!Rated(a, plane.Type)) return $"Fly your check ride on the {Types[plane.Type].Name} before a schedule in one.";
         if (plane.At != pilot.At) return $"{plane.Registration} is at {plane.At}, not at {pilot.At} where you are.";
         if (plane.Status != "available") return $"{plane.Registration} is taken by another booking.";
         return plane.Hours >= plane.MaintenanceHours

@@ -136,6 +136,9 @@ internal sealed partial class Site
             Id = 2, Name = "Robin Captain", Pilot = new(2, "TVR002", "Robin Captain", "Captain", "EGLL", 64.0), Hub = "EGLL",
         };
         _accounts = [first, second, new Account { Id = 3, Name = "Sam Newcomer" }];
+        // Their hours were flown in these types, each rated after its check ride.
+        first.TypeRatings.Add("A320");
+        second.TypeRatings.UnionWith(["A320", "B738"]);
         first.Booking = NewBooking(first, _fleet.Single(p => p.Registration == "G-TVRA"), "EGPH", _routes[0]);
         second.Booking = NewBooking(second, _fleet.Single(p => p.Registration == "G-TVRB"), "EGCC", _routes[2]);
     }
@@ -240,7 +243,7 @@ internal sealed partial class Site
     public IResult Me(Account a, string server)
     {
         lock (_gate)
-            return Results.Json(new MeInfo(a.Pilot!, a.Booking is { } b ? Info(b) : null, server, a.Notes.Count(n => !n.Read),
+            return Results.Json(new MeInfo((a.Pilot is { } p ? p with { Ratings = a.TypeRatings.Count } : null)!, a.Booking is { } b ? Info(b) : null, server, a.Notes.Count(n => !n.Read),
                 SeatOf(a), CrewWaiting(a), ScheduleNow(a), DiversionOf(a), ProgressionOf(a), FreeHoursOf(a)));
     }
 
@@ -270,7 +273,8 @@ internal sealed partial class Site
         lock (_gate)
         {
             var live = new List<LiveFlight>();
-            foreach (var f in _flights.Values.Concat(_freeFlights.Values).Where(f => f.Status == "flying"))
+            // A pilot who hides their flights from others isn't on the live map.
+            foreach (var f in _flights.Values.Concat(_freeFlights.Values).Where(f => f.Status == "flying" && !FlightsHiddenOf(f.Account)))
             {
                 var last = f.Points.Values.LastOrDefault();
                 live.Add(new LiveFlight(f.Id, f.Booking.Flight, f.Account.Pilot!.Name, f.Booking.From, f.Booking.Destination,
@@ -399,6 +403,7 @@ internal sealed partial class Site
                 $"{booking.From} to {to}: " + (problems.Count == 0 ? "nothing to check." : string.Join(" ", problems)));
             Flown(a, flight, arrived);
             ScheduleFlown(a, flight, arrived);
+            CrewFlown(flight, activeSeconds);
             return Results.Json(flight.Result);
         }
     }
