@@ -2,14 +2,12 @@
 // minimal API holding the airline's pilots and accounts, its fleet, routes and airports. It answers
 // what the app's TrackerApi asks, working its answers out from what it holds and is sent; the
 // Site class holds it, in parts by area as the app's Pages is. It listens on 127.0.0.1 only:
-// `dotnet run --project stubs/TrackerSite [port] [--no-overlay]` (5080 by default; --no-overlay
-// bars TVR001 from the stream overlay).
+// `dotnet run --project stubs/TrackerSite [port] [--no-overlay] [--liveries DIR] [--voices DIR]
+// [--speech DIR]` (5080 by default; --no-overlay bars TVR001 from the stream overlay; the folders
+// hold the files it offers for download).
 using System.Globalization;
 using System.Net;
-using System.Security.Cryptography;
 using TorviRa.Core;
-using TorviRa.Core.Atc;
-using TorviRa.Core.Events;
 
 namespace TorviRa.Stubs;
 
