@@ -187,7 +187,7 @@ internal sealed partial class Site
             var rank = RankIndex(pilot.Rank);
             // No next rank at the top, which the app reads as a null.
             var next = rank + 1 < Ranks.Length ? new NextRank(Ranks[rank + 1].Name, Ranks[rank + 1].MinHours) : null;
-            var unlocked = Ranks.Take(rank + 1).SelectMany(r => r.Types).Select(t => new TypeRow(t, Types[t].Name, Types[t].Group)).ToList();
+            var unlocked = Unlocked(pilot).Select(t => new TypeRow(t, Types[t].Name, Types[t].Group)).ToList();
             var flown = Logged(account);
             var graded = flown.Select(f => (Flight: f, Report: ReportOf(f))).ToList();
             var logbook = self || !account.Settings.FlightsHidden
@@ -222,8 +222,7 @@ internal sealed partial class Site
     // What the pilot needs next for each type: "rated", a check ride their rank allows, or a higher rank.
     private List<TrainingRow> TrainingOf(Account a, HashSet<string> rated)
     {
-        var rank = RankIndex(a.Pilot!.Rank);
-        var allowed = Ranks.Take(rank + 1).SelectMany(r => r.Types).ToHashSet();
+        var allowed = Unlocked(a.Pilot!).ToHashSet();
         return [.. Types.Values.Select(t => rated.Contains(t.Code) ? new TrainingRow(t.Code, t.Name, t.Group, "rated", "", "", "")
             : allowed.Contains(t.Code) ? new TrainingRow(t.Code, t.Name, t.Group, "check", CheckLimits, "", "")
             : new TrainingRow(t.Code, t.Name, t.Group, "rank", "", "", ""))];
@@ -274,7 +273,7 @@ internal sealed partial class Site
             new("long_haul", "Long haul", "Fly a leg of more than 1,500 nm.",
                 First(f => _airports.ContainsKey(f.Log!.To) && DistanceNm(f.Log.From, f.Log.To) > 1500)!),
             new("diversion", "Safe diversion", "Finish a flight at the airport you diverted to.", First(f => f.Log!.Diverted)!),
-            new("ten_flights", "Ten flights", "Finish ten airline flights.", oldest.Count >= 10 ? First(f => f == oldest[9]) : null!),
+            new("ten_flights", "Ten flights", "Finish ten airline flights.", (oldest.Count >= 10 ? First(f => f == oldest[9]) : null)!),
         ];
     }
 

@@ -264,9 +264,8 @@ internal sealed partial class Site
         {
             if (AccountOf(pilotId) is not { Pilot: { } p } other || !a.Copilots.Contains(other))
                 return TrackerSite.Fail(HttpStatusCode.NotFound, "not_found", "That pilot isn't one of your co-pilots.");
-            var rank = RankIndex(p.Rank);
-            int? group = rank < 0 ? null : Ranks.Take(rank + 1).SelectMany(r => r.Types).Max(t => Types[t].Group);
-            var flights = _flights.Values.Where(f => f.Account == other && f.Log != null).OrderByDescending(f => f.Id).Take(5)
+            int? group = RankIndex(p.Rank) < 0 ? null : Unlocked(p).Max(t => Types[t].Group);
+            var flights = Logged(other).Take(5)
                 .Select(f => new CoPilotFlight(f.Log!.FlownOn, f.Log.Flight, f.Log.From, f.Log.To, f.Log.Type, f.Log.Minutes)).ToList();
             // The overall grade is the pilot's rating over their accepted flights; none before the first.
             var grade = RatingOf([.. Logged(other).Where(f => f.Result!.Status == "accepted").Select(ReportOf)]).Item1?.Letter;
@@ -415,12 +414,11 @@ internal sealed partial class Site
     };
 
     // The fleet aircraft the pilot could fly the booking's leg in: standing free at its departure,
-    // of a type the pilot's rank is rated on, and only when the pilot is there too.
+    // of a type the pilot's rank unlocks and the pilot is rated on, and only when the pilot is there too.
     private List<CrewAircraft> AircraftFor(Account a, Booking b)
     {
         if (a.Pilot is not { } p || p.At != b.From) return [];
-        var rated = Ranks.Take(RankIndex(p.Rank) + 1).SelectMany(r => r.Types).ToHashSet();
-        return [.. _fleet.Where(pl => pl.At == b.From && pl.Status == "available" && rated.Contains(pl.Type))
+        return [.. _fleet.Where(pl => pl.At == b.From && pl.Status == "available" && Unlocked(p).Contains(pl.Type) && Rated(a, pl.Type))
             .Select(pl => new CrewAircraft(pl.Id, pl.Registration, pl.Type))];
     }
 

@@ -130,6 +130,15 @@ internal sealed partial class Site
     /// <summary>The rank of that name, and its place lowest first.</summary>
     private static int RankIndex(string name) => Array.FindIndex(Ranks, r => r.Name == name);
 
+    /// <summary>The cruise time over a distance at the type's speed (420 kt for a type the airline doesn't hold), in minutes.</summary>
+    private static int CruiseMinutes(int nm, string type) => nm * 60 / (Types.TryGetValue(type, out var t) ? t.SpeedKt : 420);
+
+    /// <summary>A leg's block time: taxi and climb on top of the cruise, as api/me's estimate.</summary>
+    private static int BlockMinutes(int nm, string type) => 20 + CruiseMinutes(nm, type);
+
+    /// <summary>The types the pilot's rank lets them fly: its own and those of the ranks below.</summary>
+    private static IEnumerable<string> Unlocked(PilotInfo p) => Ranks.Take(RankIndex(p.Rank) + 1).SelectMany(r => r.Types);
+
     /// <summary>The great-circle distance between two held airports, in whole nautical miles.</summary>
     private int DistanceNm(string from, string to)
     {

@@ -130,16 +130,12 @@ internal sealed partial class Site
     private static IResult NoBooking()
         => TrackerSite.Fail(HttpStatusCode.NotFound, "not_found", "That booking isn't yours, or it has ended.");
 
-    // The types the pilot's rank lets them fly.
-    private static IEnumerable<string> Unlocked(PilotInfo p) => Ranks.Take(RankIndex(p.Rank) + 1).SelectMany(r => r.Types);
 
     // Every type needs a rating: the first flight in one is its check ride.
     private static bool Rated(Account a, string type) => a.TypeRatings.Contains(type);
 
     private static bool Due(Plane p) => p.Hours >= p.MaintenanceHours;
 
-    // Taxi and climb on top of the cruise, as api/me's estimate.
-    private static int Minutes(int nm, string type) => 20 + nm * 60 / (Types.TryGetValue(type, out var t) ? t.SpeedKt : 420);
 
     private int LongestRunway(string ident) => _airports[ident].Info.Runways.Where(r => !r.Closed).Select(r => r.LengthFt).DefaultIfEmpty(0).Max();
 
@@ -166,7 +162,7 @@ internal sealed partial class Site
                 if (Hubs.Where(h => h.Ident != p.At).MinBy(h => DistanceNm(p.At, h.Ident)) is not { } hub) continue;
                 var nm = DistanceNm(p.At, hub.Ident);
                 ferries.Add(new FerryChoice(p.Id, p.Registration, p.Type, Types[p.Type].Name, p.At, p.At == pilot.At, hub.Ident,
-                    _airports[hub.Ident].Info.Name, nm, Minutes(nm, p.Type), hub.Ident));
+                    _airports[hub.Ident].Info.Name, nm, BlockMinutes(nm, p.Type), hub.Ident));
             }
             var next = a.LastJump?.AddHours(JumpHours) is { } after && after > DateTimeOffset.UtcNow ? after : (DateTimeOffset?)null;
             var booking = a.Booking is { IsFree: false } b ? Info(b) : null;
@@ -199,7 +195,7 @@ internal sealed partial class Site
                     : ident == home ? "hub"
                     : home != null && DistanceNm(ident, home) < DistanceNm(plane.At, home) ? "towards"
                     : "";
-                legs.Add(new LegRow(ident, _airports[ident].Info.Name, nm, Minutes(nm, plane.Type), kind, route?.Id));
+                legs.Add(new LegRow(ident, _airports[ident].Info.Name, nm, BlockMinutes(nm, plane.Type), kind, route?.Id));
             }
             // The airline's own routes first, then home, then on the way home, each nearest first.
             var order = new[] { "route", "hub", "towards", "" };
@@ -271,7 +267,7 @@ internal sealed partial class Site
     private static void Times(Booking b, TimeOnly departs, int nm)
     {
         b.DepartsUtc = departs.ToString("HH:mm", CultureInfo.InvariantCulture);
-        b.ArrivesUtc = departs.AddMinutes(Minutes(nm, b.Type)).ToString("HH:mm", CultureInfo.InvariantCulture);
+        b.ArrivesUtc = departs.AddMinutes(BlockMinutes(nm, b.Type)).ToString("HH:mm", CultureInfo.InvariantCulture);
     }
 
     /// <summary>Cancels the pilot's own booking while it is only booked, freeing its aircraft.</summary>
@@ -377,8 +373,7 @@ internal sealed partial class Site
             if (alternate != "" && !_airports.ContainsKey(alternate)) errors.Add($"The website doesn't know the alternate {alternate}.");
             if (errors.Count > 0) return PlannerPage(target, id, form, errors);
             var nm = _airports.ContainsKey(from) && _airports.ContainsKey(to) ? DistanceNm(from, to) : 0;
-            var speed = Types.TryGetValue(type, out var t) ? t.SpeedKt : 420;
-            var plan = new PlanInfo(route, alternate, level * 100, nm, nm * 60 / speed, fuel, "kg",
+            var plan = new PlanInfo(route, alternate, level * 100, nm, CruiseMinutes(nm, type), fuel, "kg",
                 $"Planned on {PlannerName}, {DateTimeOffset.UtcNow.ToString("d MMM yyyy", CultureInfo.InvariantCulture)}");
             _plans.Add(new FiledPlan(alias, target, id, from, to, type, plan, DateTimeOffset.UtcNow));
             return Results.Redirect("/planner/saved");

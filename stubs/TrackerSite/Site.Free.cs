@@ -135,8 +135,7 @@ internal sealed partial class Site
     {
         if (f.Route == "" && f.CruiseFt <= 0 && f.Steps is not { Count: > 0 }) return null;
         var nm = DistanceNm(f.From, f.To);
-        var speed = Types.TryGetValue(f.TypeCode, out var type) ? type.SpeedKt : 420;
-        return new PlanInfo(f.Route, f.Alternate, f.CruiseFt, nm, nm * 60 / speed, f.BlockFuel ?? 0, f.FuelUnits, attribution,
+        return new PlanInfo(f.Route, f.Alternate, f.CruiseFt, nm, CruiseMinutes(nm, f.TypeCode), f.BlockFuel ?? 0, f.FuelUnits, attribution,
             f.Passengers, f.Steps);
     }
 

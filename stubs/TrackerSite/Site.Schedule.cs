@@ -140,7 +140,7 @@ internal sealed partial class Site
                 foreach (var (from, dest) in new[] { (home, to), (to, home) })
                 {
                     var nm = DistanceNm(from, dest);
-                    var block = BlockMinutes(type, nm);
+                    var block = BlockMinutes(nm, type.Code);
                     var leg = new ScheduleDraftLeg { To = dest, RouteId = RouteBetween(from, dest)?.Id };
                     if (drafts.Count + legs.Count > 0)
                     {
@@ -309,7 +309,7 @@ internal sealed partial class Site
     private static string? NotFree(Account a, Plane plane)
     {
         var pilot = a.Pilot!;
-        if (!Ranks.Take(RankIndex(pilot.Rank) + 1).Any(r => r.Types.Contains(plane.Type)))
+        if (!Unlocked(pilot).Contains(plane.Type))
             return $"Your rank doesn't fly the {Types[plane.Type].Name} yet.";
         if (!Rated(a, plane.Type)) return $"Fly your check ride on the {Types[plane.Type].Name} before a schedule in one.";
         if (plane.At != pilot.At) return $"{plane.Registration} is at {plane.At}, not at {pilot.At} where you are.";
@@ -349,7 +349,7 @@ internal sealed partial class Site
                 problems.Add(nm > type.ReachNm
                     ? $"Leg {seq}, {from} to {to}, is {nm:N0} nm: beyond the {type.Name}'s {type.ReachNm:N0} nm."
                     : $"Leg {seq}: {to}'s runways are too short for the {type.Name}.");
-            var block = known ? BlockMinutes(type, nm) : 0;
+            var block = known ? BlockMinutes(nm, type.Code) : 0;
             var canInterim = seq > 1 && IsHub(from);
             var interim = seq > 1 && draft.Interim;
             if (interim && !canInterim) problems.Add($"Leg {seq}: interim maintenance is done only at a hub, and {from} isn't one.");
@@ -423,9 +423,6 @@ internal sealed partial class Site
     private bool Reaches(PlaneType type, string from, string to)
         => DistanceNm(from, to) <= type.ReachNm
             && _airports[to].Info.Runways.Any(r => !r.Closed && r.LengthFt >= type.MinRunwayFt);
-
-    // Taxi both ends, then the distance at the type's speed, as a booking's estimate.
-    private static int BlockMinutes(PlaneType type, int nm) => 20 + nm * 60 / type.SpeedKt;
 
     // A 20 minute break, boarding by the aircraft's size and fuel for the next leg, to 5 minutes;
     // an interim maintenance stop adds its 12 hours.

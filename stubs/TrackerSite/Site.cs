@@ -82,8 +82,6 @@ internal sealed partial class Site
         public string DivertReasonKey = "";
         public PlanInfo? Plan;
         public string DepartsUtc = "", ArrivesUtc = "";
-        // When an unflown booking runs out; null for never.
-        public DateTimeOffset? Expires;
         public bool SharedCockpit;
         public string AirlineName = "", RadioName = "", Network = "offline";
 
@@ -252,15 +250,13 @@ internal sealed partial class Site
     {
         var (from, to) = (_airports[b.From].Info, _airports[b.Destination].Info);
         var nm = DistanceNm(b.From, b.Destination);
-        var speed = Types.TryGetValue(b.Type, out var type) ? type.SpeedKt : 420;
         var flights = b.IsFree ? _freeFlights : _flights;
         var next = b.FlightId is { } id && flights[id].Points.Count > 0 ? flights[id].Points.Keys.Max() + 1 : 0;
         // SimBrief's planner filled in from the booking, as the app fills it in for a free flight.
         var simbrief = "https://dispatch.simbrief.com/options/custom?orig=" + Uri.EscapeDataString(b.From)
             + "&dest=" + Uri.EscapeDataString(b.Destination) + "&type=" + Uri.EscapeDataString(b.Type);
-        var expires = b.Expires is { } until ? Math.Max(0, (int)(until - DateTimeOffset.UtcNow).TotalMinutes) : 0;
         return new BookingInfo(b.Id, b.Flight, from.Ident, from.Name, to.Ident, to.Name, b.Aircraft, b.Type, b.TypeName,
-            nm, 20 + nm * 60 / speed, b.Status, b.FlightId, next, simbrief, b.Plan, expires, b.Kind,
+            nm, BlockMinutes(nm, b.Type), b.Status, b.FlightId, next, simbrief, b.Plan, Kind: b.Kind,
             ToLat: to.Latitude, ToLon: to.Longitude, ToElevationFt: to.ElevationFt, DepartsUtc: b.DepartsUtc,
             ArrivesUtc: b.ArrivesUtc, Alternate: b.Alternate, DivertedFrom: b.DivertedTo == null ? "" : b.To,
             DivertReason: b.DivertReason, DivertReasons: Reasons, SharedCockpit: b.SharedCockpit,
