@@ -15,8 +15,8 @@ namespace TorviRa.Stubs;
 /// devices, and the airline's fleet, routes and airports (Site.Data.cs). The other parts answer an
 /// area each: the airline pages, join, rank, settings, checklists and a flight's report
 /// (Site.Airline.cs), dispatch, bookings, the planner and a diversion's outcome (Site.Dispatch.cs),
-/// schedules (Site.Schedule.cs), free flights (Site.Free.cs), downloads (Site.Downloads.cs) and
-/// co-pilots with the shared radio (Site.Crew.cs).
+/// schedules (Site.Schedule.cs), free flights (Site.Free.cs), downloads (Site.Downloads.cs),
+/// co-pilots with the shared radio (Site.Crew.cs) and the map pages (Site.Maps.cs).
 /// </summary>
 internal sealed partial class Site
 {

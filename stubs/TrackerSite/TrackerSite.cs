@@ -91,6 +91,7 @@ public static class TrackerSite
         site.MapDownloads(api, liveries, voices, speech);
         site.MapCrew(api);
         site.MapPlanner(app);
+        site.MapMaps(app, api);
         return app;
     }
 
