@@ -171,8 +171,8 @@ public sealed class FlightSession
     {
         if (_file == null) return;
         // GetDirectoryName can return null for a bare root path, which the null-forgiving operator
-        // does not guard.
-        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+        // does not guard. The full path gives a bare file name its folder.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_file))!);
         // Writing a temporary file and then moving it over the real one means a crash mid-write
         // leaves the previous copy intact.
         File.WriteAllText(_file + ".tmp", JsonSerializer.Serialize(State, TrackerApi.Json));

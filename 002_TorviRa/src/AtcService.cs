@@ -615,7 +615,8 @@ public sealed class AtcService
                 // The speaker label is whatever follows the last ", " in the pilot line, with the
                 // full stop removed. With no comma, LastIndexOf gives -1 and the whole line is
                 // used.
-                AddLog(ai.Pilot[(ai.Pilot.LastIndexOf(", ", StringComparison.Ordinal) + 2)..].TrimEnd('.'), ai.Pilot);
+                int comma = ai.Pilot.LastIndexOf(", ", StringComparison.Ordinal);
+                AddLog(ai.Pilot[(comma < 0 ? 0 : comma + 2)..].TrimEnd('.'), ai.Pilot);
                 if (_speaker.Pack.Ready)
                 {
                     SayAi(ai);

@@ -156,7 +156,7 @@ public sealed class CabinService
     /// </summary>
     public async Task<string?> WeatherAsync(TrackerApi api, string ident)
     {
-        // Only the last airport is cached. A failed fetch leaves _weatherFor unchanged, so the
+        // Only the last airport is cached. A failed fetch clears _weatherFor as well, so the
         // next call tries again and this one returns null.
         if (_weatherFor == ident) return _weather;
         try
@@ -165,7 +165,7 @@ public sealed class CabinService
             _weather = CaptainAnnouncements.DescribeMetar(metar);
             _weatherFor = ident;
         }
-        catch { _weather = null; }
+        catch { _weather = null; _weatherFor = null; }
         return _weather;
     }
 

@@ -77,7 +77,7 @@ public sealed class CabinWindow
             : string.Join("|", cabin.State.Step, phase, plays, string.Join(",", cabin.State.Announced),
                 _busy, cabin.Mood, cabin.State.Comments.Count, cabin.State.Comments.LastOrDefault(),
                 cabin.State.BeltsWereOn, cabin.Seated(now), p?.Detail, (int)((p?.Fraction ?? 0) * 50), played,
-                _picked?.Seat, cabin.CaptainGo);
+                _picked?.Seat, cabin.CaptainGo, cabin.Status, cabin.State.ServicePaused);
         if (shown == _shown) return;
         _shown = shown;
         // Every element is thrown away and built again, so no control can keep state between

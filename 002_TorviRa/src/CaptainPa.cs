@@ -13,6 +13,8 @@ public sealed class CaptainPa : IDisposable
     private Recognizer? _recognizer;
     /// One decode at a time.
     private readonly SemaphoreSlim _recognising = new(1, 1);
+    /// Set by Dispose under a lock on _recognising, which the decode also holds.
+    private bool _disposed;
 
     public CaptainPa(Speaker speaker)
     {
@@ -49,9 +51,14 @@ public sealed class CaptainPa : IDisposable
                 try
                 {
                     // The recognizer is created on first use, under the semaphore, so only one is
-                    // ever created.
-                    _recognizer ??= new Recognizer(Pack.PathOf("speech"));
-                    return _recognizer.Transcribe(samples, prompt, 2);
+                    // ever created. The lock keeps Dispose from freeing it mid-decode, and after
+                    // Dispose none is made.
+                    lock (_recognising)
+                    {
+                        if (_disposed) return "";
+                        _recognizer ??= new Recognizer(Pack.PathOf("speech"));
+                        return _recognizer.Transcribe(samples, prompt, 2);
+                    }
                 }
                 finally { thread.Priority = was; }
             });
@@ -76,6 +83,10 @@ public sealed class CaptainPa : IDisposable
     public void Dispose()
     {
         _mic.Stop();
-        _recognizer?.Dispose();
+        lock (_recognising)
+        {
+            _disposed = true;
+            _recognizer?.Dispose();
+        }
     }
 }

@@ -213,7 +213,7 @@ public static class Look
         // seats so it stays behind them.
         canvas.Children.Add(new System.Windows.Shapes.Path
         {
-            Data = Geometry.Parse($"M 22,0 L {canvas.Width},0 L {canvas.Width},{h} L 22,{h} Q 0,{h} 0,{h / 2} Q 0,0 22,0 Z"),
+            Data = Geometry.Parse(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"M 22,0 L {canvas.Width},0 L {canvas.Width},{h} L 22,{h} Q 0,{h} 0,{h / 2} Q 0,0 22,0 Z")),
             Fill = Brush("Deep"), Stroke = Brush("Line"), StrokeThickness = 1
         });
 

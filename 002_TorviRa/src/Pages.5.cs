@@ -217,6 +217,7 @@ public sealed partial class Pages
 
         List<ChecklistType> types;
         try { types = (await of.Api.ChecklistsAsync()).Types; }
+        catch (SignedOutException) { of.SignOut(); return; }
         catch { of.Notice("We couldn't get the checklists. Please try again shortly."); return; }
         if (types.Count == 0) { of.Notice("Airline staff haven't added any checklists yet."); return; }
 

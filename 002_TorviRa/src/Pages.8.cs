@@ -74,6 +74,8 @@ public sealed partial class Pages
     public async Task<UIElement> DispatchAsync()
     {
         var d = await of.Api.DispatchAsync();
+        // Cleared so Book never reads the departure box of an earlier build of this page.
+        _departure = null;
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Dispatch"));
         page.Children.Add(Ui.Text($"You're at {d.At}. Pick an aircraft, book a leg, plan it in SimBrief, fly it and report it.", muted: true));

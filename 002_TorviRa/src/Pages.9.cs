@@ -143,8 +143,8 @@ public sealed partial class Pages
             _scheduleAt = _scheduleAt.Date
                 .AddHours(hours.SelectedIndex)
                 .AddMinutes(minutes.SelectedIndex * 5);
-            Draw();
-            BackIfDrafted();
+            // Pick keeps this time on its day, and refuses it when it has passed, as it does a day.
+            Pick(_scheduleAt.Date);
         }
 
         hours.SelectionChanged += (_, _) => TimeChanged();

@@ -216,10 +216,10 @@ public sealed class PlannerWindow : Window
 
     private async Task CloseSoonAsync()
     {
-        // After 8 seconds the window closes unless a new popup has opened, the plan was saved, or
-        // the window is already gone.
+        // After 8 seconds the window closes only once the plan was saved, and not if a new popup
+        // has opened or the window is already gone; an unsaved planning session is kept open.
         await Task.Delay(TimeSpan.FromSeconds(8));
-        if (IsLoaded && _worker == null && !PlanSaved) Close();
+        if (IsLoaded && _worker == null && PlanSaved) Close();
     }
 
     protected override void OnClosed(EventArgs e)

@@ -298,7 +298,7 @@ public sealed partial class Pages
         more.Children.Add(notesPanel);
         // The details open by themselves whenever any of them already holds a value, so nothing
         // saved is hidden.
-        var showMore = d.Route.Length > 0 || d.CruiseFt > 0 || d.Passengers != null || d.BlockFuel != null || d.DepartsAt.Length > 0 || d.Notes.Length > 0;
+        var showMore = d.Route.Length > 0 || d.CruiseFt > 0 || d.Passengers != null || d.CargoKg != null || d.BlockFuel != null || d.DepartsAt.Length > 0 || d.Notes.Length > 0;
         more.Visibility = _freeMore || showMore ? Visibility.Visible : Visibility.Collapsed;
 
         Button? toggle = null;

@@ -138,6 +138,72 @@ public sealed class CoreJobsTests
     }
 
     [Fact]
+    public void NeitherTheDescentOnFinalNorTheClimbOfAGoAroundIsCalledALevelBust()
+    {
+        static bool Checked(List<AtcCall> calls) => calls.Any(c => c.Text.Contains("check altitude"));
+        // Cleared for the approach at 3000 ft and with the tower: on final the aircraft goes below it.
+        var atc = Controller();
+        (atc.State.Step, atc.State.Station, atc.State.CheckedIn, atc.State.ApproachCleared) = (AtcStep.Airborne, Station.ArrivalTower, true, true);
+        (atc.State.ClearedAltitude, atc.State.ClimbingTo) = (3000, false);
+        var final = new SimSample { At = DateTimeOffset.FromUnixTimeSeconds(1000), Lat = 55.99, Lon = -3.17, AltFt = 2000, IasKt = 150, GroundSpeedKt = 150 };
+        Assert.False(Checked(atc.Tick(final, FlightPhase.Approach, 1000)));
+        Assert.False(Checked(atc.Tick(final with { AltFt = 1900 }, FlightPhase.Approach, 1020)));
+
+        // Cleared to land, the pilot goes around by themselves and climbs back to the approach altitude.
+        atc = Controller();
+        (atc.State.Step, atc.State.Station, atc.State.CheckedIn, atc.State.ApproachCleared, atc.State.LandingCleared) =
+            (AtcStep.Airborne, Station.ArrivalTower, true, true, true);
+        (atc.State.ClearedAltitude, atc.State.ClimbingTo) = (3000, false);
+        var low = final with { Lat = 55.955, Lon = -3.35, AltFt = 300 };
+        Assert.Contains(atc.Tick(low, FlightPhase.GoAround, 1000), c => c.Text.Contains("climb"));
+        Assert.False(Checked(atc.Tick(low with { AltFt = 1200 }, FlightPhase.GoAround, 1010)));
+        Assert.False(Checked(atc.Tick(low with { AltFt = 2000 }, FlightPhase.GoAround, 1030)));
+    }
+
+    [Fact]
+    public void SpokenNumbersAndRestrictionsAreReadWhole()
+    {
+        Assert.Equal("7700", Understand.Parse("squawk seven seven oh oh").Squawk);
+        Assert.Equal(250, Understand.Parse("reduce speed two hundred fifty knots").Speed);
+        Assert.Equal(250, Understand.Parse("two hundred fifty knots").Speed);
+        Assert.Equal(120, Understand.Parse("reduce speed one twenty for spacing").Speed);
+        // A range with no second altitude is checked, spoken and shown as at the first.
+        var leg = new SimLeg("ABC", 55, -3, 4, 5000, 0, 0);
+        Assert.Equal((0, false), Restrictions.Check(leg, 5000, 200));
+        Assert.Equal(Restrictions.Describe(leg with { AltDesc = 1 }, 6000), Restrictions.Describe(leg, 6000));
+        Assert.Equal(Restrictions.Short(leg with { AltDesc = 1 }), Restrictions.Short(leg));
+    }
+
+    [Fact]
+    public void AnEmergencyInTheCruiseIsPreparedForWithinNinetySeconds()
+    {
+        var cabin = new CabinDirector(new CabinFlight("EEA1004", "B738", "Edinburgh Airport", 150, 45, new DateOnly(2026, 12, 14)));
+        var recorder = new FlightRecorder();
+        var start = DateTimeOffset.FromUnixTimeSeconds(1_700_000_000);
+        var spoken = new List<string>();
+        void Feed(SimSample s)
+        {
+            recorder.Feed(s);
+            spoken.AddRange(cabin.Feed(s, recorder.Phase).Select(c => c.Text));
+        }
+        var gate = new SimSample { At = start, Lat = 51.4706, Lon = -0.4619, AltFt = 83, OnGround = true, ParkingBrake = true, FuelLb = 12000 };
+        Feed(gate);
+        cabin.Go(start.ToUnixTimeSeconds());
+        for (var i = 1; i < 30; i++) Feed(gate with { At = start.AddSeconds(i) });
+        var cruise = FakeFlight.Between(51.4706, -0.4619, 55.95, -3.3725, TimeSpan.FromMinutes(50), start.AddMinutes(30))
+            .TakeWhile(s => recorder.Phase != FlightPhase.Cruise).Aggregate(gate, (_, s) => { Feed(s); return s; });
+        Assert.Contains("Captain, the cabin is secure for take-off.", spoken);
+
+        cabin.Emergency = true;
+        static bool Prepared(List<string> said) => said.Any(t => t.Contains("prepared for the emergency landing"));
+        Feed(cruise with { At = cruise.At.AddSeconds(1) });
+        Feed(cruise with { At = cruise.At.AddSeconds(30) });
+        Assert.False(Prepared(spoken));
+        Feed(cruise with { At = cruise.At.AddSeconds(95) });
+        Assert.True(Prepared(spoken));
+    }
+
+    [Fact]
     public void FirstOfficerReadsBackAndWarnsWhenTheAutopilotDrops()
     {
         var atc = Controller();

@@ -59,5 +59,10 @@ public sealed class HappeningsTests
         // A call to the crew is noted, but draws nothing from the passengers.
         Assert.Null(cabin.Announced(Announcement.CrewSeatsLanding, 300));
         Assert.Contains("CrewSeatsLanding", cabin.State.Announced);
+
+        // The weather the captain mentions comes from the report's weather groups alone, not from
+        // the station's letters or the remarks.
+        Assert.Equal("clear skies and twenty degrees", CaptainAnnouncements.DescribeMetar("KRAL 141253Z 27010KT 10SM CLR 20/10 A3000 RMK AO2 TSNO"));
+        Assert.Equal("thunderstorms and twenty degrees", CaptainAnnouncements.DescribeMetar("KRAL 141253Z 27010KT 5SM +TSRA OVC020 20/18 A2990"));
     }
 }

@@ -51,6 +51,7 @@ public sealed class VoiceTests : IDisposable
         Assert.Equal("zˈi ˈɛs", _phonemizer.Phonemize("ZS", false));
         // A word in no dictionary falls to the spelling guess, stressed on its first vowel.
         Assert.Equal("tˈQvˌiː", _phonemizer.Phonemize("Torvi", true));
+        Assert.Equal(["CH", "UW1", "K"], Spelling.Guess("chuck"));
     }
 
     [Fact]

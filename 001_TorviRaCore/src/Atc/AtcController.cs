@@ -538,6 +538,8 @@ public sealed class AtcController
             State.VectorsWanted = true;
             State.VectorLeg = VectorLeg.None;
             State.VectorHeading = 0;
+            State.ClearedAltitude = ApproachAltitude;
+            State.ClimbingTo = true;
             State.Station = Station.ArrivalTower;
             Expect(calls, new($"{Callsign}, roger, climb {AtcWords.Altitude(ApproachAltitude, ArrivalTransitionFt)}, fly runway heading.",
                 Altitude: ApproachAltitude), "approach");
@@ -634,7 +636,8 @@ public sealed class AtcController
     /// <summary>Watches the cleared level and tells the pilot off once they have been off it for fifteen seconds.</summary>
     private void Monitor(SimSample s, long now, List<AtcCall> calls)
     {
-        if (State.ClearedAltitude <= 0 || s.OnGround || State.Emergency || State.LandingCleared)
+        // Cleared for the approach, the flight descends below the approach altitude on final.
+        if (State.ClearedAltitude <= 0 || s.OnGround || State.Emergency || State.LandingCleared || State.ApproachCleared)
         {
             State.BustSince = null;
             return;

@@ -203,7 +203,7 @@ public static class FirstOfficer
             {
                 fo.TodCalls = level;
                 fo.TodCalledAt = now;
-                string window = level == 2 ? "five" : "twenty";
+                string window = level == 2 ? "five" : Voice.Numbers.Words((long)Math.Round(t));
                 list.Add(new FoAction(null, null, null, $"Captain, we're about {window} minutes from the top of descent. Can you come back to the flight deck?", Alert: true));
             }
         }

@@ -96,6 +96,7 @@ public static class Restrictions
             1 => "at " + Alt(leg.Alt1Ft),
             2 => "at or above " + Alt(leg.Alt1Ft),
             3 => "at or below " + Alt(leg.Alt1Ft),
+            _ when leg.Alt2Ft <= 0 => "at " + Alt(leg.Alt1Ft), // no second altitude: checked as at the first
             _ => "between " + Alt(Math.Min(leg.Alt1Ft, leg.Alt2Ft)) + " and " + Alt(Math.Max(leg.Alt1Ft, leg.Alt2Ft)),
         };
     }
@@ -112,6 +113,7 @@ public static class Restrictions
                 1 => "at " + Alt(leg.Alt1Ft),
                 2 => "at or above " + Alt(leg.Alt1Ft),
                 3 => "at or below " + Alt(leg.Alt1Ft),
+                _ when leg.Alt2Ft <= 0 => "at " + Alt(leg.Alt1Ft),
                 _ => Alt(Math.Min(leg.Alt1Ft, leg.Alt2Ft)) + " to " + Alt(Math.Max(leg.Alt1Ft, leg.Alt2Ft)),
             });
         }

@@ -89,8 +89,9 @@ public static class Understand
             }
 
             // "too"/"for"/"oh" are numbers in Spoken, but only count as one when
-            // a neighbouring word is a number too.
-            if (Spoken.TryGetValue(w, out var digit) && (w is not ("for" or "too" or "oh") || Numeric(k - 1) || Numeric(k + 1)))
+            // a neighbouring word is a number too, or the word before was read as one ("seven oh oh").
+            if (Spoken.TryGetValue(w, out var digit) && (w is not ("for" or "too" or "oh") || Numeric(k - 1) || Numeric(k + 1)
+                || (k > 0 && Spoken.TryGetValue(words[k - 1], out var before) && tokens.Count > 0 && tokens[^1] == before)))
                 tokens.Add(digit);
             else if (w == "to" && Numeric(k - 1) && Numeric(k + 1))
                 tokens.Add("2"); // a "to" between two numbers is a misheard two
@@ -99,8 +100,10 @@ public static class Understand
                 // A tens word followed by a non-zero unit joins it: "twenty five" is 25.
                 var value = ten;
                 // Only 20 and up take a following unit, and never a zero. "twenty zero" stays 20
-                // then 0, and "fifteen five" stays 15 then 5.
-                if (ten >= 20 && k + 1 < words.Count && Spoken.TryGetValue(words[k + 1], out var unit) && unit != "0")
+                // then 0, and "fifteen five" stays 15 then 5. "for" and "too" join only before a
+                // number, so "one twenty for spacing" stays 120.
+                if (ten >= 20 && k + 1 < words.Count && Spoken.TryGetValue(words[k + 1], out var unit) && unit != "0"
+                    && (words[k + 1] is not ("for" or "too") || Numeric(k + 2)))
                 {
                     value += int.Parse(unit, System.Globalization.CultureInfo.InvariantCulture);
                     // The unit word has been folded into the value, so it is skipped rather than
@@ -137,7 +140,10 @@ public static class Understand
             var (extra, used) = Number(t, i, 1); // "five thousand three hundred" is 5300
             if (extra is >= 100 and < 1000) { n += extra.Value; i += used; }
         }
-        else if (i < t.Count && t[i] == "hundred") { n *= 100; i++; }
+        else if (i < t.Count && t[i] == "hundred") { n *= 100; i++;
+            var (extra, used) = Number(t, i, 2); // "two hundred fifty" is 250
+            if (extra is > 0 and < 100) { n += extra.Value; i += used; }
+        }
         // Used counts the digits plus any "thousand"/"hundred" consumed, so callers can look at
         // the word after the number.
         return (n, i - start);
@@ -227,9 +233,9 @@ public static class Understand
                 case "speed" or "knots":
                     int s = t[i] == "speed" ? (Number(t, i + 1, 3) is { Number: int sp } ? sp : 0) : 0;
                     // The loop walks back to the first of the run of digit tokens before "knots".
-                    // For "2 5 0 knots", j ends at the "2".
+                    // For "2 5 0 knots", j ends at the "2", and for "2 hundred 5 0 knots" too.
                     if (t[i] == "knots" && i > 0) // "two five zero knots": find the number before the unit
-                    { int j = i - 1; while (j > 0 && t[j - 1].Length == 1 && char.IsDigit(t[j - 1][0])) j--; s = Number(t, j, 3) is { Number: int sn } ? sn : 0; }
+                    { int j = i - 1; while (j > 0 && (t[j - 1] == "hundred" || t[j - 1].Length == 1 && char.IsDigit(t[j - 1][0]))) j--; s = Number(t, j, 3) is { Number: int sn } ? sn : 0; }
                     // Speeds outside 100 to 400 knots leave any earlier value untouched.
                     if (s is >= 100 and <= 400) speed = s;
                     break;

@@ -190,10 +190,10 @@ public sealed class CabinDirector(CabinFlight flight, CabinState state = null)
             cues.Add(Pa("Ladies and gentlemen, as you may have heard from the captain, we'll shortly be making an emergency landing. Please return to your seats now and fasten your seat belts, bring your seat backs upright, stow your tables and put all bags under the seat in front. Listen carefully to the crew and follow their instructions. Thank you."));
             if (State.Step != CabinStep.SecureForLanding)
             {
+                // An emergency secures the cabin within 90 seconds, or sooner if the descent's
+                // secure time is already nearer. Any earlier secure time is the take-off's, long past.
+                State.SecureAt = Math.Min(State.Step == CabinStep.Descent ? State.SecureAt ?? long.MaxValue : long.MaxValue, now + EmergencySecureSeconds);
                 State.Step = CabinStep.Descent;
-                // An emergency secures the cabin within 90 seconds, or sooner if a secure time is
-                // already nearer.
-                State.SecureAt = Math.Min(State.SecureAt ?? long.MaxValue, now + EmergencySecureSeconds);
             }
         }
 

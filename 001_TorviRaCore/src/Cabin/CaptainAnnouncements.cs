@@ -175,6 +175,9 @@ public static class CaptainAnnouncements
             // The intensity prefix is only used for snow and rain.
             var intensity = word.StartsWith('-') ? "light " : word.StartsWith('+') ? "heavy " : "";
             var body = word.TrimStart('-', '+');
+            // Only a weather group counts: a word made of weather codes alone, so the station's
+            // letters and the remarks ("KRAL", "TSNO") are not read as weather.
+            if (!Regex.IsMatch(body, "^(?:VC|MI|PR|BC|DR|BL|SH|TS|FZ|DZ|RA|SN|SG|IC|PL|GR|GS|UP|BR|FG|FU|VA|DU|SA|HZ|PY|PO|SQ|FC|SS|DS)+$")) continue;
             // The first word that yields a phenomenon wins, and later words are ignored. Because
             // TS is checked first, "+TSRA" gives "thunderstorms", not heavy rain.
             phenomenon ??= body switch

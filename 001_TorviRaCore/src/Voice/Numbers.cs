@@ -16,7 +16,7 @@ public static class Numbers
     private static readonly string[] Tens =
         { "", "", "twenty", "thirty", "forty", "fifty", "sixty", "seventy", "eighty", "ninety" };
 
-    private static readonly Regex Number = new(@"\d+(?:\.\d+)?", RegexOptions.Compiled);
+    private static readonly Regex Number = new(@"[0-9]+(?:\.[0-9]+)?", RegexOptions.Compiled);
 
     public static string Expand(string text) => Number.Replace(text, m =>
     {
@@ -34,7 +34,7 @@ public static class Numbers
 
     /// <summary>Digit-by-digit reading: "two one zero".</summary>
     public static string Digits(string digits) =>
-        string.Join(" ", digits.Where(char.IsDigit).Select(d => Small[d - '0']));
+        string.Join(" ", digits.Where(char.IsAsciiDigit).Select(d => Small[d - '0']));
 
     public static string Words(long n)
     {

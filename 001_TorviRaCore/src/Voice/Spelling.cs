@@ -37,8 +37,8 @@ public static class Spelling
             // A trailing "e" is silent on words longer than three letters.
             if (word[i] == 'e' && i == word.Length - 1 && word.Length > 3) break;
 
-            // A "c" is soft before e, i or y and hard otherwise.
-            if (word[i] == 'c')
+            // A "c" is soft before e, i or y and hard otherwise; "ch" and "ck" are left to the table.
+            if (word[i] == 'c' && (i + 1 == word.Length || word[i + 1] is not ('h' or 'k')))
             {
                 // Handled before the rule table, because the table has no entry for a plain "c".
                 phones.Add(i + 1 < word.Length && "eiy".Contains(word[i + 1]) ? "S" : "K");
