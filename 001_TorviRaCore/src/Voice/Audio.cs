@@ -13,7 +13,7 @@ public static class Audio
     /// <summary>
     /// Bakes an effect into the buffer.
     /// </summary>
-    public static float[] Apply(float[] samples, VoiceEffect effect, int rate = 24000) => effect switch
+    public static float[] Apply(float[] samples, VoiceEffect effect, int rate = Kokoro.SampleRate) => effect switch
     {
         VoiceEffect.Cabin => Cabin(samples, rate),
         VoiceEffect.Radio => Radio(samples, rate),
@@ -141,7 +141,7 @@ public static class Audio
     /// (A5→F5). A sine with a soft octave-up partial, 10 ms attack,
     /// exponential decay and no pre-ring.
     /// </summary>
-    public static float[] Chime(int rate = 24000, bool twoTone = false)
+    public static float[] Chime(int rate = Kokoro.SampleRate, bool twoTone = false)
     {
         // 880 Hz and 698.5 Hz are A5 and F5; 784 Hz is G5.
         double[] freqs = twoTone ? new[] { 880.0, 698.5 } : new[] { 784.0 };
@@ -172,7 +172,7 @@ public static class Audio
     /// wavering 1810 Hz tone over deterministic noise, band-passed
     /// 350–3000 Hz.
     /// </summary>
-    public static float[] Blocked(int rate = 24000, int seed = 11)
+    public static float[] Blocked(int rate = Kokoro.SampleRate, int seed = 11)
     {
         var rng = new Random(seed);
         int n = (int)(rate * 0.8);
@@ -183,8 +183,8 @@ public static class Audio
             // A 20 ms fade in and an 80 ms fade out; (0.8 - t) stays positive because t never
             // reaches 0.8.
             double env = Math.Min(1, t / 0.02) * Math.Min(1, (0.8 - t) / 0.08);
-            double noise = Math.Sin(2 * Math.PI * 1150 * t) * Math.Sin(2 * Math.PI * 37 * t) + 0.5 * Math.Sin(2 * Math.PI * 1810 * t + 3 * Math.Sin(2 * Math.PI * 9 * t));
-            outp[i] = (float)((noise * 0.5 + (rng.NextDouble() * 2 - 1) * 0.35) * env);
+            double tones = Math.Sin(2 * Math.PI * 1150 * t) * Math.Sin(2 * Math.PI * 37 * t) + 0.5 * Math.Sin(2 * Math.PI * 1810 * t + 3 * Math.Sin(2 * Math.PI * 9 * t));
+            outp[i] = (float)((tones * 0.5 + (rng.NextDouble() * 2 - 1) * 0.35) * env);
         }
         return Normalise(BandPass(outp, rate, 350, 3000), 0.7f);
     }
@@ -194,7 +194,7 @@ public static class Audio
     /// burst, a gated creak and a rumble, band-passed 30–2500 Hz.
     /// <paramref name="heavy"/> lengthens it and its decays.
     /// </summary>
-    public static float[] Bang(bool heavy = false, int rate = 24000, int seed = 23)
+    public static float[] Bang(bool heavy = false, int rate = Kokoro.SampleRate, int seed = 23)
     {
         var rng = new Random(seed);
         double durSeconds = heavy ? 1.6 : 1.1;
@@ -228,7 +228,7 @@ public static class Audio
     /// Writes a canonical 44-byte-header, 16-bit PCM mono WAV. Samples outside [-1, 1] are clipped
     /// rather than wrapped.
     /// </summary>
-    public static void WriteWav(string path, float[] samples, int rate = 24000)
+    public static void WriteWav(string path, float[] samples, int rate = Kokoro.SampleRate)
     {
         using var w = new BinaryWriter(File.Create(path));
         int dataLen = samples.Length * 2;

@@ -60,7 +60,7 @@ public sealed class Kokoro : IDisposable
 
     private static Dictionary<char, long> BuildVocab()
     {
-        const string pad = ";:,.!?—…\"()“” ̃"
+        const string symbols = ";:,.!?—…\"()“” ̃"
                          + "ʣʥʦʨᵝꭧAIOQSTWYᵊ" + "abcdefhijklmnopqrstuvwxyz"
                          + "ɑɐɒæβɔɕçɖðʤəɚɛɜɟɡɥɨɪʝɯɰŋɳɲɴøɸθœɹɾɻʁɽʂʃʈʧʊʋʌɣɤχʎʒʔˈˌːʰʲ↓→↗↘ᵻ";
         long[] ids =
@@ -78,11 +78,11 @@ public sealed class Kokoro : IDisposable
         // Symbols and ids are paired by position, so adding a symbol to one list without adding
         // its id to the other breaks every id after it; this check catches the lengths drifting
         // apart.
-        if (pad.Length != ids.Length)
-            throw new InvalidOperationException($"Vocab mismatch: {pad.Length} symbols, {ids.Length} ids.");
+        if (symbols.Length != ids.Length)
+            throw new InvalidOperationException($"Vocab mismatch: {symbols.Length} symbols, {ids.Length} ids.");
         // ToDictionary throws on a repeated symbol, so each symbol may appear only once in the
         // string.
-        return pad.Select((c, i) => (c, ids[i])).ToDictionary(p => p.c, p => p.Item2);
+        return symbols.Select((c, i) => (c, ids[i])).ToDictionary(p => p.c, p => p.Item2);
     }
 
     /// <summary>Phoneme string → token ids (unknown symbols dropped).</summary>
