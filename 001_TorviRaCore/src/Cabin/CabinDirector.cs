@@ -206,7 +206,7 @@ public sealed class CabinDirector(CabinFlight flight, CabinState state = null)
             cues.Add(Pa(CabinScript.Descent(flight)));
         }
 
-        if (State.Step == CabinStep.Descent && State.SecureAt is { } altAt && now >= altAt)
+        if (State.Step == CabinStep.Descent && State.SecureAt is { } secureAt && now >= secureAt)
         {
             State.Step = CabinStep.SecureForLanding;
             cues.Add(Interphone(State.EmergencyCabin
@@ -341,11 +341,11 @@ public sealed class CabinDirector(CabinFlight flight, CabinState state = null)
             return;
 
         // A bank past 45 degrees costs 10 instead of the usual 5.
-        double dampened = kind == "pax_bank" && double.TryParse(value,
+        double weight = kind == "pax_bank" && double.TryParse(value,
             System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture,
             out double bank) && bank > 45 ? 10 : Math.Abs(reaction.Weight);
         var ledger = reaction.Weight < 0 ? State.Won : State.Lost;
-        ledger[kind] = Math.Min(reaction.Max, ledger.GetValueOrDefault(kind) + dampened);
+        ledger[kind] = Math.Min(reaction.Max, ledger.GetValueOrDefault(kind) + weight);
         Say(reaction.Lines, now);
     }
 

@@ -68,12 +68,10 @@ public sealed class CabinPeople
     {
         var premium = Layout.Classes.Where(c => c.Code is "F" or "J")
             .Select(c => c.Name).ToHashSet();
-        var order = new List<Passenger>();
         // OrderBy is stable, so passengers in the same row keep their seat-letter order.
-        order.AddRange(Passengers
+        return Passengers
             .OrderBy(p => premium.Contains(p.Class) ? 0 : 1)
-            .ThenBy(p => premium.Contains(p.Class) ? Row(p) : -Row(p)));
-        return order;
+            .ThenBy(p => premium.Contains(p.Class) ? Row(p) : -Row(p)).ToList();
     }
 
     private static string Name(Random random) =>
@@ -83,7 +81,7 @@ public sealed class CabinPeople
     {
         // The purser is always added first with a fixed voice; Purser reads Crew[0], so this must
         // stay at index 0. A size of 0 or 1 still gives a crew of one.
-        var crew = new List<CrewMember> { new(Name(random), "Purser", "bf_emma") };
+        var crew = new List<CrewMember> { new(Name(random), "Purser", CabinVoices.Purser) };
         var voices = CabinVoices.Crew.OrderBy(_ => random.Next()).ToList();
         for (var i = 1; i < size; i++)
             crew.Add(new CrewMember(Name(random), "Cabin crew", voices[(i - 1) % voices.Count]));
@@ -95,12 +93,11 @@ public sealed class CabinPeople
         var seats = AllSeats(layout).Select(s => (s.Seat, s.Class)).ToList();
         // Scaling the random key by 1.3 pushes premium seats later in the sort, so they are left
         // empty more often than other seats.
-        var people = seats.OrderBy(s => random.NextDouble() * (s.Class.Code is "F" or "J" ? 1.3 : 1.0))
+        return seats.OrderBy(s => random.NextDouble() * (s.Class.Code is "F" or "J" ? 1.3 : 1.0))
             .Take(count).ToList()
             .OrderBy(s => seats.IndexOf(s))                    // seat order again
             .Select(s => new Passenger(Name(random), s.Seat, s.Class.Name, PickTrait(random, s.Class.Code)))
             .ToList();
-        return people;
     }
 
     /// <summary>Most passengers have nothing memorable about them; a few really do, which is the fun part.</summary>
