@@ -34,9 +34,9 @@ public static class FlightProgress
     {
         // Compares the enum's underlying values, so it depends on the declaration order of
         // FlightPhase.
-        if ((int)phase <= 2 || totalNm <= 0) return 0;
+        if (phase <= FlightPhase.Takeoff || totalNm <= 0) return 0;
         // Phases numbered 6 to 8 always report 1.
-        if ((int)phase is >= 6 and <= 8) return Math.Max(1, Math.Clamp(furthest, 0, 1));
+        if (phase is >= FlightPhase.Landing and <= FlightPhase.Parked) return Math.Max(1, Math.Clamp(furthest, 0, 1));
         // Never below 'furthest'; with 30 of 120 nm left this gives 0.75, but 0.8 if 'furthest' is
         // 0.8.
         return Math.Max(Math.Clamp(1 - (remainingNm / totalNm), 0, 1), Math.Clamp(furthest, 0, 1));

@@ -51,8 +51,8 @@ public sealed record ModuleReading(SimSample Sample, string Title, string AtcMod
     {
         // All four engine flags must be present and numeric, or the whole list is null, so a
         // partial report is never read as engines off.
-        var one = new[] { "burnone", "burntwo", "burnthree", "burnfour" }.Select(k => ExtraOn(extras, k)).ToList();
-        return one.All(e => e != null) ? one.Select(e => e!.Value).ToList() : null;
+        var engines = new[] { "burnone", "burntwo", "burnthree", "burnfour" }.Select(k => ExtraOn(extras, k)).ToList();
+        return engines.All(e => e != null) ? engines.Select(e => e!.Value).ToList() : null;
     }
 
     public static ModuleReading? Parse(string line, DateTimeOffset at)
