@@ -176,13 +176,13 @@ public sealed class Phonemizer
             // stressed vowel phone in use has three characters.
             char stress = phone.Length > 2 && char.IsDigit(phone[^1]) ? phone[^1] : '\0';
             string bare = stress != '\0' ? phone[..^1] : phone;
-            string? nextBare = i + 1 < arpabet.Length ? arpabet[i + 1] : null;
+            string? nextPhone = i + 1 < arpabet.Length ? arpabet[i + 1] : null;
             // Checks the raw next phone for a stress digit, i.e. whether it is a vowel. This
             // decides whether R is sounded in British mode.
-            bool nextStressed = nextBare is not null && char.IsDigit(nextBare[^1]);
+            bool nextStressed = nextPhone is not null && char.IsDigit(nextPhone[^1]);
             // True when R follows and the phone after R is not a vowel (or there is none), e.g.
             // "near" or "fierce", where British speech drops the R.
-            bool preR = british && nextBare == "R" && (i + 2 >= arpabet.Length
+            bool preR = british && nextPhone == "R" && (i + 2 >= arpabet.Length
                         || !char.IsDigit(arpabet[i + 2][^1])); // R-coloured vowel before a consonant or word end
 
             string ipa = bare switch
@@ -202,7 +202,7 @@ public sealed class Phonemizer
                 "AA" => british ? (spelling.Contains('o') && !spelling.Contains('a') ? "ɒ" : "ɑː") : "ɑ",
                 "AH" => stress is '1' or '2' ? "ʌ" : "ə",
                 "AO" => !british ? "ɔ"
-                    : nextBare != "R" && spelling.Contains('o') && !Regex.IsMatch(spelling, "au|aw|al|ough|oar|our|or") ? "ɒ"
+                    : nextPhone != "R" && spelling.Contains('o') && !Regex.IsMatch(spelling, "au|aw|al|ough|oar|our|or") ? "ɒ"
                     : "ɔː",
                 "ER" => british ? (stress is '1' or '2' ? "ɜː" : "ə") // non-rhotic
                     : (stress is '1' or '2' ? "ɜɹ" : "əɹ"),
