@@ -34,7 +34,7 @@ public sealed partial class Pages
             if (p.Route != "") body.Add(Ui.Text("Route: " + p.Route, false));
             body.Add(Ui.Row(Ui.Button("Full briefing", () => Act(async () =>
             {
-                BriefingWindow.Open(of, b.Flight + " briefing", await of.Api.PlanAsync(b.Id));
+                BriefingWindow.Open(_host, b.Flight + " briefing", await _host.Api.PlanAsync(b.Id));
             }), "Small")));
             // It holds other pilots' callsigns until the booking ends, so make
             // clear that only they can see it.
@@ -59,7 +59,7 @@ public sealed partial class Pages
         {
             // The alias is saved only after a successful import, so a mistyped alias that fails is
             // never remembered.
-            await of.Api.ImportPlanAsync(b.Id, aliasBox.Text.Trim());
+            await _host.Api.ImportPlanAsync(b.Id, aliasBox.Text.Trim());
             // Creates the app folder on first use, since WriteAllText won't create it.
             Directory.CreateDirectory(AppData.Folder);
             File.WriteAllText(AppData.AliasFile, aliasBox.Text.Trim());
@@ -85,22 +85,22 @@ public sealed partial class Pages
         {
             // Any earlier notice is cleared first, so a stale message never sits beside the new
             // outcome.
-            of.Notice(null);
+            _host.Notice(null);
             await work();
             // State is re-read only after the work succeeds; a failure skips both the refresh and
             // the success notice.
-            await of.RefreshMeAsync();
+            await _host.RefreshMeAsync();
             // Switching pages shows its own confirmation, so a note on the old page would
             // only confuse.
-            if (then != null) of.Show(then);
+            if (then != null) _host.Show(then);
             // A null done leaves the notice cleared.
-            of.Notice(done);
+            _host.Notice(done);
         }
-        catch (ApiException e) { of.Notice(e.Message); }
-        catch (SignedOutException) { of.SignOut(); }
+        catch (ApiException e) { _host.Notice(e.Message); }
+        catch (SignedOutException) { _host.SignOut(); }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
-            of.Notice("Couldn't reach the website. Check your connection and try again.");
+            _host.Notice("Couldn't reach the website. Check your connection and try again.");
         }
     }
 
@@ -108,7 +108,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> AirlineAsync()
     {
-        var o = await of.Api.OverviewAsync();
+        var o = await _host.Api.OverviewAsync();
         var col = new StackPanel();
         col.Children.Add(Ui.Title(o.Name));
         col.Children.Add(Ui.Text($"{o.Stats.Pilots} pilots, {o.Stats.Aircraft} aircraft, {o.Stats.Hubs} hubs, " +
@@ -144,7 +144,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> FleetAsync()
     {
-        var f = await of.Api.FleetAsync();
+        var f = await _host.Api.FleetAsync();
         var col = new StackPanel();
         col.Children.Add(Ui.Title("Fleet"));
         col.Children.Add(f.Fleet.Count == 0
@@ -166,7 +166,7 @@ public sealed partial class Pages
     {
         // Liveries failing Liveries.IsSafe are dropped before anything is shown, so no button is
         // ever offered for them.
-        var all = (await of.Api.LiveriesAsync()).Liveries.Where(Liveries.IsSafe).ToList();
+        var all = (await _host.Api.LiveriesAsync()).Liveries.Where(Liveries.IsSafe).ToList();
         var col = new StackPanel();
         col.Children.Add(Ui.Title("Liveries"));
         col.Children.Add(Ui.Text("Our own livery for each aircraft in the fleet. You need the aircraft itself, " +
@@ -238,8 +238,8 @@ public sealed partial class Pages
         // Only one livery installs at a time: the flag is set after both checks and cleared in
         // finally, so an early return never leaves it set, and a second click while busy is turned
         // away.
-        if (_liveryBusy) { of.Notice("Another livery is still installing."); return; }
-        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
+        if (_liveryBusy) { _host.Notice("Another livery is still installing."); return; }
+        if (PmdgFmcReadout.SimRunning()) { _host.Notice("Close the sim first, then try again."); return; }
         _liveryBusy = true;
         string dir = Path.Combine(Path.GetTempPath(), "EEFlightTracker-liveries");
         // Every download goes to the same temp folder under the livery's own file name, and the
@@ -251,7 +251,7 @@ public sealed partial class Pages
             status.Visibility = Visibility.Visible;
             status.Text = "Starting the download…";
             var progress = new Progress<double>(share => status.Text = $"Downloading… {share:P0}");
-            await of.Api.DownloadLiveryAsync(livery, zip, progress);
+            await _host.Api.DownloadLiveryAsync(livery, zip, progress);
             status.Text = "Checking the download…";
             // The hash is computed off the UI thread, since hashing a large zip would freeze the
             // window. A mismatch throws here, before anything is written to the Community folder.
@@ -269,15 +269,15 @@ public sealed partial class Pages
             string pmdg = livery.Pmdg == null ? "" : " " + PmdgMessage(livery, sim);
             // The page is rebuilt so the buttons reflect the newly installed version; the notice
             // comes after, so it shows on the new page.
-            of.Show("liveries");
-            of.Notice($"The {livery.Registration} livery is installed in {sim.Name}.{pmdg}");
+            _host.Show("liveries");
+            _host.Notice($"The {livery.Registration} livery is installed in {sim.Name}.{pmdg}");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                     or InvalidDataException or HttpRequestException or ApiException
                                     or TaskCanceledException)
         {
             status.Text = "";
-            of.Notice("Couldn't install the livery: " + e.Message);
+            _host.Notice("Couldn't install the livery: " + e.Message);
         }
         finally
         {
@@ -330,31 +330,31 @@ public sealed partial class Pages
         // Same check as install: settings written while the sim runs would be overwritten when it
         // closes.
         if (PmdgFmcReadout.SimRunning())
-        { of.Notice("Close the sim first, then try again. PMDG saves its settings when the sim closes, which would undo this."); return; }
-        try { of.Notice(PmdgMessage(livery, sim)); }
+        { _host.Notice("Close the sim first, then try again. PMDG saves its settings when the sim closes, which would undo this."); return; }
+        try { _host.Notice(PmdgMessage(livery, sim)); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
-        { of.Notice("Couldn't change PMDG's settings: " + e.Message); }
+        { _host.Notice("Couldn't change PMDG's settings: " + e.Message); }
     }
 
     private void RemoveLivery(LiveryInfo livery, SimInstall sim)
     {
-        if (PmdgFmcReadout.SimRunning()) { of.Notice("Close the sim first, then try again."); return; }
+        if (PmdgFmcReadout.SimRunning()) { _host.Notice("Close the sim first, then try again."); return; }
         try
         {
             Liveries.Remove(sim.Community, livery.Package);
-            of.Show("liveries");
-            of.Notice($"The {livery.Registration} livery is removed from {sim.Name}. " +
+            _host.Show("liveries");
+            _host.Notice($"The {livery.Registration} livery is removed from {sim.Name}. " +
                       "PMDG's settings for it are left as they are.");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        { of.Notice("Couldn't remove the livery: " + e.Message); }
+        { _host.Notice("Couldn't remove the livery: " + e.Message); }
     }
 
     // --- Routes ---
 
     public async Task<UIElement> RoutesAsync()
     {
-        var r = await of.Api.RoutesAsync();
+        var r = await _host.Api.RoutesAsync();
         var col = new StackPanel();
         col.Children.Add(Ui.Title("Routes"));
         col.Children.Add(Ui.Text("Our regular services. Dispatch also offers other legs from wherever your aircraft is."));
@@ -372,7 +372,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> PilotsAsync()
     {
-        var p = await of.Api.PilotsAsync();
+        var p = await _host.Api.PilotsAsync();
         var col = new StackPanel();
         col.Children.Add(Ui.Title("Pilots"));
         col.Children.Add(p.Pilots.Count == 0
@@ -382,7 +382,7 @@ public sealed partial class Pages
                 {
                     // A pilot with no name shows with no separator at all.
                     Ui.Link(x.Name == null ? x.Callsign : x.Callsign + "  " + x.Name,
-                        () => of.ShowPilot(x.Id)),
+                        () => _host.ShowPilot(x.Id)),
                     x.Rank, x.Hub, x.Hours.ToString("N1")
                 }), [3, 2, 1, 1]));
         return col;
@@ -390,7 +390,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> PilotAsync(int id)
     {
-        var r = await of.Api.PilotAsync(id);
+        var r = await _host.Api.PilotAsync(id);
         var col = new StackPanel();
         col.Children.Add(Ui.Title(r.Name ?? r.Callsign));
         col.Children.Add(Ui.Text(
@@ -416,7 +416,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> JoinAsync()
     {
-        var info = await of.Api.JoinInfoAsync();
+        var info = await _host.Api.JoinInfoAsync();
         var col = new StackPanel();
         col.Children.Add(Ui.Title("Join the airline"));
         // Joining needs at least one hub and a first rank, otherwise there is nothing to choose or
@@ -438,11 +438,11 @@ public sealed partial class Pages
                 ? "Your name won't show on the airline pages, only your callsign. That's how it works for members under 18 and accounts with no date of birth."
                 : "You can choose who sees your name in your settings.")));
         col.Children.Add(Ui.Row(
-            Ui.Button("Join the airline", () => Act(() => of.Api.JoinAsync(hub),
+            Ui.Button("Join the airline", () => Act(() => _host.Api.JoinAsync(hub),
                 "Welcome aboard.", then: "home"), "Pill"),
             // Offered here, since this is where someone ends up when the stored sign-in
             // turns out to be useless rather than when they ask to leave.
-            Ui.Button("Sign out", of.SignOut, "Ghost")));
+            Ui.Button("Sign out", _host.SignOut, "Ghost")));
         return col;
     }
 }

@@ -17,14 +17,9 @@ namespace TorviRa;
 
 public sealed partial class Pages
 {
-    /// <summary>The window these pages are drawn into.</summary>
-    public IAppHost MainWindow => of;
-    // Typed as the host, so window.Owner is the host's own window, not the null Window.Owner.
-    IAppHost window => of;
-
     /// <summary>Signs one of the pilot's PCs out of the account.</summary>
     private void SignOut(DeviceRow device)
-        => Act(() => window.Api.RemoveDeviceAsync(device.Id), "That PC is signed out.", "settings");
+        => Act(() => _host.Api.RemoveDeviceAsync(device.Id), "That PC is signed out.", "settings");
 
     /// <summary>
     /// The month calendar and time pickers for a booked slot: a day or time
@@ -38,7 +33,7 @@ public sealed partial class Pages
             // Only drafted flights force the return, since they were made for the old slot time.
             if (_scheduleDraft.Count > 0)
             {
-                window.Show("schedule");
+                _host.Show("schedule");
             }
         }
 
@@ -128,7 +123,7 @@ public sealed partial class Pages
             {
                 // Reset to the default value rather than kept, so no passed slot stays selected.
                 _scheduleAt = default;
-                window.Show("schedule");
+                _host.Show("schedule");
                 return;
             }
 
@@ -152,10 +147,10 @@ public sealed partial class Pages
         Draw();
     }
 
-    private void BackToDispatch() => window.Show("dispatch");
+    private void BackToDispatch() => _host.Show("dispatch");
 
     /// <summary>Opens one of the airline's flights on the website.</summary>
-    private void OpenAirlineFlight(int flightId) => window.OpenSite("/airline/flights/" + flightId.ToString());
+    private void OpenAirlineFlight(int flightId) => _host.OpenSite("/airline/flights/" + flightId.ToString());
 
     /// <summary>
     /// Fills the checklist area with the type picked, starting from the last
@@ -169,7 +164,7 @@ public sealed partial class Pages
         int start = types.FindIndex(t => t.Code == _checklistType);
         if (start < 0)
         {
-            start = types.FindIndex(t => t.Code == window.Me?.Booking?.Type);
+            start = types.FindIndex(t => t.Code == _host.Me?.Booking?.Type);
         }
 
         // With neither found, FindIndex gives -1, so the first type is shown.
@@ -193,7 +188,7 @@ public sealed partial class Pages
             // Only one separate checklist window is open at a time; opening another closes the old
             // one first.
             _checklistWindow?.Close();
-            _checklistWindow = new ChecklistWindow(window.Owner, types[Math.Max(0, picker.SelectedIndex)], ChecklistPager);
+            _checklistWindow = new ChecklistWindow(_host.Owner, types[Math.Max(0, picker.SelectedIndex)], ChecklistPager);
             _checklistWindow.Closed += (_, _) =>
             {
                 // When that window closes the inline grid is redrawn, so ticks made in the window
@@ -304,7 +299,7 @@ public sealed partial class Pages
     private void TurnOnOverlay(OverlayService overlay)
     {
         if (Dialog.Confirm(
-                window.Owner,
+                _host.Owner,
                 "Turn on the overlay?",
                 "Viewers may be able to match this flight to the public map and your pilot record.\n\nTo keep your flights off the map and your pilot record, choose \"Hide my flights from other people\" in Settings.",
                 "Turn on",
@@ -312,7 +307,7 @@ public sealed partial class Pages
                 false))
         {
             overlay.TurnOn();
-            window.Show("overlay");
+            _host.Show("overlay");
         }
     }
 
@@ -321,8 +316,8 @@ public sealed partial class Pages
     private void NewOverlayAddress(OverlayService overlay)
     {
         overlay.NewKey();
-        window.Show("overlay");
-        window.Notice("New address made. Update it in OBS.");
+        _host.Show("overlay");
+        _host.Notice("New address made. Update it in OBS.");
     }
 
     /// <summary>Lets other PCs on the home network read the overlay, after
@@ -332,7 +327,7 @@ public sealed partial class Pages
         // Only turning the access on asks first; turning it off goes straight through.
         if (overlay.Settings.OtherPcs
             || Dialog.Confirm(
-                window.Owner,
+                _host.Owner,
                 "Allow another PC?",
                 "Anything on your home network that has the address will be able to read the overlay's flight details. Windows may ask you to allow this app through its firewall.",
                 "Allow",
@@ -340,14 +335,14 @@ public sealed partial class Pages
                 false))
         {
             overlay.SetOtherPcs(!overlay.Settings.OtherPcs);
-            window.Show("overlay");
+            _host.Show("overlay");
         }
     }
 
     private void TurnOffOverlay(OverlayService overlay)
     {
         overlay.TurnOff();
-        window.Show("overlay");
+        _host.Show("overlay");
     }
 
     private static Action<bool> ShowOnOverlay(OverlayService overlay, string key)
@@ -384,7 +379,7 @@ public sealed partial class Pages
         // Checked before any file is written, so nothing is half changed while the sim is running.
         if (PmdgFmcReadout.SimRunning())
         {
-            window.Notice("Please close the sim first: PMDG reads that file when it loads.");
+            _host.Notice("Please close the sim first: PMDG reads that file when it loads.");
             return;
         }
 
@@ -407,8 +402,8 @@ public sealed partial class Pages
 
         // Redrawn even after a failure so the settings page shows the state the files are now in.
         // The notice comes after, as the redraw clears it.
-        window.Show("settings");
-        window.Notice(said);
+        _host.Show("settings");
+        _host.Notice(said);
     }
 
     private UIElement VoiceDownload(Speaker speaker, VoicePackList list, string label)
@@ -485,7 +480,7 @@ public sealed partial class Pages
         {
             // An InvalidOperationException carries a message fit to show the pilot; anything else
             // gets a general notice.
-            window.Notice(error is InvalidOperationException
+            _host.Notice(error is InvalidOperationException
                 ? error.Message
                 : "The voices couldn't play. Check the output above.");
         }
@@ -508,7 +503,7 @@ public sealed partial class Pages
     private void RemoveVoices(Speaker speaker)
     {
         if (!Dialog.Confirm(
-                window.Owner,
+                _host.Owner,
                 "Remove voices",
                 "Remove the voices from this PC? You can download them again any time.",
                 "Remove",
@@ -527,11 +522,11 @@ public sealed partial class Pages
         }
         catch (IOException)
         {
-            window.Notice("The voices are in use. Close and reopen the tracker, then try again.");
+            _host.Notice("The voices are in use. Close and reopen the tracker, then try again.");
             return;
         }
 
-        window.Show("settings");
+        _host.Show("settings");
     }
 
     /// <summary>
@@ -554,7 +549,7 @@ public sealed partial class Pages
             {
                 // On success the whole settings page is redrawn so the installed pack shows in
                 // place of the button.
-                window.Show("settings");
+                _host.Show("settings");
                 return;
             }
 
@@ -570,11 +565,11 @@ public sealed partial class Pages
 
         void Start()
         {
-            holder.Content = Watch(PackInstall.Start(pack, list, window.Api, what, error =>
+            holder.Content = Watch(PackInstall.Start(pack, list, _host.Api, what, error =>
             {
                 if (error == null)
                 {
-                    window.Notice(installed);
+                    _host.Notice(installed);
                 }
             }));
         }
@@ -732,24 +727,24 @@ public sealed partial class Pages
                 // The form is built once so the same values are saved and passed on to the
                 // planner.
                 FreeForm form = Form();
-                SavedId saved = await pages.MainWindow.Api.PlanFreeAsync(form);
+                SavedId saved = await pages._host.Api.PlanFreeAsync(form);
                 // The draft is cleared only after the save succeeds, so a failed save keeps what
                 // was typed.
                 Clear();
-                pages.MainWindow.OpenFreePlanner(saved.Id, Pages.FreeSimbriefUrl(form, Chosen));
+                pages._host.OpenFreePlanner(saved.Id, Pages.FreeSimbriefUrl(form, Chosen));
             }, "Saved. SimBrief opens with your flight filled in; the plan comes back here by itself.", "free");
 
         public void Save()
             => pages.Act(async () =>
             {
-                await pages.MainWindow.Api.PlanFreeAsync(Form());
+                await pages._host.Api.PlanFreeAsync(Form());
                 Clear();
             }, "Free flight saved.", "free");
 
         public void Cancel()
         {
             Clear();
-            pages.MainWindow.Show("free");
+            pages._host.Show("free");
         }
 
         private void Clear()

@@ -13,7 +13,7 @@ public sealed partial class Pages
 {
     public async Task<UIElement> CoPilotsAsync()
     {
-        var c = await of.Api.CrewAsync();
+        var c = await _host.Api.CrewAsync();
 
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Co-pilots"));
@@ -59,9 +59,9 @@ public sealed partial class Pages
             // Accept is left out of a fly-alongside invite with no aircraft, since there would be
             // no id to send. Decline is always offered.
             if (shared || invite.Aircraft.Count > 0)
-                online.Add(Ui.Button("Accept", () => Act(() => of.Api.CrewAnswerInviteAsync(invite.Id, true, aircraftId), "You're on that flight.", "copilots"), "Small"));
+                online.Add(Ui.Button("Accept", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, true, aircraftId), "You're on that flight.", "copilots"), "Small"));
 
-            online.Add(Ui.Button("Decline", () => Act(() => of.Api.CrewAnswerInviteAsync(invite.Id, false, 0), null, "copilots"), "SmallGhost"));
+            online.Add(Ui.Button("Decline", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, false, 0), null, "copilots"), "SmallGhost"));
 
             body.Add(Ui.Row([.. online]));
             page.Children.Add(Ui.Card([.. body]));
@@ -71,8 +71,8 @@ public sealed partial class Pages
             page.Children.Add(Ui.Card(
                 Ui.SubTitle($"{request.Callsign} wants to add you as a co-pilot"),
                 Ui.Row(
-                    Ui.Button("Accept", () => Act(() => of.Api.CrewAnswerRequestAsync(request.Id, true), "Co-pilot added.", "copilots"), "Small"),
-                    Ui.Button("Decline", () => Act(() => of.Api.CrewAnswerRequestAsync(request.Id, false), null, "copilots"), "SmallGhost")),
+                    Ui.Button("Accept", () => Act(() => _host.Api.CrewAnswerRequestAsync(request.Id, true), "Co-pilot added.", "copilots"), "Small"),
+                    Ui.Button("Decline", () => Act(() => _host.Api.CrewAnswerRequestAsync(request.Id, false), null, "copilots"), "SmallGhost")),
                 Ui.Text("They won't be told if you decline.", muted: true)));
 
         var b = c.Booking;
@@ -97,7 +97,7 @@ public sealed partial class Pages
                 label.Margin = new Thickness(0, 0, 14, 0);
                 label.VerticalAlignment = VerticalAlignment.Center;
 
-                card.Add(Ui.Row(label, Ui.Button("Call off", () => Act(() => of.Api.CrewEndInviteAsync(invite.Id), null, "copilots"), "SmallGhost")));
+                card.Add(Ui.Row(label, Ui.Button("Call off", () => Act(() => _host.Api.CrewEndInviteAsync(invite.Id), null, "copilots"), "SmallGhost")));
             }
             page.Children.Add(Ui.Card([.. card]));
         }
@@ -115,7 +115,7 @@ public sealed partial class Pages
         foreach (var other in c.Copilots)
         {
             var who = Ui.Link(other.Name is { } name ? $"{other.Callsign}, {name}" : other.Callsign,
-                () => of.ShowCoPilot(other.Id));
+                () => _host.ShowCoPilot(other.Id));
             who.Margin = new Thickness(0, 0, 14, 0);
             who.VerticalAlignment = VerticalAlignment.Center;
 
@@ -125,9 +125,9 @@ public sealed partial class Pages
                 // A shared cockpit is one person's seat, so only a Captain can
                 // offer one. Anyone can fly alongside.
                 if (c.CanShareCockpit)
-                    buttons.Add(Ui.Button("Share cockpit", () => Act(() => of.Api.CrewInviteAsync(other.Id, "shared"), "Invitation sent.", "copilots"), "Small"));
+                    buttons.Add(Ui.Button("Share cockpit", () => Act(() => _host.Api.CrewInviteAsync(other.Id, "shared"), "Invitation sent.", "copilots"), "Small"));
 
-                buttons.Add(Ui.Button("Fly alongside", () => Act(() => of.Api.CrewInviteAsync(other.Id, "formation"), "Invitation sent.", "copilots"), "Small"));
+                buttons.Add(Ui.Button("Fly alongside", () => Act(() => _host.Api.CrewInviteAsync(other.Id, "formation"), "Invitation sent.", "copilots"), "Small"));
             }
             roster.Add(Ui.Row([.. buttons]));
         }
@@ -147,7 +147,7 @@ public sealed partial class Pages
         {
             Ui.SubTitle("Add a co-pilot"),
             field,
-            Ui.Row(Ui.Button("Send request", () => Act(() => of.Api.CrewRequestAsync(box.Text), "Request sent.", "copilots"), "Small")),
+            Ui.Row(Ui.Button("Send request", () => Act(() => _host.Api.CrewRequestAsync(box.Text), "Request sent.", "copilots"), "Small")),
         };
 
         if (c.RequestsOut.Count > 0)
@@ -162,17 +162,17 @@ public sealed partial class Pages
         page.Children.Add(Ui.Card(
             Ui.Text("A shared cockpit needs one aircraft, flown by you both using your sim's own shared cockpit feature or a third-party add-on. In both cases, you need to be at the departure airport. Check rides are flown solo.", muted: true),
             Ui.Text("If another pilot makes you uncomfortable, remove them and tell us.", muted: true),
-            Ui.Link("Report a problem", () => of.OpenSite("/report-problem"))));
+            Ui.Link("Report a problem", () => _host.OpenSite("/report-problem"))));
 
         return page;
     }
 
     public async Task<UIElement> CoPilotProfileAsync(int id)
     {
-        var profile = await of.Api.CoPilotProfileAsync(id);
+        var profile = await _host.Api.CoPilotProfileAsync(id);
 
         var page = new StackPanel();
-        page.Children.Add(Ui.Row(Ui.Button("Back to co-pilots", () => of.Show("copilots"), "SmallGhost")));
+        page.Children.Add(Ui.Row(Ui.Button("Back to co-pilots", () => _host.Show("copilots"), "SmallGhost")));
         page.Children.Add(Ui.Title(profile.Name is { } name ? $"{profile.Callsign}, {name}" : profile.Callsign));
 
         var facts = new List<UIElement>();
@@ -211,10 +211,10 @@ public sealed partial class Pages
                 {
                     // Removal runs only after the destructive confirmation. Choosing "Keep" does
                     // nothing.
-                    if (Dialog.Confirm(of.Owner, "Remove co-pilot", $"Remove {profile.Callsign} from your co-pilots? Anything you've arranged together ends.", "Remove", "Keep", destructive: true))
-                        Act(() => of.Api.CrewRemoveAsync(profile.Id), "Removed.", "copilots");
+                    if (Dialog.Confirm(_host.Owner, "Remove co-pilot", $"Remove {profile.Callsign} from your co-pilots? Anything you've arranged together ends.", "Remove", "Keep", destructive: true))
+                        Act(() => _host.Api.CrewRemoveAsync(profile.Id), "Removed.", "copilots");
                 }, "SmallGhost")),
-            Ui.Link("Report a problem", () => of.OpenSite("/report-problem"))));
+            Ui.Link("Report a problem", () => _host.OpenSite("/report-problem"))));
 
         return page;
     }
@@ -227,7 +227,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> ScheduleAsync()
     {
-        var info = await of.Api.ScheduleAsync();
+        var info = await _host.Api.ScheduleAsync();
 
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Schedule"));
@@ -300,10 +300,10 @@ public sealed partial class Pages
         {
             // Nothing is sent unless the pilot confirms. On success the page reloads to
             // "schedule".
-            if (Dialog.Confirm(of.Owner, "Cancel schedule",
+            if (Dialog.Confirm(_host.Owner, "Cancel schedule",
                 "Cancel the rest of this schedule? Your aircraft is freed for other pilots, and flights you've already flown still count.",
                 "Cancel schedule", "Keep it", destructive: true))
-                Act(() => of.Api.ScheduleCancelAsync(), "Schedule cancelled.", "schedule");
+                Act(() => _host.Api.ScheduleCancelAsync(), "Schedule cancelled.", "schedule");
         }, "SmallGhost")));
 
         return Ui.Card([.. card]);

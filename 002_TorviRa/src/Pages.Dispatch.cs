@@ -21,7 +21,7 @@ public sealed partial class Pages
                     a.Registration,
                     a.TypeName.Length > 0 ? a.TypeCode + " " + a.TypeName : a.TypeCode,
                     string.Join(" ", new[] { a.AirlineIcao, a.AirlineName }.Where(s => s.Length > 0)),
-                    Ui.Button("Remove", () => Act(() => of.Api.RemoveFreeAircraftAsync(a.Id), "Removed from your fleet.", "free"), "SmallGhost"),
+                    Ui.Button("Remove", () => Act(() => _host.Api.RemoveFreeAircraftAsync(a.Id), "Removed from your fleet.", "free"), "SmallGhost"),
                 }).ToArray(), [1.4, 2, 2, 1]));
         else
             items.Add(Ui.Text("Add the aircraft you fly. Each flight then starts by picking one.", muted: true));
@@ -40,7 +40,7 @@ public sealed partial class Pages
         form.Children.Add(Ui.Text("Only the registration and type are needed. The airline fills in each flight's callsign: BAW and Speedbird make \"Speedbird one two three\".", muted: true));
         var save = Ui.Button("Add to my fleet", () => Act(async () =>
         {
-            await of.Api.SaveFreeAircraftAsync(null, new FreeAircraft(0, reg.Text.Trim(), type.Text.Trim(), typeName.Text.Trim(),
+            await _host.Api.SaveFreeAircraftAsync(null, new FreeAircraft(0, reg.Text.Trim(), type.Text.Trim(), typeName.Text.Trim(),
                 icao.Text.Trim(), airlineName.Text.Trim(), radio.Text.Trim()));
             // This runs only if saving succeeds, so after a failure the form stays open on the
             // next build.
@@ -73,7 +73,7 @@ public sealed partial class Pages
 
     public async Task<UIElement> DispatchAsync()
     {
-        var d = await of.Api.DispatchAsync();
+        var d = await _host.Api.DispatchAsync();
         // Cleared so Book never reads the departure box of an earlier build of this page.
         _departure = null;
         var page = new StackPanel();
@@ -105,17 +105,17 @@ public sealed partial class Pages
                 card.Add(Ui.Text("SimBrief asks you to sign in with your own account the first time. Your plan appears here when it's done.", muted: true));
                 var row = new List<UIElement>
                 {
-                    Ui.Button(b.Plan is null ? "Plan in SimBrief" : "Plan again in SimBrief", () => of.OpenPlanner(b), "Small"),
-                    Ui.Button("Track this flight", () => of.Show("flight"), "SmallGhost"),
+                    Ui.Button(b.Plan is null ? "Plan in SimBrief" : "Plan again in SimBrief", () => _host.OpenPlanner(b), "Small"),
+                    Ui.Button("Track this flight", () => _host.Show("flight"), "SmallGhost"),
                 };
                 // Check rides must be tracked, so they cannot be reported by hand.
                 if (b.Kind != "check")
-                    row.Add(Ui.Button("Report by hand", () => ReportWindow.Open(of, b), "SmallGhost"));
+                    row.Add(Ui.Button("Report by hand", () => ReportWindow.Open(_host, b), "SmallGhost"));
                 row.Add(Ui.Button("Cancel booking", () =>
                 {
                     // Nothing is sent unless the pilot confirms.
-                    if (Dialog.Confirm(of.Owner, "Cancel booking", "Cancel this booking and free the aircraft?", "Cancel booking", "Keep booking"))
-                        Act(() => of.Api.CancelBookingAsync(b.Id), "Booking cancelled.", "dispatch");
+                    if (Dialog.Confirm(_host.Owner, "Cancel booking", "Cancel this booking and free the aircraft?", "Cancel booking", "Keep booking"))
+                        Act(() => _host.Api.CancelBookingAsync(b.Id), "Booking cancelled.", "dispatch");
                 }, "SmallGhost"));
                 card.Add(Ui.Row(row.ToArray()));
             }
@@ -157,7 +157,7 @@ public sealed partial class Pages
                 {
                     _aircraftId = a.Id;
                     // Rebuilding the page reloads the legs for the newly picked aircraft.
-                    of.Show("dispatch");
+                    _host.Show("dispatch");
                 })).ToArray()));
                 if (chosen is not null)
                     card.AddRange(await LegsAsync(d, chosen));
@@ -177,7 +177,7 @@ public sealed partial class Pages
                 var (moveField, box) = Ui.Field("Travel free to (airport code)", "", 16,
                     $"Moves you, not an aircraft. You can do this once every {d.JumpHours} hours.");
                 moving.Add(moveField);
-                moving.Add(Ui.Row(Ui.Button("Move me", () => Act(() => of.Api.JumpAsync(box.Text.Trim()), "You have moved.", "dispatch"), "SmallGhost")));
+                moving.Add(Ui.Row(Ui.Button("Move me", () => Act(() => _host.Api.JumpAsync(box.Text.Trim()), "You have moved.", "dispatch"), "SmallGhost")));
             }
             page.Children.Add(Ui.Card(moving.ToArray()));
         }
@@ -199,7 +199,7 @@ public sealed partial class Pages
     /// </summary>
     async Task<List<UIElement>> LegsAsync(DispatchInfo d, AircraftChoice aircraft)
     {
-        var list = await of.Api.LegsAsync(aircraft.Id, _length);
+        var list = await _host.Api.LegsAsync(aircraft.Id, _length);
         var kinds = new Dictionary<string, string>
         {
             ["route"] = "Regular route", ["hub"] = "Home hub", ["towards"] = "Towards home",
@@ -213,7 +213,7 @@ public sealed partial class Pages
                 // Changing the length rebuilds the whole page, so the leg list is fetched again
                 // for the new length.
                 _length = l.Key;
-                of.Show("dispatch");
+                _host.Show("dispatch");
             })).ToArray()),
         };
         // Inserted just below the heading so the check ride warning comes before the chips and
@@ -239,7 +239,7 @@ public sealed partial class Pages
             // Puts the departure field above the table that was just added, so it appears before
             // the legs it applies to. When there are no legs it is added after the hint instead.
             card.Insert(card.Count - 1, DepartureField());
-            card.Add(Ui.Row(Ui.Button("Show different legs", () => of.Show("dispatch"), "SmallGhost")));
+            card.Add(Ui.Row(Ui.Button("Show different legs", () => _host.Show("dispatch"), "SmallGhost")));
         }
 
         var (f, box) = Ui.Field("Or choose your own destination (airport code)", "", 16,
@@ -278,14 +278,14 @@ public sealed partial class Pages
         // Clearing the choice means the page, when it is rebuilt after booking, has no aircraft
         // picked. If booking fails the choice is still gone.
         _aircraftId = null;     // back to your aircraft once you've booked
-        Act(() => of.Api.BookAsync(aircraftId, to, routeId, departure), "Booked. Plan it in SimBrief, then track it.", "dispatch");
+        Act(() => _host.Api.BookAsync(aircraftId, to, routeId, departure), "Booked. Plan it in SimBrief, then track it.", "dispatch");
     }
 
     // Alerts
 
     public async Task<UIElement> NotificationsAsync()
     {
-        var n = await of.Api.NotificationsAsync();
+        var n = await _host.Api.NotificationsAsync();
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Alerts"));
         if (n.Notifications.Count == 0)
@@ -301,8 +301,8 @@ public sealed partial class Pages
         // Refreshing the profile afterwards updates anything that counts unread alerts.
         if (n.Notifications.Any(x => !x.Read))
         {
-            await of.Api.ReadNotificationsAsync();
-            await of.RefreshMeAsync();
+            await _host.Api.ReadNotificationsAsync();
+            await _host.RefreshMeAsync();
         }
         return page;
     }
@@ -315,13 +315,13 @@ public sealed partial class Pages
     /// </summary>
     public async Task<UIElement> LiveAsync()
     {
-        var list = await of.Api.LiveMapAsync();
+        var list = await _host.Api.LiveMapAsync();
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Live map"));
         page.Children.Add(Ui.Text("Flights being tracked right now. The map itself opens on the website.", muted: true));
         page.Children.Add(Ui.Row(
-            Ui.Button("Open the live map", () => of.OpenSite("/airline/map")),
-            Ui.Button("Refresh", () => of.Show("map"), "SmallGhost")));
+            Ui.Button("Open the live map", () => _host.OpenSite("/airline/map")),
+            Ui.Button("Refresh", () => _host.Show("map"), "SmallGhost")));
 
         page.Children.Add(Ui.Card(list.Flights.Count == 0
             ? Ui.Text("Nobody's flying right now.", muted: true)
@@ -332,7 +332,7 @@ public sealed partial class Pages
                     f.From + " to " + f.To,
                     f.Free ? f.Aircraft + " (free flight)" : f.Aircraft,
                     $"{f.Phase}. {f.AltFt:N0} ft, {f.SpeedKt:N0} kt",
-                    f.Free ? "" : Ui.Button("View", () => of.OpenSite("/airline/flights/" + f.Id), "SmallGhost"),
+                    f.Free ? "" : Ui.Button("View", () => _host.OpenSite("/airline/flights/" + f.Id), "SmallGhost"),
                 }).ToArray(), [3, 2, 3, 4, 2])));
         return page;
     }

@@ -151,10 +151,10 @@ public sealed partial class Pages
         // A check ride's outcome belongs with how it landed, which the card above
         // already covers, so it gets no forward links of its own.
         panel.Children.Add(Ui.Row(
-            Ui.Button("Book your next leg", () => of.Show("dispatch"), "Pill"),
+            Ui.Button("Book your next leg", () => _host.Show("dispatch"), "Pill"),
             Ui.Button("Full report", fullReport, "Ghost"),
             Ui.Button("View flight on the map", () =>
-                of.OpenSite($"/airline/flights/{flightId}"), "Ghost")));
+                _host.OpenSite($"/airline/flights/{flightId}"), "Ghost")));
         return panel;
     }
 
@@ -162,20 +162,20 @@ public sealed partial class Pages
     private Border NextStepCard()
     {
         // A booking may already be waiting, even for a pilot with no flight yet.
-        BookingInfo booking = of.Me?.Booking;
-        string at = of.Me?.Pilot?.At;
+        BookingInfo booking = _host.Me?.Booking;
+        string at = _host.Me?.Pilot?.At;
         string title, detail;
         UIElement[] actions;
-        switch (of.Step)
+        switch (_host.Step)
         {
             case HomeStep.FindFlight:
-                if (of.Me?.Pilot?.Ratings == 0)
+                if (_host.Me?.Pilot?.Ratings == 0)
                 {
-                    (title, detail, actions) = ("Fly your first check ride", "Every aircraft needs a type rating, so your first flight is a check ride. You're at " + at + ". Pick an aircraft your rank can fly and book a leg.", [Ui.Button("Go to Dispatch", () => of.Show("dispatch"), "Pill"), Ui.Button("Ratings", () => of.Show("ratings"), "Ghost")]);
+                    (title, detail, actions) = ("Fly your first check ride", "Every aircraft needs a type rating, so your first flight is a check ride. You're at " + at + ". Pick an aircraft your rank can fly and book a leg.", [Ui.Button("Go to Dispatch", () => _host.Show("dispatch"), "Pill"), Ui.Button("Ratings", () => _host.Show("ratings"), "Ghost")]);
                 }
                 else
                 {
-                    (title, detail, actions) = ("Find your next flight", "You're at " + at + ". Pick an aircraft and book a leg.", [Ui.Button("Go to Dispatch", () => of.Show("dispatch"), "Pill")]);
+                    (title, detail, actions) = ("Find your next flight", "You're at " + at + ". Pick an aircraft and book a leg.", [Ui.Button("Go to Dispatch", () => _host.Show("dispatch"), "Pill")]);
                 }
                 break;
             // This guarded case must stay above the plain PlanFlight and LoadSim cases. Otherwise
@@ -183,40 +183,40 @@ public sealed partial class Pages
             // without a null check, so they rely on a booking being present.
             case HomeStep.PlanFlight or HomeStep.LoadSim when booking.IsFree:
                 (title, detail, actions) = ("Free flight " + booking.Flight, $"Load into the sim at {booking.From} in your {booking.TypeName}, then start tracking on the Flight screen.", [
-                    Ui.Button("Go to Flight", () => of.Show("flight"), "Pill"),
-                    Ui.Button("Free flight", () => of.Show("free"), "Ghost")]);
+                    Ui.Button("Go to Flight", () => _host.Show("flight"), "Pill"),
+                    Ui.Button("Free flight", () => _host.Show("free"), "Ghost")]);
                 break;
             case HomeStep.PlanFlight:
                 (title, detail, actions) = ("Plan " + booking.Flight, "A plan's optional: you can track the flight without one.", [
-                    Ui.Button("Plan in SimBrief", () => of.OpenPlanner(booking), "Pill"),
-                    Ui.Button("Skip to Flight", () => of.Show("flight"), "Ghost"),
-                    Ui.Button("Your booking", () => of.Show("dispatch"), "Ghost")]);
+                    Ui.Button("Plan in SimBrief", () => _host.OpenPlanner(booking), "Pill"),
+                    Ui.Button("Skip to Flight", () => _host.Show("flight"), "Ghost"),
+                    Ui.Button("Your booking", () => _host.Show("dispatch"), "Ghost")]);
                 break;
             case HomeStep.LoadSim:
                 (title, detail, actions) = ("Start the sim for " + booking.Flight, $"Load into your flight at {booking.From} in a {booking.TypeName}. The add-on connects by itself.", [
-                    Ui.Button("Your booking", () => of.Show("dispatch"), "Ghost"),
-                    Ui.Button("Check the add-on", () => of.Show("settings"), "Ghost")]);
+                    Ui.Button("Your booking", () => _host.Show("dispatch"), "Ghost"),
+                    Ui.Button("Check the add-on", () => _host.Show("settings"), "Ghost")]);
                 break;
             case HomeStep.StartTracking:
-                (title, detail, actions) = ("Ready to track " + booking.Flight, "The sim's connected. Start tracking on the ground at " + booking.From + ".", [Ui.Button("Go to Flight", () => of.Show("flight"), "Pill")]);
+                (title, detail, actions) = ("Ready to track " + booking.Flight, "The sim's connected. Start tracking on the ground at " + booking.From + ".", [Ui.Button("Go to Flight", () => _host.Show("flight"), "Pill")]);
                 break;
             // Tracking and the default card use booking?., so a missing booking only leaves the
             // flight name blank instead of throwing.
             case HomeStep.Tracking:
-                (title, detail, actions) = ("Recording " + booking?.Flight, "It finishes by itself once you've parked.", [Ui.Button("Live details", () => of.Show("flight"), "Pill")]);
+                (title, detail, actions) = ("Recording " + booking?.Flight, "It finishes by itself once you've parked.", [Ui.Button("Live details", () => _host.Show("flight"), "Pill")]);
                 break;
             // Every step not listed above, AwaitingReview included, falls here as "with staff".
             default:
                 (title, detail, actions) = (
                     booking?.Flight + " is with staff",
                     "Your hours count once it's accepted. You'll get an alert.",
-                    [Ui.Button("Your booking", () => of.Show("dispatch"), "Ghost")]);
+                    [Ui.Button("Your booking", () => _host.Show("dispatch"), "Ghost")]);
                 break;
         }
 
         // A check ride is pass-or-fail, so name it: it reads the same in Dispatch
         // and in the sim, and the note carries on until the flight goes to staff.
-        if (booking != null && of.Step != HomeStep.AwaitingReview)
+        if (booking != null && _host.Step != HomeStep.AwaitingReview)
         {
             // A kind other than check or ferry adds nothing, so the detail stays as the step wrote
             // it.
@@ -310,18 +310,18 @@ public sealed partial class Pages
             {
                 // Moving up can't be undone by the pilot, so it is confirmed first. "Not yet" does
                 // nothing.
-                if (Dialog.Confirm(of.Owner, "Move up", $"Move up to {offer.Name}? You can't move back down yourself.", "Move up", "Not yet"))
+                if (Dialog.Confirm(_host.Owner, "Move up", $"Move up to {offer.Name}? You can't move back down yourself.", "Move up", "Not yet"))
                 {
                     // The last argument names the page Act returns to, so the choice reloads the
                     // screen it was made on.
-                    Act(() => of.Api.RankChoiceAsync("up"), $"You're now {offer.Name}.", home ? "home" : "ratings");
+                    Act(() => _host.Api.RankChoiceAsync("up"), $"You're now {offer.Name}.", home ? "home" : "ratings");
                 }
             }, "Small");
             // Once declined, the "stay" button is dropped. Choosing "stay" again would change
             // nothing.
             items.Add(g.OfferDeclined
                 ? Ui.Row(moveUp)
-                : Ui.Row(moveUp, Ui.Button("Stay where I am", () => Act(() => of.Api.RankChoiceAsync("stay"), "You're staying where you are. You can move up any time from Ratings.", home ? "home" : "ratings"), "SmallGhost")));
+                : Ui.Row(moveUp, Ui.Button("Stay where I am", () => Act(() => _host.Api.RankChoiceAsync("stay"), "You're staying where you are. You can move up any time from Ratings.", home ? "home" : "ratings"), "SmallGhost")));
         }
 
         // The senior title is still a choice when the captain rank is reached: the
@@ -339,10 +339,10 @@ public sealed partial class Pages
             if (senior.Reached)
             {
                 items.Add(Ui.Text($"You've flown double the hours of {senior.MeasuredBy}. You'd stay in your group, flying the same aircraft, with the senior title. Moving up later ends it."));
-                Button become = Ui.Button($"Become {senior.Title}", () => Act(() => of.Api.RankChoiceAsync("senior"), $"You're now {senior.Title}.", home ? "home" : "ratings"), "Small");
+                Button become = Ui.Button($"Become {senior.Title}", () => Act(() => _host.Api.RankChoiceAsync("senior"), $"You're now {senior.Title}.", home ? "home" : "ratings"), "Small");
                 items.Add(g.SeniorDeclined
                     ? Ui.Row(become)
-                    : Ui.Row(become, Ui.Button("Not now", () => Act(() => of.Api.RankChoiceAsync("senior_stay"), "No problem. You can take it any time from Ratings.", home ? "home" : "ratings"), "SmallGhost")));
+                    : Ui.Row(become, Ui.Button("Not now", () => Act(() => _host.Api.RankChoiceAsync("senior_stay"), "No problem. You can take it any time from Ratings.", home ? "home" : "ratings"), "SmallGhost")));
             }
             else
             {
@@ -360,7 +360,7 @@ public sealed partial class Pages
     {
         // The record is used without a null check, so PilotAsync is expected to return a pilot or
         // throw.
-        PilotRecord p = await of.Api.PilotAsync(id);
+        PilotRecord p = await _host.Api.PilotAsync(id);
         StackPanel panel = new();
         panel.Children.Add(Ui.Title("Logbook"));
         panel.Children.Add(Ui.Text($"{p.Callsign}, {p.Rank}. Home hub {p.Hub}, now at {p.At}, {p.Hours:N1} hours.", false, true));

@@ -15,15 +15,15 @@ public sealed partial class Pages
         FlightReportInfo report;
         // A sign-out ends the session. Network, API and timeout failures only show a notice, and
         // any other exception is left to propagate.
-        try { report = await of.Api.FlightReportAsync(flightId); }
-        catch (SignedOutException) { of.SignOut(); return; }
+        try { report = await _host.Api.FlightReportAsync(flightId); }
+        catch (SignedOutException) { _host.SignOut(); return; }
         catch (Exception exception) when (exception is ApiException or HttpRequestException or TaskCanceledException)
         {
-            of.Notice("We couldn't get that report. Please try again shortly.");
+            _host.Notice("We couldn't get that report. Please try again shortly.");
             return;
         }
 
-        var dialog = Dialog.Shell(of.Owner, "Flight report", 520);
+        var dialog = Dialog.Shell(_host.Owner, "Flight report", 520);
         // This only ever lowers the shell's height limit, never raises it, so long reports scroll
         // inside the dialog.
         dialog.MaxHeight = Math.Min(dialog.MaxHeight, 640);
@@ -161,7 +161,7 @@ public sealed partial class Pages
     /// <summary>Each aircraft type checks its own switches, so the panel has one page per type.</summary>
     public async Task<UIElement> ChecklistsAsync()
     {
-        var list = await of.Api.ChecklistsAsync();
+        var list = await _host.Api.ChecklistsAsync();
         var types = list.Types;
         var page = new StackPanel();
         page.Children.Add(Ui.Title("Checklists"));
@@ -172,7 +172,7 @@ public sealed partial class Pages
         }
 
         // The aircraft type is chosen when the booking is made, so it's already chosen
-        var current = types.FirstOrDefault(type => type.Code == of.Me?.Booking?.Type)
+        var current = types.FirstOrDefault(type => type.Code == _host.Me?.Booking?.Type)
             ?? types.FirstOrDefault(type => type.Code == _checklistType) ?? types[0];
         var lists = new StackPanel();
         // "Type" alone means nothing to a screen reader, so the picker names what the choice is for
@@ -216,18 +216,18 @@ public sealed partial class Pages
         }
 
         List<ChecklistType> types;
-        try { types = (await of.Api.ChecklistsAsync()).Types; }
-        catch (SignedOutException) { of.SignOut(); return; }
-        catch { of.Notice("We couldn't get the checklists. Please try again shortly."); return; }
-        if (types.Count == 0) { of.Notice("Airline staff haven't added any checklists yet."); return; }
+        try { types = (await _host.Api.ChecklistsAsync()).Types; }
+        catch (SignedOutException) { _host.SignOut(); return; }
+        catch { _host.Notice("We couldn't get the checklists. Please try again shortly."); return; }
+        if (types.Count == 0) { _host.Notice("Airline staff haven't added any checklists yet."); return; }
 
         // Opening on the aircraft you've booked, so a pilot mid-flight reaches the right sheet
-        var current = types.FirstOrDefault(type => type.Code == of.Me?.Booking?.Type)
+        var current = types.FirstOrDefault(type => type.Code == _host.Me?.Booking?.Type)
             ?? types.FirstOrDefault(type => type.Code == _checklistType) ?? types[0];
         // Storing the chosen type means the main page opens on this type next time when no booking
         // exists.
         _checklistType = current.Code;
-        _checklistWindow = new ChecklistWindow(of.Owner, current,
+        _checklistWindow = new ChecklistWindow(_host.Owner, current,
             (type, refresh) => ChecklistPager(type, refresh));
         // Clearing this field lets the next open build a fresh window; without it, Activate would
         // be called on a window that has already closed.
@@ -456,11 +456,11 @@ public sealed partial class Pages
             // The clipboard can be held by another process, and SetText then throws
             // ExternalException, so the copy is reported as failed and the pilot can try again.
             System.Windows.Clipboard.SetText(address);
-            of.Notice("Address copied.");
+            _host.Notice("Address copied.");
         }
         catch (System.Runtime.InteropServices.ExternalException)
         {
-            of.Notice("Couldn't copy it. Please try again.");
+            _host.Notice("Couldn't copy it. Please try again.");
         }
     }
 }

@@ -10,7 +10,7 @@ public sealed partial class Pages
     /// Flying anything in your own aircraft, with the crew and ATC as on airline flights.
     public async Task<UIElement> FreeFlightAsync()
     {
-        var free = await of.Api.FreeAsync();
+        var free = await _host.Api.FreeAsync();
         var panel = new StackPanel();
         panel.Children.Add(Ui.Title("Free flight"));
 
@@ -21,7 +21,7 @@ public sealed partial class Pages
             Margin = new Thickness(0, 14, 0, 4),
         };
         // The message is picked from the box as just clicked, before the call returns.
-        share.Click += (_, _) => Act(() => of.Api.ShareFreeAsync(share.IsChecked == true), share.IsChecked == true ? "Your free flights now show on your pilot page." : "Your free flights are private again.", "free");
+        share.Click += (_, _) => Act(() => _host.Api.ShareFreeAsync(share.IsChecked == true), share.IsChecked == true ? "Your free flights now show on your pilot page." : "Your free flights are private again.", "free");
 
         panel.Children.Add(Ui.Card(
             Ui.Text("Fly anything, anywhere, in your own fleet, with the cabin crew and ATC as on airline flights. Free flights have their own logbook and hours, and never count towards your airline hours, rank or ratings.", true),
@@ -121,7 +121,7 @@ public sealed partial class Pages
         if (f.Status == "live")
         {
             body.Add(Ui.Text("The tracker is recording this flight. See the Flight screen."));
-            body.Add(Ui.Row(Ui.Button("Go to Flight", () => of.Show("flight"), "Small")));
+            body.Add(Ui.Row(Ui.Button("Go to Flight", () => _host.Show("flight"), "Small")));
             return Ui.Card([.. body]);
         }
         body.Add(Ui.Text(planned
@@ -130,19 +130,19 @@ public sealed partial class Pages
             !planned));
 
         var planIt = Ui.Button(planned ? "Plan again in SimBrief" : "Plan in SimBrief",
-            () => of.OpenFreePlanner(f.Id, FreeSimbriefUrl(f, aircraft)), planned ? "SmallGhost" : "Pill");
-        var track = Ui.Button("Track this flight", () => of.Show("flight"), planned ? "Pill" : "SmallGhost");
+            () => _host.OpenFreePlanner(f.Id, FreeSimbriefUrl(f, aircraft)), planned ? "SmallGhost" : "Pill");
+        var track = Ui.Button("Track this flight", () => _host.Show("flight"), planned ? "Pill" : "SmallGhost");
         var change = Ui.Button("Change", () =>
         {
             _freeEditing = true;
             // The saved flight becomes the draft, so the form opens with its values.
             _freeDraft = f;
-            of.Show("free");
+            _host.Show("free");
         }, "SmallGhost");
         var cancel = Ui.Button("Cancel flight", () =>
         {
-            if (Dialog.Confirm(of.Owner, "Cancel free flight", "Cancel this free flight?", "Cancel flight", "Keep it"))
-                Act(() => of.Api.CancelFreeAsync(f.Id), "Free flight cancelled.", "free");
+            if (Dialog.Confirm(_host.Owner, "Cancel free flight", "Cancel this free flight?", "Cancel flight", "Keep it"))
+                Act(() => _host.Api.CancelFreeAsync(f.Id), "Free flight cancelled.", "free");
         }, "SmallGhost");
         // Cancel is left out because it is last in both orders and needs no right margin.
         foreach (var b in new[] { planIt, track, change }) b.Margin = new Thickness(0, 10, 8, 0);
@@ -167,7 +167,7 @@ public sealed partial class Pages
         var (linkPanel, aliasBox) = Short("Navigraph alias", alias, 64, 180);
         var import = Ui.Button("Import latest plan", () => Act(async () =>
         {
-            var found = await of.Api.ImportFreeAsync(aliasBox.Text.Trim());
+            var found = await _host.Api.ImportFreeAsync(aliasBox.Text.Trim());
             // The alias is written only after the import call returns; a failed import leaves the
             // stored alias as it was.
             Directory.CreateDirectory(AppData.Folder);
@@ -335,7 +335,7 @@ public sealed partial class Pages
 
         var save = Ui.Button("Save and plan in SimBrief", () => Act(async () =>
         {
-            await of.Api.SetFreeAsync(d with
+            await _host.Api.SetFreeAsync(d with
             {
                 AircraftId = aircraftId,
                 AirlineIcao = airline.Text.Trim().ToUpperInvariant(), FlightNumber = number.Text.Trim(),
@@ -351,8 +351,8 @@ public sealed partial class Pages
             _freeEditing = false;
             _freeDraft = null;
             // The planner files the plan where the saved flight is, so it opens on the flight as the site holds it.
-            if ((await of.Api.FreeAsync()).Flight is { } saved)
-                of.OpenFreePlanner(saved.Id, FreeSimbriefUrl(saved, info.Fleet.FirstOrDefault(a => a.Id == saved.AircraftId)));
+            if ((await _host.Api.FreeAsync()).Flight is { } saved)
+                _host.OpenFreePlanner(saved.Id, FreeSimbriefUrl(saved, info.Fleet.FirstOrDefault(a => a.Id == saved.AircraftId)));
         }, "Free flight saved. Plan it in SimBrief; we'll pick it up from there.", "free"), "Pill");
 
         var cancelEdit = Ui.Button(info.Flight == null ? "Start again" : "Keep it as it was", () =>
@@ -361,12 +361,12 @@ public sealed partial class Pages
             // if there is none.
             _freeEditing = false;
             _freeDraft = null;
-            of.Show("free");
+            _host.Show("free");
         }, "Ghost");
 
         var saveWithout = Ui.Button(info.Flight == null ? "Save without a plan" : "Save changes", () => Act(async () =>
         {
-            await of.Api.SetFreeAsync(d with
+            await _host.Api.SetFreeAsync(d with
             {
                 AircraftId = aircraftId,
                 AirlineIcao = airline.Text.Trim().ToUpperInvariant(), FlightNumber = number.Text.Trim(),

@@ -14,10 +14,10 @@ public sealed partial class Pages
     async Task<UIElement> OverlayCardAsync()
     {
         // Only these failures hide the card; any other exception still reaches the caller.
-        try { if (!(await Host.Api.OverlayAsync()).Allowed) return null; }
+        try { if (!(await _host.Api.OverlayAsync()).Allowed) return null; }
         catch (Exception ex) when (ex is ApiException or SignedOutException or System.Net.Http.HttpRequestException or TaskCanceledException) { return null; }
 
-        var overlay = Host.Overlay;
+        var overlay = _host.Overlay;
         var content = new List<UIElement>
         {
             Ui.Text("A bar across the top of your stream showing your flight while you're tracking it. You choose what's on it. It never shows your name or callsign.", muted: true),

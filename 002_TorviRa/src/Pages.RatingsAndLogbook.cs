@@ -33,7 +33,7 @@ namespace TorviRa
 
     public sealed partial class Pages(IAppHost host)
     {
-        private IAppHost of = host;
+        private IAppHost _host = host;
 
         //  RATINGS: your overall rating and how it is worked out; your rank
         //  and progress to the next one; your milestones; your type ratings
@@ -41,8 +41,8 @@ namespace TorviRa
         //  and your check-ride results.
         public async Task<UIElement> RatingsAsync(int id)
         {
-            PilotRecord p = await of.Api.PilotAsync(id);
-            Overview o = await of.Api.OverviewAsync();
+            PilotRecord p = await _host.Api.PilotAsync(id);
+            Overview o = await _host.Api.OverviewAsync();
             var page = new StackPanel();
             page.Children.Add(Ui.Title("Ratings"));
             var r = p.Rating;
@@ -86,7 +86,7 @@ namespace TorviRa
                 .. Progress(p)]));
             // Rank choices only appear when the signed-in member has progression data, and only if
             // it yields at least one element.
-            if (of.Me?.Progression is { } prog)
+            if (_host.Me?.Progression is { } prog)
             {
                 var choices = ProgressChoices(prog, p.Hours, false);
                 if (choices is not null && choices.Count > 0)
@@ -151,9 +151,9 @@ namespace TorviRa
                         "course" => $"Pass the course first: {t.Course}",
                         _ => $"Your rank needs to reach Group {t.Group}." },
                     t.State == "check"
-                        ? Ui.Button("Dispatch", () => of.Show("dispatch"), "SmallGhost")
+                        ? Ui.Button("Dispatch", () => _host.Show("dispatch"), "SmallGhost")
                         : t.State == "course"
-                            ? Ui.Button("Open course", () => of.OpenSite(t.CoursePath), "SmallGhost")
+                            ? Ui.Button("Open course", () => _host.OpenSite(t.CoursePath), "SmallGhost")
                             : ""
                 }), [1.0, 2.5, 4.0, 1.3])));
             var rides = p.CheckRides ?? [];
@@ -226,8 +226,8 @@ namespace TorviRa
                     (object)Punctuality(f), (object)(f.Grade ?? ""),
                     (object)(p.Self && f.LandingFpm is not null
                         ? Ui.Row(Ui.Button("Report", () => { _ = ShowFlightReportAsync(f.Id, $"{f.Flight}, {f.From} to {f.To}"); }, "SmallGhost"),
-                                 Ui.Button("View", () => of.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost"))
-                        : (object)Ui.Button("View", () => of.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost")) }),
+                                 Ui.Button("View", () => _host.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost"))
+                        : (object)Ui.Button("View", () => _host.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost")) }),
                 [1.7, 1.3, 2.0, 0.8, 1.0, 1.1, 1.5, 0.8, p.Self ? 1.4 : 1.2]));
     }
 }

@@ -80,7 +80,7 @@ public sealed partial class Pages
                         // If the text isn't a number, days stays 0 and the server decides what
                         // that means.
                         _ = int.TryParse(_scheduleDays, out var days);
-                        var made = await of.Api.ScheduleGenerateAsync(
+                        var made = await _host.Api.ScheduleGenerateAsync(
                             _scheduleAircraft, _scheduleStart, days, _scheduleLength, _scheduleInterim);
                         // The generated legs replace whatever draft was there before.
                         _scheduleDraft = made.Input;
@@ -94,7 +94,7 @@ public sealed partial class Pages
             {
                 // The preview is fetched again on every rebuild, so it always matches the current
                 // draft and start time.
-                preview = await of.Api.SchedulePreviewAsync(_scheduleAircraft, _scheduleStart, _scheduleDraft);
+                preview = await _host.Api.SchedulePreviewAsync(_scheduleAircraft, _scheduleStart, _scheduleDraft);
             }
             catch (ApiException error)
             {
@@ -150,7 +150,7 @@ public sealed partial class Pages
                                 // Clearing the turn lets the preview work out a fresh ground time
                                 // for the leg now that the interim stop has changed.
                                 _scheduleDraft[draftIndex].Turn = null;
-                                of.Show("schedule");
+                                _host.Show("schedule");
                             };
                             stacked.Children.Add(stop);
                         }
@@ -174,7 +174,7 @@ public sealed partial class Pages
                             // Removing a leg shifts every later draft index down by one; ReadTurns
                             // has already run, so the turns move with their legs.
                             _scheduleDraft.RemoveAt(at);
-                            of.Show("schedule");
+                            _host.Show("schedule");
                         }, "SmallGhost"),
                     };
                 }), [1, 3, 3, 3, 3, 2]));
@@ -200,7 +200,7 @@ public sealed partial class Pages
                 ReadTurns(turnBoxes);
                 // The code is uppercased so "egll" and "EGLL" end up as the same airport.
                 _scheduleDraft.Add(new ScheduleDraftLeg { To = addBox.Text.Trim().ToUpperInvariant() });
-                of.Show("schedule");
+                _host.Show("schedule");
             }, "SmallGhost"),
         };
         if (_scheduleDraft.Count > 0)
@@ -209,7 +209,7 @@ public sealed partial class Pages
             {
                 ReadTurns(turnBoxes);
                 _scheduleDraft.RemoveAt(_scheduleDraft.Count - 1);
-                of.Show("schedule");
+                _host.Show("schedule");
             }, "SmallGhost"));
         }
         if (preview is { Legs.Count: > 0 })
@@ -217,13 +217,13 @@ public sealed partial class Pages
             editRow.Add(Ui.Button("Update times", () =>
             {
                 ReadTurns(turnBoxes);
-                of.Show("schedule");
+                _host.Show("schedule");
             }, "SmallGhost"));
             editRow.Add(Ui.Button("Clear", () =>
             {
                 // A new empty list is assigned instead of clearing the old one.
                 _scheduleDraft = [];
-                of.Show("schedule");
+                _host.Show("schedule");
             }, "SmallGhost"));
         }
         rows.Add(addField);
@@ -237,7 +237,7 @@ public sealed partial class Pages
                     // Read typed turns first, so the confirm sends what is in the boxes even if
                     // Update times was not pressed.
                     ReadTurns(turnBoxes);
-                    if (Dialog.Confirm(of.Owner, "Confirm schedule",
+                    if (Dialog.Confirm(_host.Owner, "Confirm schedule",
                         "Lock these times and hold the aircraft until the schedule ends? " +
                         "You won't be able to change them, or book anything else, unless " +
                         "you cancel the schedule. If you change a time here, press Update " +
@@ -245,7 +245,7 @@ public sealed partial class Pages
                     {
                         Act(async () =>
                         {
-                            await of.Api.ScheduleConfirmAsync(_scheduleAircraft, _scheduleStart, _scheduleDraft);
+                            await _host.Api.ScheduleConfirmAsync(_scheduleAircraft, _scheduleStart, _scheduleDraft);
                             _scheduleDraft = [];
                             // Resetting the start makes the next visit move the departure to the
                             // next whole hour, because default is earlier than now.
@@ -355,8 +355,8 @@ public sealed partial class Pages
                 Ui.Fact("Landing rate", result.LandingFpm is { } landingFpm ? $"{landingFpm}" : "–", "fpm", size: 26)));
             freeCard.Children.Add(Ui.Text("It's in your free flight logbook, apart from your airline hours.", muted: true));
             freeCard.Children.Add(Ui.Row(
-                Ui.Button("Free flight", () => of.Show("free"), "Small"),
-                Ui.Button("Home", () => of.Show("home"), "SmallGhost")));
+                Ui.Button("Free flight", () => _host.Show("free"), "Small"),
+                Ui.Button("Home", () => _host.Show("home"), "SmallGhost")));
             return freeCard;
         }
 
@@ -364,17 +364,17 @@ public sealed partial class Pages
         PilotRating? rating = null;
         try
         {
-            report = await of.Api.FlightReportAsync(flightId);
-            if (of.Me?.Pilot is { } pilot)
+            report = await _host.Api.FlightReportAsync(flightId);
+            if (_host.Me?.Pilot is { } pilot)
             {
                 // The rating is only fetched for a signed-in pilot. Otherwise it stays null.
-                rating = (await of.Api.PilotAsync(pilot.Id)).Rating;
+                rating = (await _host.Api.PilotAsync(pilot.Id)).Rating;
             }
         }
         catch (SignedOutException)
         {
             // Signing out here still returns the view below, with no report and no rating.
-            of.SignOut();
+            _host.SignOut();
         }
         catch (Exception error) when (error is ApiException or HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {

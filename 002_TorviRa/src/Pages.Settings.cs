@@ -20,8 +20,8 @@ public sealed partial class Pages
 
         // The account's part comes from the site; without it the cards kept on this PC still show.
         SettingsInfo? account = null;
-        try { account = await of.Api.SettingsAsync(); }
-        catch (SignedOutException) { of.SignOut(); }
+        try { account = await _host.Api.SettingsAsync(); }
+        catch (SignedOutException) { _host.SignOut(); }
         catch (Exception ex) when (ex is ApiException or HttpRequestException or TaskCanceledException)
         {
             page.Children.Add(Ui.Card(Ui.SubTitle("Your account"),
@@ -34,8 +34,8 @@ public sealed partial class Pages
         page.Children.Add(AtcCard());
         page.Children.Add(FailuresCard());
 
-        var alerts = new CheckBox { Content = "Tell me on the desktop about new alerts and legs due off soon", IsChecked = of.Alerts.Enabled, Margin = new Thickness(0, 4, 0, 8) };
-        alerts.Click += (_, _) => of.Alerts.Enabled = alerts.IsChecked == true;
+        var alerts = new CheckBox { Content = "Tell me on the desktop about new alerts and legs due off soon", IsChecked = _host.Alerts.Enabled, Margin = new Thickness(0, 4, 0, 8) };
+        alerts.Click += (_, _) => _host.Alerts.Enabled = alerts.IsChecked == true;
         page.Children.Add(Ui.Card(Ui.SubTitle("Desktop alerts"), alerts,
             Ui.Text("They show while the tracker is in the tray or behind other windows.", muted: true)));
 
@@ -46,7 +46,7 @@ public sealed partial class Pages
             name.VerticalAlignment = VerticalAlignment.Center;
             pcs.Add(Ui.Spread(0, [1, -110], name, Ui.Button("Sign out", () => SignOut(device), "SmallGhost")));
         }
-        pcs.Add(Ui.Row(Ui.Button("Sign out of this PC", of.SignOut, "Ghost")));
+        pcs.Add(Ui.Row(Ui.Button("Sign out of this PC", _host.SignOut, "Ghost")));
         page.Children.Add(Ui.Card([.. pcs]));
         return page;
     }
@@ -102,7 +102,7 @@ public sealed partial class Pages
         }
 
         // Read when pressed, so every choice made on the card goes in the one save.
-        card.Add(Ui.Row(Ui.Button("Save", () => Act(() => of.Api.SaveSettingsAsync(s with
+        card.Add(Ui.Row(Ui.Button("Save", () => Act(() => _host.Api.SaveSettingsAsync(s with
         {
             NameShown = name,
             HubId = hub,
@@ -123,20 +123,20 @@ public sealed partial class Pages
         page.Children.Add(Ui.Text("How a flight goes with the tracker, from the first install to your hours counting.", muted: true));
         page.Children.Add(GuideCard("Install the sim add-on",
             "Tracking needs the small EE add-on in each sim you fly. Install it in Settings while the sim is closed; it starts with the sim.",
-            Ui.Button("Settings", () => of.Show("settings"), "SmallGhost")));
+            Ui.Button("Settings", () => _host.Show("settings"), "SmallGhost")));
         page.Children.Add(GuideCard("Book a flight",
             "Pick an aircraft in Dispatch and book a leg from where you are. Every aircraft needs a type rating, so your first flight on a type is a check ride.",
-            Ui.Button("Dispatch", () => of.Show("dispatch"), "SmallGhost"),
-            Ui.Button("Ratings", () => of.Show("ratings"), "SmallGhost")));
+            Ui.Button("Dispatch", () => _host.Show("dispatch"), "SmallGhost"),
+            Ui.Button("Ratings", () => _host.Show("ratings"), "SmallGhost")));
         page.Children.Add(GuideCard("Plan it in SimBrief",
             "A plan's optional: you can track the flight without one. Plan in SimBrief from your booking, and the plan comes back here by itself.",
-            Ui.Button("Your booking", () => of.Show("dispatch"), "SmallGhost")));
+            Ui.Button("Your booking", () => _host.Show("dispatch"), "SmallGhost")));
         page.Children.Add(GuideCard("Fly and track it",
             "Load into your flight at the departure airport, then start tracking on the ground on the Flight screen. It finishes by itself once you've parked with the brake on.",
-            Ui.Button("Flight", () => of.Show("flight"), "SmallGhost")));
+            Ui.Button("Flight", () => _host.Show("flight"), "SmallGhost")));
         page.Children.Add(GuideCard("After the flight",
             "Staff check the flight, and your hours count once it's accepted. You'll get an alert, and a note on the desktop while the tracker is in the tray.",
-            Ui.Button("Alerts", () => of.Show("alerts"), "SmallGhost")));
+            Ui.Button("Alerts", () => _host.Show("alerts"), "SmallGhost")));
         page.Children.Add(GuideCard("Closing the tracker",
             "Closing the window keeps the tracker running in the notification area, so a flight goes on being tracked. Right-click its icon there to exit."));
         return page;
@@ -150,9 +150,9 @@ public sealed partial class Pages
     /// Home's pointer to Getting started, for a pilot with no type rating yet (the one flying a
     /// first check ride); null for everyone else.
     /// </summary>
-    private Border? GuideOffer() => of.Me?.Pilot?.Ratings == 0
+    private Border? GuideOffer() => _host.Me?.Pilot?.Ratings == 0
         ? Ui.Card(Ui.SubTitle("New to the tracker?"),
             Ui.Text("Getting started walks through a flight, from installing the add-on to your hours counting.", muted: true),
-            Ui.Row(Ui.Button("Getting started", () => of.Show("guide"), "SmallGhost")))
+            Ui.Row(Ui.Button("Getting started", () => _host.Show("guide"), "SmallGhost")))
         : null;
 }

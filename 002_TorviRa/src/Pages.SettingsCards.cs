@@ -22,7 +22,7 @@ public sealed partial class Pages
     /// <summary>Real failures in the sim. Off means stories only, with the aircraft working.</summary>
     private UIElement FailuresCard()
     {
-        Speaker speaker = of.Speaker;
+        Speaker speaker = _host.Speaker;
         var real = new CheckBox { Content = "Real failures in the sim for serious events", IsChecked = speaker.Settings.RealFailures, Margin = new Thickness(0, 4, 0, 2) };
         real.Click += (_, _) =>
         {
@@ -65,12 +65,12 @@ public sealed partial class Pages
     /// <summary>The cabin crew's voices: downloaded once on this PC, with the playback device.</summary>
     private async Task<UIElement> VoicesCardAsync()
     {
-        Speaker speaker = of.Speaker;
+        Speaker speaker = _host.Speaker;
         List<UIElement> card = [Ui.SubTitle("Voices"), Ui.Text("The cabin crew and the captain's ready-made announcements speak with voices that run on this PC. Nothing you hear is made online.")];
         VoicePackList? list = null;
         // A failed lookup is treated the same as no list, so the card still builds when the
         // service can't be reached.
-        try { list = await of.Api.VoicePackAsync(); }
+        try { list = await _host.Api.VoicePackAsync(); }
         catch { }
 
         // Without an installed pack and without a list, nothing more can be offered. The device,
@@ -166,8 +166,8 @@ public sealed partial class Pages
     /// <summary>Recognition of the captain's own announcements, plus the push-to-talk button.</summary>
     private async Task<UIElement> PaCardAsync()
     {
-        CaptainPa captain = of.Pa;
-        Speaker captions = of.Speaker;
+        CaptainPa captain = _host.Pa;
+        Speaker captions = _host.Speaker;
         List<UIElement> card =
         [
             Ui.SubTitle("Your own announcements"),
@@ -179,7 +179,7 @@ public sealed partial class Pages
             VoicePackList? list = null;
             // Errors are swallowed here as well. A null list only changes the message, and the
             // push-to-talk and microphone settings below still show.
-            try { list = await of.Api.SpeechPackAsync(); }
+            try { list = await _host.Api.SpeechPackAsync(); }
             catch { }
 
             if (list == null)
@@ -204,7 +204,7 @@ public sealed partial class Pages
             // The button stays disabled until Learn reports back, so a second capture can't start
             // while one is still waiting.
             set!.IsEnabled = false;
-            of.Ptt.Learn(chosen =>
+            _host.Ptt.Learn(chosen =>
             {
                 // An empty string means Esc was pressed and nothing was chosen. The saved button
                 // is kept, but the binding is still set again below, so the old button works after
@@ -214,7 +214,7 @@ public sealed partial class Pages
                     captions.Settings.PaButton = chosen;
                     captions.SaveSettings();
                 }
-                of.Ptt.Binding = captions.Settings.PaButton;
+                _host.Ptt.Binding = captions.Settings.PaButton;
                 button.Text = "Push-to-talk: " + PushToTalk.Describe(captions.Settings.PaButton);
                 set.IsEnabled = true;
             });
@@ -225,7 +225,7 @@ public sealed partial class Pages
             captions.SaveSettings();
             // The live binding is cleared together with the saved setting, so the old key stops
             // working straight away, with no restart.
-            of.Ptt.Binding = "";
+            _host.Ptt.Binding = "";
             button.Text = "Push-to-talk: " + PushToTalk.Describe("");
         }, style: "SmallGhost")));
         card.Add(Ui.Text("Choose a key you don't use in the sim, or a spare joystick button. The sim still gets the key too."));
@@ -254,9 +254,9 @@ public sealed partial class Pages
                 // The pack's files can be held open while recognition is in use. An IOException
                 // leaves the page as it is and asks for a restart.
                 try { captain.Pack.Remove(); }
-                catch (IOException) { of.Notice("It's in use. Close and reopen the tracker, then try again."); return; }
+                catch (IOException) { _host.Notice("It's in use. Close and reopen the tracker, then try again."); return; }
                 // The settings page is redrawn so the card shows the download offer again.
-                of.Show("settings");
+                _host.Show("settings");
             }, style: "SmallGhost")));
 
         return Ui.Card(card.ToArray());
@@ -267,7 +267,7 @@ public sealed partial class Pages
     /// <summary>ATC on or off, the radio button, and what the first officer does.</summary>
     private UIElement AtcCard()
     {
-        Speaker captions = of.Speaker;
+        Speaker captions = _host.Speaker;
         var on = new CheckBox { Content = "Use RenmeVel ATC on my flights", IsChecked = captions.Settings.AtcOn, Margin = new Thickness(0, 4, 0, 8) };
         on.Click += (_, _) =>
         {
@@ -283,14 +283,14 @@ public sealed partial class Pages
             set!.IsEnabled = false;
             // This mirrors the PA capture. An empty result keeps the saved radio button and puts
             // it back as the live binding.
-            of.Radio.Learn(chosen =>
+            _host.Radio.Learn(chosen =>
             {
                 if (chosen.Length > 0)
                 {
                     captions.Settings.RadioButton = chosen;
                     captions.SaveSettings();
                 }
-                of.Radio.Binding = captions.Settings.RadioButton;
+                _host.Radio.Binding = captions.Settings.RadioButton;
                 button.Text = "Radio push-to-talk: " + PushToTalk.Describe(captions.Settings.RadioButton);
                 set.IsEnabled = true;
             });
@@ -306,7 +306,7 @@ public sealed partial class Pages
                 {
                     captions.Settings.RadioButton = "";
                     captions.SaveSettings();
-                    of.Radio.Binding = "";
+                    _host.Radio.Binding = "";
                     button.Text = "Radio push-to-talk: " + PushToTalk.Describe("");
                 }, style: "SmallGhost")),
             Ui.Text("Use a different button from your PA one."),
@@ -421,10 +421,10 @@ public sealed partial class Pages
             // only once the write has succeeded.
             Directory.CreateDirectory(AppData.Folder);
             File.WriteAllLines(HiddenAddOnFile, hidden);
-            of.Show(then);
-            of.Notice(hide ? "Home won't ask about " + simName + " again. You can install it any time in Settings." : "Home will remind you about " + simName + " again.");
+            _host.Show(then);
+            _host.Notice(hide ? "Home won't ask about " + simName + " again. You can install it any time in Settings." : "Home will remind you about " + simName + " again.");
         }
-        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException) { of.Notice("Couldn't save that: " + caught.Message); }
+        catch (Exception caught) when (caught is IOException or UnauthorizedAccessException) { _host.Notice("Couldn't save that: " + caught.Message); }
     }
 
     /// <summary>Do an add-on change only while every sim is shut.</summary>
@@ -434,18 +434,18 @@ public sealed partial class Pages
         // only read when a sim starts, and its files may be held open while it runs.
         if (PmdgFmcReadout.SimRunning())
         {
-            of.Notice("Close the sim first, then try again.");
+            _host.Notice("Close the sim first, then try again.");
             return;
         }
         try
         {
             change();
-            of.Show(then);
-            of.Notice(done);
+            _host.Show(then);
+            _host.Notice(done);
         }
         catch (Exception caught) when (caught is IOException or UnauthorizedAccessException)
         {
-            of.Notice("Couldn't change the add-on: " + caught.Message);
+            _host.Notice("Couldn't change the add-on: " + caught.Message);
         }
     }
 

@@ -14,10 +14,6 @@ namespace TorviRa;
 
 public sealed partial class Pages
 {
-    // The one host, from the primary constructor in Pages.4.cs, under the names these files use.
-    IAppHost _host => of;
-    IAppHost Host => of;
-
     const string OverlayWarning = "Viewers may be able to match this flight to the public map and your pilot record.";
 
     int? _aircraftId;
