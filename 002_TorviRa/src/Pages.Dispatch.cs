@@ -185,7 +185,7 @@ public sealed partial class Pages
         if (d.Reports.Count > 0)
         {
             var recent = new List<UIElement> { Ui.SubTitle("Your recent reports") };
-            recent.AddRange(d.Reports.Select(r => (UIElement)Ui.Text(
+            recent.AddRange(d.Reports.Select(r => Ui.Text(
                 $"{r.Flight}, {r.From} to {r.To}: " +
                 (r.Status == "review" ? "waiting for staff" : "not accepted" + (r.Reply == "" ? "" : ". " + r.Reply)))));
             page.Children.Add(Ui.Card(recent.ToArray()));
@@ -208,7 +208,7 @@ public sealed partial class Pages
         var card = new List<UIElement>
         {
             Ui.SubTitle($"Where to from {d.At} in {aircraft.Registration}?"),
-            Ui.Row(d.Lengths.Select(l => (UIElement)Ui.Chip(l.Label, "length", l.Key == _length, () =>
+            Ui.Row(d.Lengths.Select(l => Ui.Chip(l.Label, "length", l.Key == _length, () =>
             {
                 // Changing the length rebuilds the whole page, so the leg list is fetched again
                 // for the new length.

@@ -247,7 +247,7 @@ public sealed partial class Pages
         var (airlinePanel, airline) = Short("Airline", editing ? d.AirlineIcao : chosen.AirlineIcao, 3, 80);
         var (namePanel, airlineName) = Short("Airline name (the crew say)", editing ? d.AirlineName : chosen.AirlineName, 40, 200);
         var (radioPanel, radio) = Short("Radio callsign", editing ? d.RadioName : chosen.RadioName, 20, 140);
-        body.Add(Ui.Row(info.Fleet.Select(a => (UIElement)Ui.Chip($"{a.Registration}, {a.TypeCode}",
+        body.Add(Ui.Row(info.Fleet.Select(a => Ui.Chip($"{a.Registration}, {a.TypeCode}",
             "freeac", a.Id == aircraftId, () =>
             {
                 aircraftId = a.Id;
@@ -318,7 +318,7 @@ public sealed partial class Pages
         // 4, the network: on one, its controllers handle your ATC.
         var network = d.Network.Length > 0 ? d.Network : "offline";
         body.Add(Step("4. Network"));
-        body.Add(Ui.Row(info.Networks.Select(n => (UIElement)Ui.Chip(n.Label, "freenet", n.Key == network, () => { network = n.Key; sync(); })).ToArray()));
+        body.Add(Ui.Row(info.Networks.Select(n => Ui.Chip(n.Label, "freenet", n.Key == network, () => { network = n.Key; sync(); })).ToArray()));
         body.Add(Ui.Text("On VATSIM, IVAO or PilotEdge their controllers look after you, so the tracker's ATC stays off.", true));
 
         // Shows the callsign and radio call as the crew will say them; it runs on every edit of

@@ -144,9 +144,9 @@ namespace TorviRa
                 page.Children.Add(Ui.Card(
                     Ui.SubTitle("Next ratings"),
                     Ui.Table(["Code", "Type", "What's next", ""], pending.Select(t => new object[] {
-                    (object)t.Code,
-                    (object)t.Name,
-                    (object)t.State switch {
+                    t.Code,
+                    t.Name,
+                    t.State switch {
                         "check" => $"Ready for its check ride. {t.Limits}",
                         "course" => $"Pass the course first: {t.Course}",
                         _ => $"Your rank needs to reach Group {t.Group}." },
@@ -161,10 +161,10 @@ namespace TorviRa
                 page.Children.Add(Ui.Card(
                     Ui.SubTitle("Your check rides"),
                     Ui.Table(["Date", "Type", "Landing", "Result"], rides.Select(c => new object[] {
-                    (object)DateTime.Parse(c.FlownOn, CultureInfo.InvariantCulture).ToString("d MMM yyyy"),
-                    (object)c.Type,
-                    (object)(c.LandingFpm is int fpm ? $"{fpm} fpm" : ""),
-                    (object)(c.Result == "passed" ? "Passed"
+                    DateTime.Parse(c.FlownOn, CultureInfo.InvariantCulture).ToString("d MMM yyyy"),
+                    c.Type,
+                    (c.LandingFpm is int fpm ? $"{fpm} fpm" : ""),
+                    (c.Result == "passed" ? "Passed"
                         : c.Result == "failed" ? "Not passed. " + string.Join(" ", c.Failures ?? [])
                         : c.Status == "rejected" ? "Flight not accepted. " + c.Reply
                         : "With staff")
@@ -172,9 +172,9 @@ namespace TorviRa
             page.Children.Add(Ui.Card(
                 Ui.SubTitle("All ranks"),
                 Ui.Table(["Rank", "Hours", "Unlocks"], o.Ranks.Select(r => new object[] {
-                    (object)(r.Name == p.Rank ? r.Name + " (you)" : r.Name),
-                    (object)r.MinHours.ToString("N0"),
-                    (object)(r.Unlocks.Count == 0 ? "Nothing new" : string.Join(", ", r.Unlocks)) }))));
+                    (r.Name == p.Rank ? r.Name + " (you)" : r.Name),
+                    r.MinHours.ToString("N0"),
+                    (r.Unlocks.Count == 0 ? "Nothing new" : string.Join(", ", r.Unlocks)) }))));
             return page;
         }
 
@@ -207,9 +207,9 @@ namespace TorviRa
                 Ui.Text($"Outside the airline: {p.FreeHours ?? 0:N1} hours. These never count towards rank or hours.", muted: true),
                 Ui.Table(["Date", "Flight", "Route", "Type", "Time", "Landing"],
                     fs.Select(f => new object[] {
-                        (object)(DateTime.TryParse(f.Date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("d MMM yyyy") : f.Date),
+                        (DateTime.TryParse(f.Date, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d.ToString("d MMM yyyy") : f.Date),
                         f.Flight, f.From + " to " + f.To, f.Type, Ui.Time(f.Minutes),
-                        (object)(f.LandingFpm is int fp ? $"{fp} fpm" : "–") }),
+                        (f.LandingFpm is int fp ? $"{fp} fpm" : "–") }),
                     [1.4, 1.2, 1.6, 1, 1, 1]));
         }
 
@@ -220,14 +220,14 @@ namespace TorviRa
             p.Logbook.Count == 0 ? Ui.Text("No flights yet.", muted: true) : Ui.Table(
                 ["Date", "Flight", "Route", "Type", "Time", "Landing", "On time", "Grade", ""],
                 p.Logbook.Select(f => new object[] {
-                    (object)DateTime.Parse(f.FlownOn, CultureInfo.InvariantCulture).ToString("d MMM yyyy"),
-                    (object)f.Flight, $"{f.From} to {f.To}{(f.Diverted ? f.DivertReason != null ? " (diverted: " + f.DivertReason + ")" : " (diverted)" : "")}{(f.With is not null ? $" ({f.With})" : "")}", f.Type, Ui.Time(f.Minutes),
-                    (object)(f.LandingFpm is int fpm ? $"{fpm} fpm" : "By hand"),
-                    (object)Punctuality(f), (object)(f.Grade ?? ""),
-                    (object)(p.Self && f.LandingFpm is not null
+                    DateTime.Parse(f.FlownOn, CultureInfo.InvariantCulture).ToString("d MMM yyyy"),
+                    f.Flight, $"{f.From} to {f.To}{(f.Diverted ? f.DivertReason != null ? " (diverted: " + f.DivertReason + ")" : " (diverted)" : "")}{(f.With is not null ? $" ({f.With})" : "")}", f.Type, Ui.Time(f.Minutes),
+                    (f.LandingFpm is int fpm ? $"{fpm} fpm" : "By hand"),
+                    Punctuality(f), (f.Grade ?? ""),
+                    (p.Self && f.LandingFpm is not null
                         ? Ui.Row(Ui.Button("Report", () => { _ = ShowFlightReportAsync(f.Id, $"{f.Flight}, {f.From} to {f.To}"); }, "SmallGhost"),
                                  Ui.Button("View", () => _host.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost"))
-                        : (object)Ui.Button("View", () => _host.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost")) }),
+                        : Ui.Button("View", () => _host.OpenSite($"/airline/flights/{f.Id}"), "SmallGhost")) }),
                 [1.7, 1.3, 2.0, 0.8, 1.0, 1.1, 1.5, 0.8, p.Self ? 1.4 : 1.2]));
     }
 }
