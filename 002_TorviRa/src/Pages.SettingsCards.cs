@@ -372,9 +372,9 @@ public sealed partial class Pages
             string? installed = SimModule.InstalledVersion(sim.Community);
             // The version must match "1.6.0" exactly. Any other string, older or newer, shows "an
             // update is ready" and offers Update.
-            card.Add(Ui.Text(sim.Name + ": " + (installed == null ? "not installed." : installed == "1.6.0" ? "installed." : "installed, and an update is ready."), false, true));
+            card.Add(Ui.Text(sim.Name + ": " + (installed == null ? "not installed." : installed == SimModule.Version ? "installed." : "installed, and an update is ready."), false, true));
             List<UIElement> actions = [];
-            if (installed != "1.6.0")
+            if (installed != SimModule.Version)
                 actions.Add(Ui.Button(installed == null ? "Install" : "Update", () => ChangeAddOn(() => SimModule.Install(AddOnSource, sim.Community), "Add-on installed. It starts with the sim.", "settings"), style: "Small"));
             // Remove is offered whenever any version is installed. Otherwise, the other button
             // switches the Home reminder for this sim on or off.
@@ -461,7 +461,7 @@ public sealed partial class Pages
         HashSet<string> hidden = HiddenAddOnSims();
         List<(SimInstall Sim, string? Installed)> stale = SimInstalls()
             .Select(sim => (Sim: sim, Installed: SimModule.InstalledVersion(sim.Community)))
-            .Where(s => s.Installed != "1.6.0" && (s.Installed != null || !hidden.Contains(s.Sim.Name)))
+            .Where(s => s.Installed != SimModule.Version && (s.Installed != null || !hidden.Contains(s.Sim.Name)))
             .ToList();
         // Returning null lets Home leave the warning out altogether.
         if (stale.Count == 0) return null;
@@ -479,7 +479,7 @@ public sealed partial class Pages
         {
             var note = Ui.Text(installed == null
                 ? sim.Name + ": the add-on isn't installed, so flights in it can't be tracked."
-                : $"{sim.Name}: you have version {installed}, and {"1.6.0"} is ready. Older versions miss some of what's scored, such as passenger comfort.", false, false);
+                : $"{sim.Name}: you have version {installed}, and {SimModule.Version} is ready. Older versions miss some of what's scored, such as passenger comfort.", false, false);
             note.Margin = new Thickness(0, 0, 14, 0);
             note.VerticalAlignment = VerticalAlignment.Center;
             var fix = Ui.Button(installed == null ? "Install" : "Update", () => ChangeAddOn(() => SimModule.Install(AddOnSource, sim.Community), installed == null ? "Add-on installed in " + sim.Name + ". It starts with the sim." : "Add-on updated in " + sim.Name + ".", "home"), style: "Small");
