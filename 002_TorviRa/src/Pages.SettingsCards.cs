@@ -167,7 +167,7 @@ public sealed partial class Pages
     private async Task<UIElement> PaCardAsync()
     {
         CaptainPa captain = _host.Pa;
-        Speaker captions = _host.Speaker;
+        Speaker speaker = _host.Speaker;
         List<UIElement> card =
         [
             Ui.SubTitle("Your own announcements"),
@@ -193,7 +193,7 @@ public sealed partial class Pages
         }
 
         // The push-to-talk button, captured with a joystick button or any key.
-        var button = Ui.Text("Push-to-talk: " + PushToTalk.Describe(captions.Settings.PaButton), false, true);
+        var button = Ui.Text("Push-to-talk: " + PushToTalk.Describe(speaker.Settings.PaButton), false, true);
         button.Margin = new Thickness(0, 8, 0, 4);
         card.Add(button);
 
@@ -211,18 +211,18 @@ public sealed partial class Pages
                 // the capture ends.
                 if (chosen.Length > 0)
                 {
-                    captions.Settings.PaButton = chosen;
-                    captions.SaveSettings();
+                    speaker.Settings.PaButton = chosen;
+                    speaker.SaveSettings();
                 }
-                _host.Ptt.Binding = captions.Settings.PaButton;
-                button.Text = "Push-to-talk: " + PushToTalk.Describe(captions.Settings.PaButton);
+                _host.Ptt.Binding = speaker.Settings.PaButton;
+                button.Text = "Push-to-talk: " + PushToTalk.Describe(speaker.Settings.PaButton);
                 set.IsEnabled = true;
             });
         }, style: "SmallGhost");
         card.Add(Ui.Row(set, Ui.Button("Clear", () =>
         {
-            captions.Settings.PaButton = "";
-            captions.SaveSettings();
+            speaker.Settings.PaButton = "";
+            speaker.SaveSettings();
             // The live binding is cleared together with the saved setting, so the old key stops
             // working straight away, with no restart.
             _host.Ptt.Binding = "";
@@ -234,13 +234,13 @@ public sealed partial class Pages
         var mics = new List<string> { "Windows' default microphone" };
         mics.AddRange(CaptainPa.Microphones());
         var microphone = new ComboBox { ItemsSource = mics, Width = 320, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 10) };
-        microphone.SelectedIndex = Math.Max(0, mics.IndexOf(captions.Settings.Microphone));
+        microphone.SelectedIndex = Math.Max(0, mics.IndexOf(speaker.Settings.Microphone));
         microphone.SelectionChanged += (_, _) =>
         {
             // As with the output device, the default entry is stored as "", and an unmatched saved
             // name selects it.
-            captions.Settings.Microphone = microphone.SelectedIndex <= 0 ? "" : mics[microphone.SelectedIndex];
-            captions.SaveSettings();
+            speaker.Settings.Microphone = microphone.SelectedIndex <= 0 ? "" : mics[microphone.SelectedIndex];
+            speaker.SaveSettings();
         };
         AutomationProperties.SetName(microphone, "Microphone");
         var micLabel = Ui.Text("Microphone", false, true);
@@ -267,15 +267,15 @@ public sealed partial class Pages
     /// <summary>ATC on or off, the radio button, and what the first officer does.</summary>
     private UIElement AtcCard()
     {
-        Speaker captions = _host.Speaker;
-        var on = new CheckBox { Content = "Use RenmeVel ATC on my flights", IsChecked = captions.Settings.AtcOn, Margin = new Thickness(0, 4, 0, 8) };
+        Speaker speaker = _host.Speaker;
+        var on = new CheckBox { Content = "Use RenmeVel ATC on my flights", IsChecked = speaker.Settings.AtcOn, Margin = new Thickness(0, 4, 0, 8) };
         on.Click += (_, _) =>
         {
-            captions.Settings.AtcOn = on.IsChecked == true;
-            captions.SaveSettings();
+            speaker.Settings.AtcOn = on.IsChecked == true;
+            speaker.SaveSettings();
         };
 
-        var button = Ui.Text("Radio push-to-talk: " + PushToTalk.Describe(captions.Settings.RadioButton), false, true);
+        var button = Ui.Text("Radio push-to-talk: " + PushToTalk.Describe(speaker.Settings.RadioButton), false, true);
         WpfButton? set = null;
         set = Ui.Button("Set button", () =>
         {
@@ -287,11 +287,11 @@ public sealed partial class Pages
             {
                 if (chosen.Length > 0)
                 {
-                    captions.Settings.RadioButton = chosen;
-                    captions.SaveSettings();
+                    speaker.Settings.RadioButton = chosen;
+                    speaker.SaveSettings();
                 }
-                _host.Radio.Binding = captions.Settings.RadioButton;
-                button.Text = "Radio push-to-talk: " + PushToTalk.Describe(captions.Settings.RadioButton);
+                _host.Radio.Binding = speaker.Settings.RadioButton;
+                button.Text = "Radio push-to-talk: " + PushToTalk.Describe(speaker.Settings.RadioButton);
                 set.IsEnabled = true;
             });
         }, style: "SmallGhost");
@@ -304,13 +304,13 @@ public sealed partial class Pages
             Ui.Row(set,
                 Ui.Button("Clear", () =>
                 {
-                    captions.Settings.RadioButton = "";
-                    captions.SaveSettings();
+                    speaker.Settings.RadioButton = "";
+                    speaker.SaveSettings();
                     _host.Radio.Binding = "";
                     button.Text = "Radio push-to-talk: " + PushToTalk.Describe("");
                 }, style: "SmallGhost")),
             Ui.Text("Use a different button from your PA one."),
-            FirstOfficerSettings(captions));
+            FirstOfficerSettings(speaker));
     }
 
     /// <summary>What the first officer does.</summary>
@@ -331,12 +331,9 @@ public sealed partial class Pages
             // All three options share one group name, so checking one unchecks the others. Only
             // Checked is handled, because the option being unchecked needs no save.
             var choice = new RadioButton { GroupName = "FirstOfficer", IsChecked = speaker.Settings.FirstOfficer == value, Margin = new Thickness(0, 4, 0, 0), Content = new TextBlock { Text = name + ": " + help, TextWrapping = TextWrapping.Wrap }, Foreground = (Brush)Application.Current.FindResource("Text") };
-            // Each option gets its own local copy of its value, so every handler stores its own
-            // level.
-            int help_ = value;
             choice.Checked += (_, _) =>
             {
-                speaker.Settings.FirstOfficer = help_;
+                speaker.Settings.FirstOfficer = value;
                 speaker.SaveSettings();
             };
             box.Children.Add(choice);
