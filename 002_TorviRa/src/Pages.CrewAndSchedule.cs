@@ -54,16 +54,16 @@ public sealed partial class Pages
                 }
             }
 
-            var online = new List<UIElement>();
+            var answers = new List<UIElement>();
 
             // Accept is left out of a fly-alongside invite with no aircraft, since there would be
             // no id to send. Decline is always offered.
             if (shared || invite.Aircraft.Count > 0)
-                online.Add(Ui.Button("Accept", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, true, aircraftId), "You're on that flight.", "copilots"), "Small"));
+                answers.Add(Ui.Button("Accept", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, true, aircraftId), "You're on that flight.", "copilots"), "Small"));
 
-            online.Add(Ui.Button("Decline", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, false, 0), null, "copilots"), "SmallGhost"));
+            answers.Add(Ui.Button("Decline", () => Act(() => _host.Api.CrewAnswerInviteAsync(invite.Id, false, 0), null, "copilots"), "SmallGhost"));
 
-            body.Add(Ui.Row([.. online]));
+            body.Add(Ui.Row([.. answers]));
             page.Children.Add(Ui.Card([.. body]));
         }
 
@@ -179,7 +179,7 @@ public sealed partial class Pages
         if (profile.Rank is { } rank) facts.Add(Ui.Fact("Rank", rank));
         if (profile.Group is { } grp) facts.Add(Ui.Fact("Group", grp.ToString()));
         if (profile.Grade is { } grade) facts.Add(Ui.Fact("Overall grade", grade));
-        if (profile.Hours is { } fh) facts.Add(Ui.Fact("Hours", fh.ToString("N1")));
+        if (profile.Hours is { } hours) facts.Add(Ui.Fact("Hours", hours.ToString("N1")));
         if (profile.At is { } at) facts.Add(Ui.Fact("Now at", at));
 
         if (facts.Count > 0)

@@ -29,14 +29,14 @@ public sealed partial class Pages
         // With an empty fleet the form is always shown, because there is no toggle button to open
         // it.
         var form = new StackPanel { Visibility = _freeAdding || info.Fleet.Count == 0 ? Visibility.Visible : Visibility.Collapsed, Margin = new Thickness(0, 8, 0, 0) };
-        var (r1, reg) = Short("Registration", "", 12, 110);
-        var (r2, type) = Short("Type (ICAO)", "", 4, 90);
-        var (r3, typeName) = Short("Type name", "", 60, 180);
-        form.Children.Add(Ui.Row(r1, r2, r3));
-        var (r4, icao) = Short("Airline code", "", 3, 90);
-        var (r5, airlineName) = Short("Airline name", "", 40, 180);
-        var (r6, radio) = Short("Radio callsign", "", 20, 140);
-        form.Children.Add(Ui.Row(r4, r5, r6));
+        var (regPanel, reg) = Short("Registration", "", 12, 110);
+        var (typePanel, type) = Short("Type (ICAO)", "", 4, 90);
+        var (typeNamePanel, typeName) = Short("Type name", "", 60, 180);
+        form.Children.Add(Ui.Row(regPanel, typePanel, typeNamePanel));
+        var (icaoPanel, icao) = Short("Airline code", "", 3, 90);
+        var (airlineNamePanel, airlineName) = Short("Airline name", "", 40, 180);
+        var (radioPanel, radio) = Short("Radio callsign", "", 20, 140);
+        form.Children.Add(Ui.Row(icaoPanel, airlineNamePanel, radioPanel));
         form.Children.Add(Ui.Text("Only the registration and type are needed. The airline fills in each flight's callsign: BAW and Speedbird make \"Speedbird one two three\".", muted: true));
         var save = Ui.Button("Add to my fleet", () => Act(async () =>
         {

@@ -54,24 +54,24 @@ namespace TorviRa
                 // Scores are percentages, so dividing by 100 gives the 0 to 1 fraction the grade
                 // ring takes; a score of 85 fills it to 0.85.
                 score.Children.Add(Ui.Grade(r.Letter, r.Score / 100d, 104, 38));
-                var ovl = Ui.Text("Overall", bold: true);
-                ovl.HorizontalAlignment = HorizontalAlignment.Center;
-                ovl.Margin = new Thickness(0, 8, 0, 0);
-                score.Children.Add(ovl);
+                var overall = Ui.Text("Overall", bold: true);
+                overall.HorizontalAlignment = HorizontalAlignment.Center;
+                overall.Margin = new Thickness(0, 8, 0, 0);
+                score.Children.Add(overall);
                 parts.Add(score);
                 // A missing breakdown gives just the overall chip rather than failing.
-                foreach (var work in p.Breakdown ?? new List<RatingPart>())
+                foreach (var part in p.Breakdown ?? new List<RatingPart>())
                 {
                     var chips = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center };
-                    chips.Children.Add(Ui.Grade(work.Letter, work.Score / 100d, 80, 28));
-                    var label = Ui.Text(work.Label);
+                    chips.Children.Add(Ui.Grade(part.Letter, part.Score / 100d, 80, 28));
+                    var label = Ui.Text(part.Label);
                     label.HorizontalAlignment = HorizontalAlignment.Center;
                     label.TextAlignment = TextAlignment.Center;
                     label.Margin = new Thickness(0, 8, 0, 0);
                     chips.Children.Add(label);
                     // The flight count is singular only for exactly one flight, so zero reads "0
                     // flights".
-                    var basis = Ui.Text($"{work.Score}%, {work.Flights:N0} {(work.Flights == 1 ? "flight" : "flights")}", muted: true);
+                    var basis = Ui.Text($"{part.Score}%, {part.Flights:N0} {(part.Flights == 1 ? "flight" : "flights")}", muted: true);
                     basis.FontSize = 12;
                     basis.HorizontalAlignment = HorizontalAlignment.Center;
                     chips.Children.Add(basis);
