@@ -75,7 +75,7 @@ public sealed class CaptainPa : IDisposable
     {
         // 16000 / 2 is half a second at 16 kHz, the rate this check assumes, so anything shorter
         // returns null without transcribing.
-        if (samples.Length < 16000 / 2) return null; // under half a second is a stray tap
+        if (samples.Length < Recognizer.SampleRate / 2) return null; // under half a second is a stray tap
         if (!Pack.Ready) return null;
         return PaClassifier.Classify(await TranscribeAsync(samples), phase);
     }

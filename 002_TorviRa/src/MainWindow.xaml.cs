@@ -960,7 +960,7 @@ public partial class MainWindow : Window, IAppHost
         DrawStages(phase);
 
         // 45,000 ft is full scale, so 37,000 ft fills about 0.82 of the arc.
-        AltitudeGauge.Fraction = s.AltFt / 45000;
+        AltitudeGauge.Fraction = s.AltFt / FlightProgress.TopAltitudeFt;
         AltitudeValue.Text = $"{s.AltFt:N0}";
         // Less than 100 fpm either way counts as level.
         AltitudeNote.Text = Math.Abs(s.VerticalFpm) < 100 ? "Level"
@@ -968,7 +968,7 @@ public partial class MainWindow : Window, IAppHost
 
         // The gauge shows ground speed; the indicated airspeed goes in the note
         // below it.
-        SpeedGauge.Fraction = s.GroundSpeedKt / 600;
+        SpeedGauge.Fraction = s.GroundSpeedKt / FlightProgress.TopSpeedKt;
         SpeedValue.Text = $"{s.GroundSpeedKt:N0}";
         SpeedNote.Text = $"{s.IasKt:N0} kt indicated";
 
