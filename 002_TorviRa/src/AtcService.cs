@@ -726,13 +726,7 @@ public sealed class AtcService
             return;
         }
 
-        bool fo = false;
         if (FoHasControl && Regex.IsMatch(word, @"\b(i have control|i have the controls|my controls)\b", RegexOptions.IgnoreCase))
-        {
-            fo = true;
-        }
-
-        if (fo)
         {
             AddLog("You", "I have control.");
             HandBack();

@@ -98,7 +98,7 @@ public sealed class AtcWindow
         string Ft(int ft) => ft <= 0 ? "–" : ft >= c.TransitionFt ? $"FL{ft / 100:000}" : $"{ft:#,0} ft";
         // From the arrival step on, the arrival runway wins, but only once one is set. Before
         // that, or while it is empty, the departure runway shows.
-        var runway = (int)s.Step >= (int)AtcStep.Airborne && s.ArrivalRunway.Length > 0 ? s.ArrivalRunway : s.Runway;
+        var runway = s.Step >= AtcStep.Airborne && s.ArrivalRunway.Length > 0 ? s.ArrivalRunway : s.Runway;
         _panel.Children.Add(Look.Tiles(
             Look.Tile("Frequency", s.Frequency ?? "–", s.Frequency == null ? null : tuned ? "Up" : "Gold", s.Frequency == null ? null : tuned ? "tuned" : "tune it to talk"),
             Look.Tile("Squawk", s.Squawk.Length > 0 && s.Step > AtcStep.NeedClearance ? s.Squawk : "–", s.Emergency ? "Down" : null),

@@ -1204,8 +1204,7 @@ public partial class MainWindow : Window, IAppHost
     {
         try
         {
-            var me = await _api.MeAsync();
-            _me = me;
+            _me = await _api.MeAsync();
             // On the demo flight the fake booking wins over whatever the site
             // thinks is booked, so home and the flight screen agree.
             if (_demoBooking != null && _me != null) _me = _me with { Booking = _demoBooking };
