@@ -64,7 +64,7 @@ public sealed class AtcService
         string[] airports = Controller is { } c ? [c.Setup.From.Name, c.Setup.To.Name] : [];
 
         // A call that names sim traffic stays on this machine.
-        if ((Controller is { } sim) && sim.SimTraffic.Any(a => a.Spoken is { Length: > 0 } s && text.Contains(s, StringComparison.Ordinal)))
+        if (Controller is { } ctrl && ctrl.SimTraffic.Any(a => a.Spoken is { Length: > 0 } s && text.Contains(s, StringComparison.Ordinal)))
         {
             // The call is dropped outright and is not queued, so other flyers never hear about
             // aircraft that only this sim shows.

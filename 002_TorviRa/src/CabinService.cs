@@ -77,9 +77,9 @@ public sealed class CabinService
         // The cue text is split at its first space into a kind and a value. "proc_miss
         // cabin_secure" gives kind "proc_miss" and value "cabin_secure". Text with no space is all
         // kind, with an empty value.
-        var speak = cue.Text.IndexOf(' ');
-        var kind = speak < 0 ? cue.Text : cue.Text[..speak];
-        var value = speak < 0 ? "" : cue.Text[(speak + 1)..];
+        var space = cue.Text.IndexOf(' ');
+        var kind = space < 0 ? cue.Text : cue.Text[..space];
+        var value = space < 0 ? "" : cue.Text[(space + 1)..];
         _sending = true;
         try
         {

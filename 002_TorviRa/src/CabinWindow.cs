@@ -289,11 +289,11 @@ public sealed class CabinWindow
     {
         // Crew after the leader alternate by index: odd indices get the first duty of the pair,
         // even ones the second.
-        bool oddQuad = i % 2 == 1;
+        bool odd = i % 2 == 1;
         return (s.Step, i) switch
         {
             (CabinStep.Boarding, 0) => "Welcoming passengers at the door",
-            (CabinStep.Boarding, _) => oddQuad ? "Helping with bags" : "Checking boarding passes",
+            (CabinStep.Boarding, _) => odd ? "Helping with bags" : "Checking boarding passes",
             (CabinStep.BoardingComplete, 0) => "Paperwork done, ready for doors",
             (CabinStep.BoardingComplete, _) => "Closing the lockers",
             (CabinStep.SafetyDemo, 0) => "Reading the safety briefing",
@@ -301,9 +301,9 @@ public sealed class CabinWindow
             (CabinStep.SecureForTakeoff or CabinStep.Climbing or CabinStep.SecureForLanding or CabinStep.Landed, _) => "Seated and strapped in",
             (CabinStep.Service, _) when s.ServicePaused => "Seated until the sign goes off",
             (CabinStep.Service, 0) => "Running the service from the front",
-            (CabinStep.Service, _) => oddQuad ? "Serving meals" : "Serving drinks",
+            (CabinStep.Service, _) => odd ? "Serving meals" : "Serving drinks",
             (CabinStep.Cruise, 0) => "Walking the cabin",
-            (CabinStep.Cruise, _) => oddQuad ? "Resting in the galley" : "Answering call bells",
+            (CabinStep.Cruise, _) => odd ? "Resting in the galley" : "Answering call bells",
             (CabinStep.Descent, 0) => "Checking the cabin for landing",
             (CabinStep.Descent, _) => "Collecting rubbish, checking belts",
             (CabinStep.Deboarding, 0) => "Saying goodbye at the door",

@@ -199,14 +199,14 @@ public sealed class ArcGauge : FrameworkElement
         // The radius fits both half the width and the full height, less 10 for the pen.
         double r = Math.Min(ActualWidth / 2, ActualHeight) - 10;
         if (r <= 0) return;
-        var a = new Point(ActualWidth / 2, ActualHeight - 5);
+        var centre = new Point(ActualWidth / 2, ActualHeight - 5);
         // f = 0 is the left end, f = 0.5 the top and f = 1 the right end; subtracting on y keeps
         // the arc above the base.
-        Point At(double f) => new(a.X - r * Math.Cos(f * Math.PI), a.Y - r * Math.Sin(f * Math.PI));
+        Point At(double f) => new(centre.X - r * Math.Cos(f * Math.PI), centre.Y - r * Math.Sin(f * Math.PI));
         dc.DrawGeometry(null, new Pen(GaugeInk.Track, 10), Arc(At(0), At(1), r));
-        double f2 = Math.Clamp(Fraction, 0, 1);
+        double filled = Math.Clamp(Fraction, 0, 1);
         // Fractions at or below 0.001 leave only the track, avoiding a zero-length arc.
-        if (f2 > 0.001) dc.DrawGeometry(null, new Pen(GaugeInk.Gold, 10), Arc(At(0), At(f2), r));
+        if (filled > 0.001) dc.DrawGeometry(null, new Pen(GaugeInk.Gold, 10), Arc(At(0), At(filled), r));
     }
 
     private static StreamGeometry Arc(Point from, Point to, double r)

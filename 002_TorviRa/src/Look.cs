@@ -197,7 +197,7 @@ public static class Look
         // / 30 = 12.67.
         double cell = Math.Clamp((width - 40) / rows, 5, 13);
         // The mark is two units smaller than its cell to leave a gap, but never under 3.
-        double bw = Math.Max(3, cell - 2);
+        double markSize = Math.Max(3, cell - 2);
         double aisle = cell * 0.9;
         // Vertical offset of a letter: a 10 margin, one cell per earlier letter, plus one aisle
         // gap for each aisle at or before it. With cell 10, "D" in a six-letter cabin gives 10 +
@@ -230,7 +230,7 @@ public static class Look
 
             var mark = new System.Windows.Shapes.Rectangle
             {
-                Width = bw, Height = bw, RadiusX = 1.5, RadiusY = 1.5,
+                Width = markSize, Height = markSize, RadiusX = 1.5, RadiusY = 1.5,
                 Fill = colour,
                 Cursor = person is null ? null : System.Windows.Input.Cursors.Hand
             };

@@ -239,11 +239,11 @@ public partial class MainWindow : Window, IAppHost
                 "lb", "", 162, null);
             _atc.UseSimData = false;
             _atc.Shared = false;
-            var eventSeat = Array.IndexOf(Environment.GetCommandLineArgs(), "--event");
+            var eventArg = Array.IndexOf(Environment.GetCommandLineArgs(), "--event");
             /// Call any preset out by name to make it land at once for a test; the
             /// real rate still decides it, otherwise.
-            _happenings.Demo(eventSeat >= 0 && eventSeat + 1 < Environment.GetCommandLineArgs().Length
-                ? Environment.GetCommandLineArgs()[eventSeat + 1] : null);
+            _happenings.Demo(eventArg >= 0 && eventArg + 1 < Environment.GetCommandLineArgs().Length
+                ? Environment.GetCommandLineArgs()[eventArg + 1] : null);
             _session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",
                 "Demo", "Boeing 737-800 (demo)", "B738", null);
             _demoBooking = new BookingInfo(
