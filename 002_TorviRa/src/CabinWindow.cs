@@ -16,7 +16,7 @@ public sealed class CabinWindow
 {
     private readonly Window _window;
     private readonly StackPanel _panel = new() { Margin = new Thickness(20, 18, 20, 14) };
-    private readonly Func<(CabinDirector? Cabin, FlightPhase Phase, bool Plays, long Now, string? Played)> _now;
+    private readonly Func<(CabinDirector? Cabin, FlightPhase Phase, bool EngineRunning, long Now, string? EventSeat)> _context;
     private readonly Func<Announcement, Task> _announce;
     private readonly Action _skipBoarding;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(2) };
@@ -27,11 +27,11 @@ public sealed class CabinWindow
     public event EventHandler? Closed;
 
     public CabinWindow(Window owner,
-        Func<(CabinDirector?, FlightPhase, bool, long, string?)> now,
+        Func<(CabinDirector?, FlightPhase, bool, long, string?)> context,
         Func<Announcement, Task> announce,
         Action skipBoarding)
     {
-        _now = now;
+        _context = context;
         _announce = announce;
         _skipBoarding = skipBoarding;
         _window = Dialog.Shell(null, "Cabin", 480);
@@ -71,12 +71,12 @@ public sealed class CabinWindow
         // progress fraction is counted in fiftieths, so 0.41 and 0.419 both give 20 and do not
         // cause a rebuild. Any new value the window displays has to be added here, or it will go
         // stale.
-        var (cabin, phase, plays, now, played) = _now();
+        var (cabin, phase, engineRunning, now, eventSeat) = _context();
         var p = cabin?.Progress(now);
         var shown = cabin == null ? "none"
-            : string.Join("|", cabin.State.Step, phase, plays, string.Join(",", cabin.State.Announced),
+            : string.Join("|", cabin.State.Step, phase, engineRunning, string.Join(",", cabin.State.Announced),
                 _busy, cabin.Mood, cabin.State.Comments.Count, cabin.State.Comments.LastOrDefault(),
-                cabin.State.BeltsWereOn, cabin.Seated(now), p?.Detail, (int)((p?.Fraction ?? 0) * 50), played,
+                cabin.State.BeltsWereOn, cabin.Seated(now), p?.Detail, (int)((p?.Fraction ?? 0) * 50), eventSeat,
                 _picked?.Seat, cabin.CaptainGo, cabin.Status, cabin.State.ServicePaused);
         if (shown == _shown) return;
         _shown = shown;
@@ -126,11 +126,11 @@ public sealed class CabinWindow
         _panel.Children.Add(Look.Eyebrow("Seat map", 8));
         // Clicking a seat stores the passenger and rebuilds straight away. Otherwise the picked
         // seat would only show at the next timer tick.
-        _panel.Children.Add(Look.SeatMap(cabin.People, cabin.Seated(now), played,
+        _panel.Children.Add(Look.SeatMap(cabin.People, cabin.Seated(now), eventSeat,
             p => { _picked = p; Refill(); }, 420));
-        var note = Ui.Text(played == null
+        var note = Ui.Text(eventSeat == null
             ? "Lit seats are taken: gold for business, blue for economy. Click one for the passenger."
-            : "Red: " + played + ", the passenger the crew are looking after. Click a seat for the passenger.", true);
+            : "Red: " + eventSeat + ", the passenger the crew are looking after. Click a seat for the passenger.", true);
         note.FontSize = 12;
         note.Margin = new Thickness(0, 4, 0, 4);
         _panel.Children.Add(note);
@@ -200,7 +200,7 @@ public sealed class CabinWindow
             }
         }
 
-        var buttons = CaptainAnnouncements.For(phase, cabin.State.Step, plays);
+        var buttons = CaptainAnnouncements.For(phase, cabin.State.Step, engineRunning);
         _panel.Children.Add(Look.Eyebrow("Your announcements", 12));
         var row = new WrapPanel();
         // Boarding ends when you say so.
