@@ -35,7 +35,7 @@ public static class FlightProgress
         // Compares the enum's underlying values, so it depends on the declaration order of
         // FlightPhase.
         if (phase <= FlightPhase.Takeoff || totalNm <= 0) return 0;
-        // Phases numbered 6 to 8 always report 1.
+        // Landing, TaxiIn and Parked always report 1.
         if (phase is >= FlightPhase.Landing and <= FlightPhase.Parked) return Math.Max(1, Math.Clamp(furthest, 0, 1));
         // Never below 'furthest'; with 30 of 120 nm left this gives 0.75, but 0.8 if 'furthest' is
         // 0.8.
