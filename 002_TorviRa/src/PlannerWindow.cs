@@ -176,17 +176,17 @@ public sealed class PlannerWindow : Window
             _page.Visibility = Visibility.Hidden;
             await worker.EnsureCoreWebView2Async(_environment);
 
-            var worker_core = worker.CoreWebView2;
-            Restrict(worker_core);
+            var workerCore = worker.CoreWebView2;
+            Restrict(workerCore);
             // Popups from the popup are never hosted, which keeps the nesting to one level.
-            worker_core.NewWindowRequested += (_, inner) =>
+            workerCore.NewWindowRequested += (_, inner) =>
             {
                 inner.Handled = true;
                 OpenOutside(inner.Uri);
             };
-            worker_core.WindowCloseRequested += (_, _) => CloseWorker();
+            workerCore.WindowCloseRequested += (_, _) => CloseWorker();
 
-            e.NewWindow = worker_core;
+            e.NewWindow = workerCore;
             e.Handled = true;
         }
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException)
