@@ -1149,21 +1149,21 @@ public sealed class AtcController
         var to = _setup.To;
         return station switch
         {
-            Station.Delivery => SimFrom?.FrequencyOf([7]) ?? from.Frequency("delivery") ?? MadeUp(SimFrom, from, "delivery"),
-            Station.Ground => SimFrom?.FrequencyOf([5]) ?? from.Frequency("ground") ?? MadeUp(SimFrom, from, "ground"),
-            Station.Tower => SimFrom?.FrequencyOf([6]) ?? from.Frequency("tower") ?? MadeUp(SimFrom, from, "tower"),
-            Station.Departure => SimFrom?.FrequencyOf([9, 8]) ?? from.Frequency("departure") ?? from.Frequency("approach") ?? MadeUp(SimFrom, from, "departure"),
-            Station.Centre => SimFrom?.FrequencyOf([10]) ?? SimArrival?.FrequencyOf([10]) ?? from.Frequency("centre") ?? to.Frequency("centre") ?? MadeUp(SimFrom, from, "centre"),
-            Station.Approach => SimArrival?.FrequencyOf([8]) ?? to.Frequency("approach") ?? MadeUp(SimArrival, to, "approach"),
-            Station.ArrivalTower => SimArrival?.FrequencyOf([6]) ?? to.Frequency("tower") ?? MadeUp(SimArrival, to, "tower"),
-            Station.ArrivalGround => SimArrival?.FrequencyOf([5]) ?? to.Frequency("ground") ?? MadeUp(SimArrival, to, "ground"),
+            Station.Delivery => SimFrom?.FrequencyOf([SimFrequency.Clearance]) ?? from.Frequency("delivery") ?? MadeUp(SimFrom, from, "delivery"),
+            Station.Ground => SimFrom?.FrequencyOf([SimFrequency.Ground]) ?? from.Frequency("ground") ?? MadeUp(SimFrom, from, "ground"),
+            Station.Tower => SimFrom?.FrequencyOf([SimFrequency.Tower]) ?? from.Frequency("tower") ?? MadeUp(SimFrom, from, "tower"),
+            Station.Departure => SimFrom?.FrequencyOf([SimFrequency.Departure, SimFrequency.Approach]) ?? from.Frequency("departure") ?? from.Frequency("approach") ?? MadeUp(SimFrom, from, "departure"),
+            Station.Centre => SimFrom?.FrequencyOf([SimFrequency.Centre]) ?? SimArrival?.FrequencyOf([SimFrequency.Centre]) ?? from.Frequency("centre") ?? to.Frequency("centre") ?? MadeUp(SimFrom, from, "centre"),
+            Station.Approach => SimArrival?.FrequencyOf([SimFrequency.Approach]) ?? to.Frequency("approach") ?? MadeUp(SimArrival, to, "approach"),
+            Station.ArrivalTower => SimArrival?.FrequencyOf([SimFrequency.Tower]) ?? to.Frequency("tower") ?? MadeUp(SimArrival, to, "tower"),
+            Station.ArrivalGround => SimArrival?.FrequencyOf([SimFrequency.Ground]) ?? to.Frequency("ground") ?? MadeUp(SimArrival, to, "ground"),
             _ => null
         };
     }
 
     public string? AtisFrequency(bool arrival) => arrival
-        ? SimArrival?.FrequencyOf([1]) ?? Arrival.Frequency("atis") ?? MadeUp(SimArrival, Arrival, "atis")
-        : SimFrom?.FrequencyOf([1]) ?? _setup.From.Frequency("atis") ?? MadeUp(SimFrom, _setup.From, "atis");
+        ? SimArrival?.FrequencyOf([SimFrequency.Atis]) ?? Arrival.Frequency("atis") ?? MadeUp(SimArrival, Arrival, "atis")
+        : SimFrom?.FrequencyOf([SimFrequency.Atis]) ?? _setup.From.Frequency("atis") ?? MadeUp(SimFrom, _setup.From, "atis");
 
     /// <summary>The airport the map shows: the departure one until airborne, then the arrival one.</summary>
     public SimAirport? MapAirport => State.Step < AtcStep.Airborne ? SimFrom : SimArrival;
