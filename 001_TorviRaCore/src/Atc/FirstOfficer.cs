@@ -193,9 +193,8 @@ public static class FirstOfficer
             if (now - fo.SmoothSince >= 600 && phase == FlightPhase.Cruise) { fo.BeltsOn = false; fo.SmoothSince = null; list.Add(new FoAction(null, null, "belts 0")); }
         }
         double? tod = atc.MinutesToDescent(s);
-        if (tod is double tInt)
+        if (tod is double t)
         {
-            double t = tInt;
             // Levels only go up, so each call is made once: 12 minutes gives 1, then 4 minutes
             // gives 2.
             int level = t <= 5 ? 2 : t <= 20 ? 1 : 0;

@@ -81,8 +81,7 @@ public static class Taxi
     /// is unreachable.</summary>
     public static string? PushFacing(SimAirport a, double lat, double lon, string runway)
     {
-        var local = Local(a, lat, lon);
-        var (x, z) = local;
+        var (x, z) = Local(a, lat, lon);
         var (stand, standNode) = a.Parkings.Select((p, i) => (p, i))
             .OrderBy(t => Distance((t.p.X, t.p.Z), (x, z))).FirstOrDefault();
         // More than 80 m from the nearest stand counts as not on a stand.
@@ -109,8 +108,7 @@ public static class Taxi
     public static List<(double Lat, double Lon)> RouteShape(
         SimAirport a, double lat, double lon, string? runway, int? stand = null)
     {
-        double x, z;
-        (x, z) = Local(a, lat, lon);
+        var (x, z) = Local(a, lat, lon);
         // A runway takes priority over a stand; a stand index out of range gives no target.
         int? target = runway is not null ? HoldingPoint(a, runway) :
             stand is { } s && s >= 0 && s < a.Parkings.Count ? ParkingNode + s : null;
@@ -187,8 +185,7 @@ public static class Taxi
     /// (hand-made airport without taxiways).</summary>
     public static List<string>? ToRunway(SimAirport a, double lat, double lon, string runway)
     {
-        var local = Local(a, lat, lon);
-        var (x, z) = local;
+        var (x, z) = Local(a, lat, lon);
         if (Nearest(a, x, z) is not { } from) return null;
         if (HoldingPoint(a, runway) is not { } hold) return null;
         return Route(a, from, hold) is { } route ? Names(a, route) : null;
@@ -201,8 +198,7 @@ public static class Taxi
     public static (string Stand, List<string> Route, int Index)? ToStand(
         SimAirport a, double lat, double lon, bool heavy)
     {
-        var local = Local(a, lat, lon);
-        var (x, z) = local;
+        var (x, z) = Local(a, lat, lon);
         // Stand nodes are excluded as the start so a route never begins inside another stand.
         if (Nearest(a, x, z, includeParking: false) is not { } from) return null;
         foreach (var cand in a.Parkings.Select((p, i) => (p, i)).OrderBy(t => Distance((t.p.X, t.p.Z), (x, z)))
