@@ -75,7 +75,7 @@ public static class Runways
         }
         // The cosine of the angle between wind and heading: wind 200 at 10 kt on heading 170 gives
         // 10 × cos 30° ≈ 8.7; a wind from straight behind gives −10.
-        return wind.Speed * Math.Cos((double)(d - heading) * Math.PI / 180.0);
+        return wind.Speed * Math.Cos((d - heading) * Math.PI / 180.0);
     }
     /// <summary>The wind out of a METAR ("VRB" and calm meaning no direction).</summary>
     public static Wind? WindOf(string? metar)
@@ -94,9 +94,9 @@ public static class Runways
         // Metres per second are turned into knots at 1.944 per m/s, so 05MPS becomes a speed of 10
         // kt.
         double k = ((m.Groups[4].Value == "MPS") ? 1.944 : 1.0);
-        int? dir = ((m.Groups[1].Value == "VRB") ? ((int?)null) : new int?(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)));
+        int? dir = m.Groups[1].Value == "VRB" ? null : int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
         int speed = (int)Math.Round(int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) * k);
-        int? gust = (m.Groups[3].Success ? new int?((int)Math.Round(int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) * k)) : null);
+        int? gust = m.Groups[3].Success ? (int)Math.Round(int.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture) * k) : null;
         // "00000KT" is calm: its direction is dropped so no headwind is worked out from it.
         return new Wind((dir == 0 && speed == 0) ? null : dir, speed, gust);
     }
