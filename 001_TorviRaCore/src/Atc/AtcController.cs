@@ -826,7 +826,7 @@ public sealed class AtcController
                 break;
             default:
                 State.ApproachCleared = true;
-                var miles = final.Relative(s.Lat, s.Lon).Item1;
+                var miles = final.Relative(s.Lat, s.Lon).X;
                 var spokenMiles = AtcWords.Digits(((int)Math.Max(1, Math.Round(miles))).ToString(CultureInfo.InvariantCulture));
                 var text = Faa
                     ? $"{Callsign}, {fly}, maintain {altitude} until established on the {(ApproachKind == "ILS" ? "localizer" : "final approach course")}, cleared {ApproachKind} {runway} approach."
@@ -1054,7 +1054,7 @@ public sealed class AtcController
                 var qnh = Runways.PressureOf(ArrivalMetar);
                 var expect = vectors ? "expect vectors for " + ApproachKind + " approach" : "expect " + ApproachKind + " approach";
                 Expect(calls, new($"{Callsign}, {station}, {instruction}, {(qnh == null ? "" : AtcWords.Pressure(qnh) + ", ")}{expect} {AtcWords.Runway(State.ArrivalRunway)}.",
-                    Altitude: level, Qnh: qnh?.Item1), "");
+                    Altitude: level, Qnh: qnh?.hPa), "");
                 break;
             }
             case Station.ArrivalTower:
@@ -1063,9 +1063,9 @@ public sealed class AtcController
             case Station.ArrivalGround:
             {
                 var stand = SimArrival is { } field ? Taxi.ToStand(field, State.LastLat, State.LastLon, true) : null;
-                State.StandIndex = stand?.Item3;
+                State.StandIndex = stand?.Index;
                 var route = stand is { } found
-                    ? "taxi to " + found.Item1 + (found.Item2.Count > 0 ? " via " + Via(found.Item2) : "")
+                    ? "taxi to " + found.Stand + (found.Route.Count > 0 ? " via " + Via(found.Route) : "")
                     : "taxi to your stand";
                 Expect(calls, new($"{Callsign}, {station}, {route}. Welcome to {AtcWords.Place(Arrival.Name)}.", SayReadback: true), "done");
                 break;
@@ -1595,7 +1595,7 @@ public sealed class AtcController
             var other = Traffic.FirstOrDefault(t => t.FlightId == State.AvoidingFrom);
             // The avoidance ends when the other aircraft has left the traffic list, or when it is
             // over six miles away and will not come back within five.
-            if (other == null || (Geo.Distance(s.Lat, s.Lon, other.Lat, other.Lon) > 6 && Closest(s, other).Item1 > 5))
+            if (other == null || (Geo.Distance(s.Lat, s.Lon, other.Lat, other.Lon) > 6 && Closest(s, other).miles > 5))
             {
                 State.AvoidingFrom = 0;
                 // A flight that was being vectored has its leg reset, so the next Vector call
