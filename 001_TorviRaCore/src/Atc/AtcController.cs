@@ -47,7 +47,7 @@ public sealed class AtcController
     public string Digits { get; }
     public bool Faa => _setup.From.Country == "US";
 
-    private List<TrafficInfo> _va = new();
+    private List<TrafficInfo> _feed = new();
 
     /// <summary>The simulator's own AI traffic.</summary>
     public List<TrafficInfo> SimTraffic { get; set; } = new();
@@ -1510,15 +1510,15 @@ public sealed class AtcController
         get
         {
             // With no AI traffic the feed list itself is returned, not a copy.
-            if (SimTraffic.Count == 0) return _va;
+            if (SimTraffic.Count == 0) return _feed;
             var all = new List<TrafficInfo>();
-            all.AddRange(_va);
+            all.AddRange(_feed);
             // An AI aircraft within half a mile and 400 ft of a feed aircraft is taken to be the
             // same aircraft and dropped, so it is not counted twice.
-            all.AddRange(SimTraffic.Where(a => !_va.Any(v => Geo.Distance(v.Lat, v.Lon, a.Lat, a.Lon) < 0.5 && Math.Abs(v.AltFt - a.AltFt) < 400)));
+            all.AddRange(SimTraffic.Where(a => !_feed.Any(v => Geo.Distance(v.Lat, v.Lon, a.Lat, a.Lon) < 0.5 && Math.Abs(v.AltFt - a.AltFt) < 400)));
             return all;
         }
-        set => _va = value;
+        set => _feed = value;
     }
 
     public int FlightId { get; set; }
@@ -1666,10 +1666,10 @@ public sealed class AtcController
         // the centreline, or within 15% of its distance out when that is wider. At ten miles that
         // allows 1.5 miles off the line; at twenty it allows 3.
         if (d > 0 && Math.Abs(off) <= Math.Max(1.5, d * 0.15)) return d;
-        var (wp, wl) = final.Point(11, 0);
+        var (outLat, outLon) = final.Point(11, 0);
         // Off final, the track distance is taken as the direct distance to the point eleven miles
         // out, plus those eleven miles along the final.
-        return Geo.Distance(lat, lon, wp, wl) + 11;
+        return Geo.Distance(lat, lon, outLat, outLon) + 11;
     }
 
     private List<(TrafficInfo t, double dist)> Arrivals()

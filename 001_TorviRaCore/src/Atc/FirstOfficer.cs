@@ -155,8 +155,8 @@ public static class FirstOfficer
             if (now >= fo.CheckInAt)
             {
                 fo.CheckInAt = now + 20;
-                string vacated = s!.OnGround ? "with you, runway vacated" : atc.CheckInWords();
-                list.Add(new FoAction(new Heard(Intent.CheckIn), $"{atc.StationName(st.Station)}, {atc.Callsign}, {vacated}."));
+                string checkIn = s!.OnGround ? "with you, runway vacated" : atc.CheckInWords();
+                list.Add(new FoAction(new Heard(Intent.CheckIn), $"{atc.StationName(st.Station)}, {atc.Callsign}, {checkIn}."));
             }
             return;
         }

@@ -184,9 +184,9 @@ public static class Understand
     {
         var t = Tokens(text);
         bool addressed = HasCallsign(t, flightDigits);
-        // climbToFl is set only when the level came from "flight level"/"fl", not from a plain
+        // flightLevel is set only when the level came from "flight level"/"fl", not from a plain
         // altitude.
-        string? runway = null; int? fl = null, heading = null; bool climbToFl = false;
+        string? runway = null; int? altitude = null, heading = null; bool flightLevel = false;
         int? speed = null, altimeter = null;
         string? squawk = null, frequency = null, directTo = null;
 
@@ -211,11 +211,11 @@ public static class Understand
                     break;
                 case "level" or "fl": // "flight level three five zero"
                     if (t[i] == "fl" || (i > 0 && t[i - 1] == "flight"))
-                    { if (Number(t, i + 1, 3).Number is int fn && fn is >= 10 and <= 600) { fl = fn * 100; climbToFl = true; } }
+                    { if (Number(t, i + 1, 3).Number is int fn && fn is >= 10 and <= 600) { altitude = fn * 100; flightLevel = true; } }
                     break;
                 case "climb" or "altitude" or "maintain" or "descend":
                     // The first level or altitude in the sentence wins. Later ones are ignored.
-                    if (fl != null) break;
+                    if (altitude != null) break;
                     // Skip the filler words before the number. A flight level that follows
                     // is left to the "level" case.
                     int at = i + 1;
@@ -225,7 +225,7 @@ public static class Understand
                     if (at < t.Count && t[at] is "flight" or "fl") break; // "...to flight level two four zero"
                     // Plain altitudes in feet, 500 to 20000: "five thousand" gives 5000.
                     if (Number(t, at, 6) is { Number: int al } && al is >= 500 and <= 20000)
-                    { fl = al; break; }
+                    { altitude = al; break; }
                     break;
                 case "heading":
                     if (Number(t, i + 1, 3) is { Number: int hd } && hd is >= 1 and <= 360) heading = hd;
@@ -266,10 +266,10 @@ public static class Understand
             // A frequency: three digits, "decimal", then up to three more ("one one eight decimal two").
             if (frequency == null && t.Count >= i + 5 && t[i + 3] == "decimal")
             {
-                string head = string.Concat(t.Skip(i).Take(3)), alt = string.Concat(t.Skip(i + 4).TakeWhile(x => x.Length == 1 && char.IsDigit(x[0])).Take(3));
+                string head = string.Concat(t.Skip(i).Take(3)), fraction = string.Concat(t.Skip(i + 4).TakeWhile(x => x.Length == 1 && char.IsDigit(x[0])).Take(3));
                 // Only 110 to 139 is taken. The fraction is padded to three digits: "1 1 8 decimal
                 // 2" gives "118.200".
-                if (Regex.IsMatch(head, "^1[1-3]\\d$") && alt.Length > 0) frequency = head + "." + alt.PadRight(3, '0');
+                if (Regex.IsMatch(head, "^1[1-3]\\d$") && fraction.Length > 0) frequency = head + "." + fraction.PadRight(3, '0');
             }
         }
 
@@ -278,7 +278,7 @@ public static class Understand
         var emergency = intent is Intent.Mayday or Intent.Pan
             ? EmergencyRequest(t).GetValueOrDefault() : default;
         // The airport is only looked for when a diversion was asked for.
-        var wherTo = intent == Intent.RequestDiversion || emergency == Intent.RequestDiversion ? AirportAsked(t) : null;
+        var whereTo = intent == Intent.RequestDiversion || emergency == Intent.RequestDiversion ? AirportAsked(t) : null;
 
         // Digits that are the pilot's own callsign do not count as other digits heard.
         var heard = string.Concat(t.Where(x => x.Length == 1 && char.IsDigit(x[0])));
@@ -294,14 +294,14 @@ public static class Understand
 
         // The instruction flags are matched as phrases, so "hold short" is true however the rest
         // of the sentence is worded.
-        return new Heard(intent, addressed, runway, fl, climbToFl, heading, speed, squawk, frequency, altimeter, directTo,
+        return new Heard(intent, addressed, runway, altitude, flightLevel, heading, speed, squawk, frequency, altimeter, directTo,
             Has(t, "hold", "short") || Has(t, "holding", "short"),
             Has(t, "cleared", "takeoff") || (Has(t, "clear", "for", "takeoff") || Has(t, "cleared", "for", "takeoff")),
             Has(t, "cleared", "to", "land") || Has(t, "clear", "to", "land") || Has(t, "cleared", "land"),
             Has(t, "line", "up") || Has(t, "lining", "up") || Has(t, "lineup"),
             text,
             heard.Length > 0,
-            wherTo,
+            whereTo,
             emergency);
     }
 
