@@ -1,7 +1,7 @@
 namespace TorviRa.Core.Atc;
 
 /// <summary>
-/// What an AtcPilot needs: the flight, the two airports and their weather, the route and the cruise altitude.
+/// What an AtcController needs: the flight, the two airports and their weather, the route and the cruise altitude.
 /// </summary>
 public sealed record AtcSetup(string Flight, AirportInfo From, AirportInfo To, string? FromMetar, string? ToMetar, string? Route, int CruiseFt, int MinRunwayFt = 0, List<PlanStep>? Steps = null, string RadioName = "");
 /// <summary>What the pilot said on the channel.</summary>

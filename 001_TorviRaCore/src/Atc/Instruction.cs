@@ -44,7 +44,7 @@ public static class Readback
         // Checked before the read-back requirement, so a wrong value is corrected even on an
         // instruction that needs no read-back.
         string? wrong = Conflict(said, heard);
-        /// A wrong value is corrected once; a later attempt is accepted
+        // A wrong value is corrected once; a later attempt is accepted
         if (wrong != null && attempt <= 1)
             return new ReadbackResult(Outcome.Correct, wrong);
         // From the second attempt on, everything is accepted, wrong or thin; a word-only
@@ -70,11 +70,10 @@ public static class Readback
             return "runway";
         // The gap is 100 ft or more: read as 5000 for 5100 is wrong, 5050 is not.
         if (said.Altitude is { } wantAlt && heard.Altitude is { } uAlt && Math.Abs(wantAlt - uAlt) >= 100)
-            /// Below 10,000 ft and not read as a flight level it is an altitude, otherwise a level
+            // Below 10,000 ft and not read as a flight level it is an altitude, otherwise a level
             return wantAlt < 10_000 && heard.FlightLevel != true ? "altitude" : "level";
         // Shortest angular gap in 0..180, so headings across north compare correctly: 355 vs 005
-        // gives ((350 % 360 + 540) % 360) - 180 = 170, abs 170... wait, ((355-5)%360+540)%360-180
-        // = 350+540=890%360=170-180=-10, abs 10, which counts as wrong.
+        // gives ((350 % 360 + 540) % 360) - 180 = 170 - 180 = -10, abs 10, which counts as wrong.
         if (said.Heading is { } wantHdg && heard.Heading is { } uHdg
             && Math.Abs(((wantHdg - uHdg) % 360 + 540) % 360 - 180) >= 10)
             return "heading";
@@ -82,7 +81,7 @@ public static class Readback
             return "speed";
         if (said.Squawk != null && heard.Squawk != null && said.Squawk != heard.Squawk)
             return "squawk";
-        /// A QNH value over 2000 is an altimeter setting
+        // A QNH value over 2000 is an altimeter setting
         if (said.Qnh is { } wantQnh && heard.Qnh is { } uQnh && wantQnh != uQnh)
             return wantQnh > 2000 ? "altimeter" : "QNH";
         // Both frequencies need at least 5 characters, or the slice throws.

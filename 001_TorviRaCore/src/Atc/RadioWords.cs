@@ -21,7 +21,7 @@ public static partial class RadioWords
         // Empty text is rejected here because the plain-character pattern needs at least one
         // character; more than 400 characters is rejected before any matching is done.
         if (text.Length > 400 || text.Length == 0) return false;
-        /// Words of the given place names are allowed too
+        // Words of the given place names are allowed too
         var names = new HashSet<string>(places.SelectMany(p => Word().Matches(p)).Select(m => m.Value.ToLowerInvariant()),
             StringComparer.Ordinal);
         // The word pattern skips spaces and punctuation, so characters outside it are caught only

@@ -39,7 +39,7 @@ public static class Restrictions
     {
         // When the pointer is past the last fix, the route is finished and nothing more is passed.
         if (next >= fixes.Count) return null;
-        /// Overflying a later fix moves the pointer straight to it
+        // Overflying a later fix moves the pointer straight to it
         for (int k = next + 1; k < fixes.Count; k++)
         {
             // A later fix overflown means the ones between were skipped; they are never returned,

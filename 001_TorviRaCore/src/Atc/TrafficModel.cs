@@ -148,9 +148,8 @@ public static class Atis
     ];
 
     /// <summary>
-    /// The letter cycles with the UTC hour, so hour 0 is Alpha and hour 25 is Zulu; with 24 hours a
-    /// day the last two letters only appear past midnight wrap never, and the same hour always
-    /// gives the same letter.
+    /// The letter cycles with the UTC hour, so hour 0 is Alpha and hour 23 is Xray; with 24 hours a
+    /// day Yankee and Zulu never appear, and the same hour always gives the same letter.
     /// </summary>
     public static string Letter(DateTimeOffset at) => Alphabet[at.UtcDateTime.Hour % Alphabet.Length];
 
