@@ -71,7 +71,7 @@ public static class Readback
         // The gap is 100 ft or more: read as 5000 for 5100 is wrong, 5050 is not.
         if (said.Altitude is { } wantAlt && heard.Altitude is { } uAlt && Math.Abs(wantAlt - uAlt) >= 100)
             // Below 10,000 ft and not read as a flight level it is an altitude, otherwise a level
-            return wantAlt < 10_000 && heard.FlightLevel != true ? "altitude" : "level";
+            return wantAlt < 10_000 && !heard.FlightLevel ? "altitude" : "level";
         // Shortest angular gap in 0..180, so headings across north compare correctly: 355 vs 005
         // gives ((350 % 360 + 540) % 360) - 180 = 170 - 180 = -10, abs 10, which counts as wrong.
         if (said.Heading is { } wantHdg && heard.Heading is { } uHdg

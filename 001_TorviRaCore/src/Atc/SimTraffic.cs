@@ -63,7 +63,7 @@ public static class SimTrafficFile
             // Letters in the flight number are spelt after the digits, so "12A" speaks the digits
             // then the letter word.
             var letters = string.Join(" ", number.Where(char.IsAsciiLetter).Select(c => Letter(c)));
-            return $"{System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(tel.ToLowerInvariant())} {digits} {letters}".Trim();
+            return $"{CultureInfo.InvariantCulture.TextInfo.ToTitleCase(tel.ToLowerInvariant())} {digits} {letters}".Trim();
         }
         return string.Join(" ", atcId.Where(char.IsAsciiLetterOrDigit)
             .Select(c => char.IsDigit(c) ? AtcWords.Digits(c.ToString()) : Letter(c)));

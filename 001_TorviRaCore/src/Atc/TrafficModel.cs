@@ -164,7 +164,7 @@ public static class Atis
         // The issue time comes from the metar's DDHHMMZ group, keeping only HHMM, so "121250Z"
         // reads "one two five zero"; with no such group the broadcast falls back to the UTC time
         // of at.
-        var hm = System.Text.RegularExpressions.Regex.Match(metar ?? "", @"\b\d{2}(\d{4})Z\b");
+        var hm = Regex.Match(metar ?? "", @"\b\d{2}(\d{4})Z\b");
         string zulu = hm.Success ? hm.Groups[1].Value : at.UtcDateTime.ToString("HHmm");
 
         var bits = new List<string>
