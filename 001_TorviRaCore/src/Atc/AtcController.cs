@@ -208,9 +208,9 @@ public sealed class AtcController
                     // The route comes off the airport's own taxiways when the simulator's data has any, so the ground
                     // controller sends the pilot the way the layout actually runs rather than a stock answer.
                     var taxi = SimFrom is { } field && State.LastLat != 0 ? Taxi.ToRunway(field, State.LastLat, State.LastLon, State.Runway) : null;
-                    var siteRoute = taxi is { Count: > 0 } ? Via(taxi) : "the standard route";
-                    var where = Faa ? $"{Callsign}, {AtcWords.Runway(State.Runway)}, taxi via {siteRoute}, hold short {AtcWords.Runway(State.Runway)}."
-                        : $"{Callsign}, taxi to holding point {AtcWords.Runway(State.Runway)}, via {siteRoute}.";
+                    var taxiVia = taxi is { Count: > 0 } ? Via(taxi) : "the standard route";
+                    var where = Faa ? $"{Callsign}, {AtcWords.Runway(State.Runway)}, taxi via {taxiVia}, hold short {AtcWords.Runway(State.Runway)}."
+                        : $"{Callsign}, taxi to holding point {AtcWords.Runway(State.Runway)}, via {taxiVia}.";
                     Expect(said, new(where, State.Runway, HoldShort: Faa), "taxiing");
                     break;
                 case Intent.ReadyForDeparture:

@@ -121,8 +121,8 @@ public static class FirstOfficer
             // Pushed 20 ahead so the same pending instruction isn't answered on every tick.
             fo.AnswerAt = now + 20;
             // "Wilco" by default, and the readback when the controller asks for one.
-            string wilco = ask.NeedsReadback ? Cap(atc.ReadbackOf(ask)) + ", " + atc.Callsign + "." : "Wilco, " + atc.Callsign + ".";
-            list.Add(new FoAction(atc.ReadbackHeard(), wilco));
+            string answer = ask.NeedsReadback ? Cap(atc.ReadbackOf(ask)) + ", " + atc.Callsign + "." : "Wilco, " + atc.Callsign + ".";
+            list.Add(new FoAction(atc.ReadbackHeard(), answer));
             if (!control) return;
             // A step climb only happens of its own accord, going up.
             bool stepClimb = ownStepClimbs && fo.StepAsked && ask.Altitude is int a && a > (int)s!.AltFt;
