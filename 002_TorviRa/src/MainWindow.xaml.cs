@@ -785,7 +785,7 @@ public partial class MainWindow : Window, IAppHost
                 // Reference equality on purpose: a resumed or restarted flight is a new session
                 // object and must not inherit the old bar position.
                 var sameLeg = ReferenceEquals(_furthest.Leg.Session, session)
-                    && _furthest.Leg.Lat == leg.Item2 && _furthest.Leg.Lon == leg.Item3;
+                    && _furthest.Leg.Lat == leg.ToLat && _furthest.Leg.Lon == leg.ToLon;
                 // The furthest fraction so far is passed in, so the bar never moves backwards on
                 // the same leg. A different leg passes 0.
                 var progress = FlightProgress.Fraction(session.Phase, remaining, booking?.DistanceNm ?? 0,

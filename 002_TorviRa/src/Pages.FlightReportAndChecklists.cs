@@ -123,7 +123,7 @@ public sealed partial class Pages
             foreach (var happening in eventRows)
             {
                 // Only the second line of the script text is shown here.
-                var line = TorviRa.Core.Events.HappeningScript.Lines(happening.Area, happening.Stage, "").Item2;
+                var line = TorviRa.Core.Events.HappeningScript.Lines(happening.Area, happening.Stage, "").Captain;
                 var when = DateTime.TryParse(happening.At, System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.AssumeLocal, out var at) ? $"{at:HH:mm} " : "";
                 body.Children.Add(Ui.Text(when + line));
