@@ -1250,12 +1250,12 @@ public sealed class AtcController
         $"Cleared {(Sid is { } sid ? "via the " + Spell(sid) + " departure" : "as filed")}, {AtcWords.Altitude(State.InitialAltitude, TransitionFt)}, {AtcWords.Squawk(State.Squawk)}.";
 
     /// <summary>A procedure's name as spoken: the name, the digits one by one and the letter in the alphabet.</summary>
-    private static string Spell(string sid)
+    private static string Spell(string procedure)
     {
         // For example "ABC1D" is read as the name, the digit one by one, and the alphabet word for
         // D. A longer tail has no letter spoken.
-        var name = new string(sid.TakeWhile(char.IsLetter).ToArray());
-        var rest = sid[name.Length..];
+        var name = new string(procedure.TakeWhile(char.IsLetter).ToArray());
+        var rest = procedure[name.Length..];
         var digits = new string(rest.TakeWhile(char.IsDigit).ToArray());
         var letter = rest[digits.Length..];
         return name + " " + AtcWords.Digits(digits) + (letter.Length == 1 ? " " + Capitalised(Understand.Alphabet[char.ToUpperInvariant(letter[0]) - 'A']) : "");
