@@ -540,7 +540,7 @@ public sealed class AtcService
         }
 
         // ATIS plays when COM1 or COM2 is tuned to it, at most once every three minutes.
-        if (Controller.AtisFrequency(Controller.AtisForArrival) is { } letter && double.TryParse(letter, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double mhz)
+        if (Controller.AtisFrequency(Controller.AtisForArrival) is { } frequency && double.TryParse(frequency, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double mhz)
             && (Near(sample.Com1Khz, mhz) || Near(sample.Com2Khz, mhz)) && sample.At - _atisAt > TimeSpan.FromMinutes(3))
         {
             PlayAtis(sample.At);
@@ -706,10 +706,10 @@ public sealed class AtcService
 
         // A silent recording isn't sent to speech recognition.
         bool silent = samples.Max(Math.Abs) < 0.01f;
-        string word;
+        string said;
         try
         {
-            word = silent ? "" : await _speech.TranscribeAsync(samples, Prompt());
+            said = silent ? "" : await _speech.TranscribeAsync(samples, Prompt());
         }
         catch (Exception ex)
         {
@@ -718,7 +718,7 @@ public sealed class AtcService
             return;
         }
 
-        if (word.Length == 0)
+        if (said.Length == 0)
         {
             string device = _speaker.Settings.Microphone.Length > 0 ? _speaker.Settings.Microphone : "Windows' default microphone";
             AddLog("Tracker", silent ? $"Nothing came through from {device}. Choose your microphone in Settings." : "No words were heard. Try again, a little closer to the microphone.");
@@ -726,14 +726,14 @@ public sealed class AtcService
             return;
         }
 
-        if (FoHasControl && Regex.IsMatch(word, @"\b(i have control|i have the controls|my controls)\b", RegexOptions.IgnoreCase))
+        if (FoHasControl && Regex.IsMatch(said, @"\b(i have control|i have the controls|my controls)\b", RegexOptions.IgnoreCase))
         {
             AddLog("You", "I have control.");
             HandBack();
             return;
         }
 
-        Pilot(Understand.Parse(word, Controller.Digits), word, now);
+        Pilot(Understand.Parse(said, Controller.Digits), said, now);
     }
 
     /// <summary>While someone is talking on the frequency, a call is blocked.</summary>
@@ -991,13 +991,13 @@ public sealed class AtcService
 
         foreach (AtcCall call in calls)
         {
-            if (call.Event is { } write)
+            if (call.Event is { } eventText)
             {
                 // An event: its first word is the name, the rest its argument.
-                int at = write.IndexOf(' ');
+                int at = eventText.IndexOf(' ');
                 // For example, "atc_read" becomes _note("atc_read", ""), and "runway 27L" becomes
                 // _note("runway", "27L").
-                _note(at < 0 ? write : write[..at], at < 0 ? "" : write[(at + 1)..]);
+                _note(at < 0 ? eventText : eventText[..at], at < 0 ? "" : eventText[(at + 1)..]);
                 continue;
             }
 

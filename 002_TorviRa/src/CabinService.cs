@@ -86,9 +86,9 @@ public sealed class CabinService
             _session.Note(at, kind, value);
             // The miss is also recorded in the saved state events. That keeps it logged once per
             // flight, even across relaunches.
-            if (kind == "cabin_late" && _director is { } late && !late.State.Events.Contains("proc_miss cabin_secure"))
+            if (kind == "cabin_late" && _director is { } director && !director.State.Events.Contains("proc_miss cabin_secure"))
             {
-                late.State.Events.Add("proc_miss cabin_secure");
+                director.State.Events.Add("proc_miss cabin_secure");
                 _session.Note(at, "proc_miss", "cabin_secure");
             }
         }

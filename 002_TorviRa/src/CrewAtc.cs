@@ -156,10 +156,10 @@ public sealed class CrewAtc
         }
 
         bool silent = samples.Max(Math.Abs) < 0.01f;
-        string word;
+        string said;
         try
         {
-            word = silent ? "" : await _pa.TranscribeAsync(samples, Prompt());
+            said = silent ? "" : await _pa.TranscribeAsync(samples, Prompt());
         }
         catch (Exception ex)
         {
@@ -168,7 +168,7 @@ public sealed class CrewAtc
             return;
         }
 
-        if (word.Length == 0)
+        if (said.Length == 0)
         {
             string device = _speaker.Settings.Microphone.Length > 0 ? _speaker.Settings.Microphone : "Windows' default microphone";
             AddLog("Tracker", silent ? $"Nothing came through from {device}. Choose your microphone in Settings." : "No words were heard. Try again, a little closer to the microphone.");
@@ -176,7 +176,7 @@ public sealed class CrewAtc
             return;
         }
 
-        Send(Understand.Parse(word, Digits), word);
+        Send(Understand.Parse(said, Digits), said);
     }
 
     /// <summary>A reply button: the words a co-pilot would say, station and callsign first.</summary>
