@@ -367,7 +367,7 @@ public sealed partial class Pages
         foreach (SimInstall sim in sims)
         {
             string? installed = SimModule.InstalledVersion(sim.Community);
-            // The version must match "1.6.0" exactly. Any other string, older or newer, shows "an
+            // The version must match SimModule.Version exactly. Any other string, older or newer, shows "an
             // update is ready" and offers Update.
             card.Add(Ui.Text(sim.Name + ": " + (installed == null ? "not installed." : installed == SimModule.Version ? "installed." : "installed, and an update is ready."), false, true));
             List<UIElement> actions = [];
