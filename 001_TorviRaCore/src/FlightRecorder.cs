@@ -427,13 +427,13 @@ public sealed class FlightRecorder
 
     public static double NauticalMiles(double lat1, double lon1, double lat2, double lon2)
     {
-        // This is the haversine formula with Earth's radius in nautical miles. Min(1) keeps
+        // This is the haversine formula with twice Earth's radius in nautical miles. Min(1) keeps
         // rounding from pushing Asin's argument past 1.
-        const double r = 6880.13, d = Math.PI / 180;
+        const double twiceRadius = 6880.13, d = Math.PI / 180;
         double dlat = (lat2 - lat1) * d, dlon = (lon2 - lon1) * d;
         double a = Math.Pow(Math.Sin(dlat / 2), 2)
                  + Math.Cos(lat1 * d) * Math.Cos(lat2 * d) * Math.Pow(Math.Sin(dlon / 2), 2);
-        return r * Math.Asin(Math.Min(1, Math.Sqrt(a)));
+        return twiceRadius * Math.Asin(Math.Min(1, Math.Sqrt(a)));
     }
 
     private void Airborne(SimSample s, long now)
