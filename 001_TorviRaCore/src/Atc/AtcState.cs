@@ -4,7 +4,7 @@ namespace TorviRa.Core.Atc;
 /// What an AtcController needs: the flight, the two airports and their weather, the route and the cruise altitude.
 /// </summary>
 public sealed record AtcSetup(string Flight, AirportInfo From, AirportInfo To, string? FromMetar, string? ToMetar, string? Route, int CruiseFt, int MinRunwayFt = 0, List<PlanStep>? Steps = null, string RadioName = "");
-/// <summary>What the pilot said on the channel.</summary>
+/// <summary>What a station says on the channel.</summary>
 public sealed record AtcCall(Station Station, string Text, Instruction? Expect = null, string? Event = null);
 /// <summary>Where a flight is in its exchange with the controllers.</summary>
 public sealed class AtcState
@@ -23,13 +23,13 @@ public sealed class AtcState
         get;
         set;
     }
-    /// <summary>Where it left the gate.</summary>
+    /// <summary>The first altitude it is cleared to climb to after departure.</summary>
     public int InitialAltitude
     {
         get;
         set;
     }
-    /// <summary>The instruction it has acknowledged and is now doing, if any.</summary>
+    /// <summary>The instruction it was given and has yet to read back, if any.</summary>
     public Instruction? Pending
     {
         get;
