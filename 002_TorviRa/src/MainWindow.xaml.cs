@@ -214,8 +214,8 @@ public partial class MainWindow : Window, IAppHost
         // the app opens on home.
         await ShowAsync(AppData.Test && startPage >= 0 && startPage + 1 < commandLine.Length
             ? commandLine[startPage + 1] : "home");
-        /// Test hook: preview a screen with sample data instead of live data.
-        /// On the test channel only, since it throws away real information.
+        // Test hook: preview a screen with sample data instead of live data.
+        // On the test channel only, since it throws away real information.
         var demo = Array.IndexOf(commandLine, "--demo");
         // The demo needs --no-sim as well, so a live sim never feeds into a demo flight.
         if (AppData.Test && commandLine.Contains("--no-sim") && demo >= 0 && demo + 1 < commandLine.Length)
@@ -240,8 +240,8 @@ public partial class MainWindow : Window, IAppHost
             _atc.UseSimData = false;
             _atc.Shared = false;
             var eventArg = Array.IndexOf(Environment.GetCommandLineArgs(), "--event");
-            /// Call any preset out by name to make it land at once for a test; the
-            /// real rate still decides it, otherwise.
+            // Call any preset out by name to make it land at once for a test; the
+            // real rate still decides it, otherwise.
             _happenings.Demo(eventArg >= 0 && eventArg + 1 < Environment.GetCommandLineArgs().Length
                 ? Environment.GetCommandLineArgs()[eventArg + 1] : null);
             _session = await FlightSession.StartAsync(new DemoFlightApi(), 0, "EEA1004",
@@ -292,9 +292,9 @@ public partial class MainWindow : Window, IAppHost
             try
             {
                 ready = await _updater.CheckAsync();
-                /// Restart between flights only: closing mid-flight would discard
-                /// the session, and staff should not lose a leg to a software
-                /// update. The next restart picks it up instead.
+                // Restart between flights only: closing mid-flight would discard
+                // the session, and staff should not lose a leg to a software
+                // update. The next restart picks it up instead.
                 if (ready && _session == null)
                 {
                     _updater.ApplyAndRestart();
@@ -476,26 +476,26 @@ public partial class MainWindow : Window, IAppHost
             var booking = _me?.Booking;
             if (booking != null)
             {
-                /// The cabin starts listening the moment a leg is being flown.
+                // The cabin starts listening the moment a leg is being flown.
                 Cabin.Begin(_session, booking, sample.At);
-                /// A leg on the network is left to the live controller; anything
-                /// else gets the tracker's own air desk.
+                // A leg on the network is left to the live controller; anything
+                // else gets the tracker's own air desk.
                 if (!booking.OnNetwork) _atc.BeginAsync(_session.State.FlightId, booking);
             }
-            /// Declared first, so the cabin knows about an emergency before it is fed.
+            // Declared first, so the cabin knows about an emergency before it is fed.
             Cabin.Emergency = _atc.Controller?.State.Emergency ?? false;
             // The emergency flag is set just before the feed so the cabin reacts to it on this
             // same sample.
             Cabin.Feed(sample, _session.Phase);
             _atc.CheckRide = _me?.Booking?.Kind == "check";
             _atc.SharedCockpit = _me?.Booking?.SharedCockpit ?? false;
-            /// Which type the sim is actually flying selects that type's own
-            /// radio work and callouts.
+            // Which type the sim is actually flying selects that type's own
+            // radio work and callouts.
             _atc.AircraftTitle = _sim.Title;
             _atc.Feed(sample, _session.Phase, _session.Rough);
-            /// The first officer flying keeps the happenings quiet.
+            // The first officer flying keeps the happenings quiet.
             _happenings.Paused = _atc.FoHasControl;
-            /// And the same loop lays a fault or a medical case on the air desk.
+            // And the same loop lays a fault or a medical case on the air desk.
             _happenings.Feed(_session.State.FlightId, sample, _session.Phase);
             // The sample loop starts SendAsync without awaiting it. _sending keeps a completed
             // flight from being sent again by every sample that arrives while the first send is
@@ -504,9 +504,9 @@ public partial class MainWindow : Window, IAppHost
         }
         else if (_me?.Seat != null)
         {
-            /// On the flight deck of someone else's flight: the seat is kept in
-            /// step with the sim, and the crew seat talks to its own controller
-            /// while that flight is live.
+            // On the flight deck of someone else's flight: the seat is kept in
+            // step with the sim, and the crew seat talks to its own controller
+            // while that flight is live.
             SendPresenceAsync(sample);
             if (_me.Seat.Flying) _crewAtc.Tick();
             else _crewAtc.Stop();
@@ -529,8 +529,8 @@ public partial class MainWindow : Window, IAppHost
         try
         {
             var answer = await _api.CrewPresenceAsync(sample.Lat, sample.Lon);
-            /// Left the deck, or the flight went live or stopped: only then does
-            /// the view need pulling again.
+            // Left the deck, or the flight went live or stopped: only then does
+            // the view need pulling again.
             if (!answer.Seat || answer.Live != _me?.Seat?.Flying)
                 await RefreshAsync();
         }
@@ -586,7 +586,7 @@ public partial class MainWindow : Window, IAppHost
             "Stop tracking this flight? What's been recorded won't count, but you can report the flight by hand from Dispatch.",
             "Stop tracking", "Keep tracking", destructive: true))
             return;
-        /// Nothing to report for a demo flight that never reached the website.
+        // Nothing to report for a demo flight that never reached the website.
         if (_demoSim != null)
         {
             // A demo flight never reached the site, so it is dropped locally without calling it.
@@ -652,7 +652,7 @@ public partial class MainWindow : Window, IAppHost
                     }
                     break;
                 case SendOutcome.EndedOnSite:
-                    /// The flight was ended on the website, so it is over here too.
+                    // The flight was ended on the website, so it is over here too.
                     _session = null;
                     Cabin.End();
                     _atc.End();
@@ -851,8 +851,8 @@ public partial class MainWindow : Window, IAppHost
             + (!_speaker.Pack.Ready ? " Install the voices in Settings to hear the crew." : !_speaker.Settings.CabinOn ? " Cabin sound is off in Settings." : "");
 
         CabinSkipButton.Content = director.CaptainGo ?? "";
-        /// Boarding and deboarding get the full button; every other call the
-        /// quieter one.
+        // Boarding and deboarding get the full button; every other call the
+        // quieter one.
         CabinSkipButton.Style = FindResource(director.CaptainGo is "Start boarding" or "Start deboarding"
             ? "Small" : "SmallGhost") as Style;
         CabinSkipButton.Visibility = director.CaptainGo == null ? Visibility.Collapsed : Visibility.Visible;
@@ -1451,8 +1451,8 @@ public partial class MainWindow : Window, IAppHost
         // Set before the single-window check, so focusing an already-open planner still leads to a
         // refresh once it closes.
         _awaitingPlan = true;
-        /// One planner at a time: a second window would only get in the way of
-        /// the one already signed in.
+        // One planner at a time: a second window would only get in the way of
+        // the one already signed in.
         if (_planner != null) { _planner.Activate(); return; }
 
         string? planPage = null;
@@ -1629,7 +1629,7 @@ public partial class MainWindow : Window, IAppHost
 
     async Task ShowAsync(string page, int? pilotId = null)
     {
-        /// Built on first use, once a sign-in has finished.
+        // Built on first use, once a sign-in has finished.
         _pages ??= new Pages(this);
         // Each call takes a new ticket. If another page is asked for while this one is still
         // loading, the ticket no longer matches and the older result is dropped instead of
@@ -1639,8 +1639,8 @@ public partial class MainWindow : Window, IAppHost
         SyncNav(page);
         Say(null);
 
-        /// The flown map is on the home page, so any other page turns it away;
-        /// it comes back below when the pilot is on home.
+        // The flown map is on the home page, so any other page turns it away;
+        // it comes back below when the pilot is on home.
         ShowFlownMap(false);
         // Only the live map uses MapHost, so every page starts with the scrolling page back.
         MapHost.Visibility = Visibility.Collapsed;
